@@ -1,6 +1,7 @@
 using System.Net.Security;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.Json;
 using System.Net.Sockets;
 
 namespace MimeZa.Networking;
@@ -42,3 +43,19 @@ public sealed class ProtocolException : IOException
 {
     public ProtocolException(string message) : base(message) { }
 }
+
+/// <summary>The frame envelope; FrameCodec writes and reads these two names.</summary>
+public sealed record WireMessage(string Type, JsonElement Data);
+
+/// <summary>An event as the server numbered it within its epoch.</summary>
+public sealed record GameEvent(long Sequence, string RequestId, string Kind, string ObjectId, string Payload, string Scene, string Epoch);
+
+public sealed record JoinRequest(string Password, string Name, string? HostKey, string? ResumeToken, int Version);
+
+public sealed record Welcome(string PlayerId, string ResumeToken, bool IsHost, SessionSnapshot Snapshot, GameEventBootstrap? Bootstrap);
+
+public sealed record WireError(string Message);
+
+public sealed record WorldPublish(long ExpectedRevision, WorldState State);
+
+public sealed record PingMessage(long SentAt);
