@@ -1,0 +1,163 @@
+// Stands in for the interop layer (Il2CppInterop.Runtime, Il2CppSystem): wrappers over pointers whose state lives in one store.
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
+
+namespace Il2CppInterop.Runtime.InteropTypes
+{
+    public class Il2CppObjectBase
+    {
+        // The "native" object: its concrete type, its fields and the engine's own state, shared by every wrapper.
+        internal sealed class Native(Type type)
+        {
+            public readonly Type Type = type;
+            public readonly ConcurrentDictionary<string, object?> Fields = new();
+            public Il2CppObjectBase? Primary;
+            public object? Engine, Owner;
+            public bool Destroyed, Awoken, Started;
+        }
+
+        static readonly ConcurrentDictionary<IntPtr, Native> store = new();
+        static readonly ConcurrentDictionary<IntPtr, bool> destroyed = new();
+        static long last = 0x10000;
+
+        public IntPtr Pointer { get; }
+
+        public Il2CppObjectBase(IntPtr pointer)
+        {
+            Pointer = pointer;
+            N = store.GetOrAdd(pointer, _ => new Native(GetType()) { Destroyed = destroyed.ContainsKey(pointer) });
+            N.Primary ??= this;
+        }
+
+        // A fresh object of this wrapper's own type (plain data classes the code news up).
+        protected Il2CppObjectBase() : this(Allocate()) { }
+
+        internal static IntPtr Allocate() => (IntPtr)Interlocked.Add(ref last, 16);
+
+        // Allocates an object of a concrete type and creates its first wrapper through the (IntPtr) constructor.
+        internal static T Create<T>(Type type) where T : Il2CppObjectBase
+        {
+            var p = Allocate();
+            store[p] = new Native(type);
+            var o = (T)Activator.CreateInstance(type, p)!;
+            store[p].Primary = o;
+            return o;
+        }
+
+        // Each wrapper keeps its object, so a destroyed object stays destroyed for every old wrapper.
+        internal Native N { get; }
+        internal Il2CppObjectBase Primary => N.Primary ?? this;
+
+        // A destroyed object leaves the store; a new wrapper of its pointer sees it destroyed.
+        internal void MarkDestroyed()
+        {
+            N.Destroyed = true;
+            destroyed[Pointer] = true;
+            store.TryRemove(Pointer, out _);
+        }
+
+        protected T GetField<T>(T fallback = default!, [CallerMemberName] string name = "") =>
+            N.Fields.TryGetValue(name, out var v) && v is T t ? t : fallback;
+
+        protected void SetField<T>(T value, [CallerMemberName] string name = "") => N.Fields[name] = value;
+
+        public T Cast<T>() where T : Il2CppObjectBase => TryCast<T>() ?? throw new InvalidCastException($"{N.Type.FullName} is not {typeof(T).FullName}");
+
+        public T? TryCast<T>() where T : Il2CppObjectBase
+        {
+            var n = N;
+            if (!typeof(T).IsAssignableFrom(n.Type)) return null;
+            if (n.Primary is T p) return p;
+            if (this is T self) return self;
+            return (T)Activator.CreateInstance(typeof(T), Pointer)!;
+        }
+    }
+}
+
+namespace Il2CppInterop.Runtime.InteropTypes.Arrays
+{
+    public class Il2CppArrayBase<T> : Il2CppSystem.Object, IEnumerable<T>
+    {
+        protected readonly T[] items;
+        public Il2CppArrayBase(T[] items) { this.items = items; }
+        public int Length => items.Length;
+        public int Count => items.Length;
+        public T this[int i] { get => items[i]; set => items[i] = value; }
+        public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
+        public T[] ToArray() => (T[])items.Clone();
+        public static implicit operator T[](Il2CppArrayBase<T> a) => a.items;
+    }
+
+    public class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : Il2CppObjectBase
+    {
+        public Il2CppReferenceArray(T[] items) : base(items) { }
+        public Il2CppReferenceArray(long size) : base(new T[size]) { }
+        public static implicit operator Il2CppReferenceArray<T>(T[] a) => new(a);
+    }
+
+    public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged
+    {
+        public Il2CppStructArray(T[] items) : base(items) { }
+        public Il2CppStructArray(long size) : base(new T[size]) { }
+        public static implicit operator Il2CppStructArray<T>(T[] a) => new(a);
+    }
+
+    public class Il2CppStringArray : Il2CppArrayBase<string>
+    {
+        public Il2CppStringArray(string[] items) : base(items) { }
+        public static implicit operator Il2CppStringArray(string[] a) => new(a);
+    }
+}
+
+namespace Il2CppInterop.Runtime.Attributes
+{
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property | AttributeTargets.Field | AttributeTargets.Event | AttributeTargets.Constructor)]
+    public sealed class HideFromIl2CppAttribute : Attribute { }
+}
+
+namespace Il2CppInterop.Runtime.Injection
+{
+    // Types need no registration here: the stand-in engine creates any managed type by reflection.
+    public static class ClassInjector
+    {
+        public static void RegisterTypeInIl2Cpp<T>() where T : class { }
+        public static void RegisterTypeInIl2Cpp(Type type) { }
+        public static bool IsTypeRegisteredInIl2Cpp<T>() where T : class => true;
+        public static bool IsTypeRegisteredInIl2Cpp(Type type) => true;
+    }
+}
+
+namespace Il2CppInterop.Runtime
+{
+    public static class Il2CppType
+    {
+        public static Il2CppSystem.Type Of<T>() => Il2CppSystem.Type.From(typeof(T));
+        public static Il2CppSystem.Type From(Type type) => Il2CppSystem.Type.From(type);
+    }
+}
+
+namespace Il2CppSystem
+{
+    public class Object : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
+    {
+        public Object(IntPtr pointer) : base(pointer) { }
+        public Object() { }
+        public Type GetIl2CppType() => Type.From(N.Type);
+        public override string ToString() => N.Type.FullName ?? N.Type.Name;
+    }
+
+    public class Type : Object
+    {
+        public Type(IntPtr pointer) : base(pointer) { }
+        Type(System.Type managed) { Managed = managed; }
+        static readonly ConcurrentDictionary<System.Type, Type> types = new();
+        internal static Type From(System.Type t) => types.GetOrAdd(t, x => new Type(x));
+        internal System.Type Managed { get => GetField<System.Type>(typeof(object)); init => SetField(value); }
+        public string Name => Managed.Name;
+        public string? FullName => Managed.FullName;
+        public string? Namespace => Managed.Namespace;
+        public override string ToString() => FullName ?? Name;
+    }
+}

@@ -1,0 +1,271 @@
+// Stands in for the engine's runtime services (player loop, Time, Input, Application, Screen, Cursor, Debug, scenes).
+using System.Collections.Concurrent;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    // The engine side of the player loop: lifecycle calls go through the behaviours' real methods, so patches see them.
+    internal static class PlayerLoop
+    {
+        static readonly ConcurrentDictionary<(Type, string), MethodInfo?> methods = new();
+        static readonly List<(float At, Action Run)> later = [];
+
+        static MethodInfo? Find(Type type, string name) => methods.GetOrAdd((type, name), k =>
+        {
+            for (var t = k.Item1; t != null && t != typeof(Object); t = t.BaseType)
+                if (t.GetMethod(k.Item2, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null) is { } m)
+                    return m;
+            return null;
+        });
+
+        internal static void Call(Component c, string name)
+        {
+            var target = c.Primary;
+            if (Find(target.GetType(), name) is not { } m) return;
+            try { m.Invoke(target, null); }
+            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+        }
+
+        internal static void Awake(Component c)
+        {
+            if (c.N.Awoken) return;
+            c.N.Awoken = true;
+            Call(c, "Awake");
+        }
+
+        internal static void Later(float delay, Action run) { lock (later) later.Add((Time.time + delay, run)); }
+
+        internal static void Frame(float dt)
+        {
+            Time.Advance(dt);
+            SceneManagement.SceneManager.LoadPending();
+            (float At, Action Run)[] due;
+            lock (later) { due = later.Where(l => l.At <= Time.time).ToArray(); later.RemoveAll(l => l.At <= Time.time); }
+            foreach (var d in due) d.Run();
+            foreach (var b in Running()) if (!b.N.Started && b.isActiveAndEnabled) { b.N.Started = true; Call(b, "Start"); }
+            foreach (var name in new[] { "FixedUpdate", "Update", "LateUpdate" })
+                foreach (var b in Running()) if (b.N.Started && b.isActiveAndEnabled) Call(b, name);
+            GUI.BeginFrame();
+            foreach (var b in Running()) if (b.isActiveAndEnabled) Call(b, "OnGUI");
+            GUI.EndFrame();
+            Input.EndFrame();
+        }
+
+        static MonoBehaviour[] Running() => Object.Live().OfType<MonoBehaviour>().Where(b => b.isActiveAndEnabled).ToArray();
+
+        internal static void Quit()
+        {
+            foreach (var b in Object.Live().OfType<MonoBehaviour>()) Call(b, "OnApplicationQuit");
+            Application.RaiseQuitting();
+        }
+    }
+
+    public static class Time
+    {
+        public static float time { get; private set; }
+        public static float deltaTime { get; private set; }
+        public static float unscaledTime { get; private set; }
+        public static float unscaledDeltaTime { get; private set; }
+        public static float realtimeSinceStartup { get; private set; }
+        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
+        public static float timeSinceLevelLoad => time - levelLoaded;
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float timeScale { get; set; } = 1;
+        public static int frameCount { get; private set; }
+        static float levelLoaded;
+
+        internal static void Advance(float dt)
+        {
+            frameCount++;
+            unscaledDeltaTime = dt; unscaledTime += dt; realtimeSinceStartup += dt;
+            deltaTime = dt * timeScale; time += deltaTime;
+        }
+        internal static void LevelLoaded() => levelLoaded = time;
+    }
+
+    public enum KeyCode
+    {
+        None, Backspace, Tab, Return, Escape, Space, Delete, Insert, Home, End, PageUp, PageDown,
+        UpArrow, DownArrow, RightArrow, LeftArrow,
+        Alpha0, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        LeftShift, RightShift, LeftControl, RightControl, LeftAlt, RightAlt, KeypadEnter,
+        Mouse0, Mouse1, Mouse2,
+    }
+
+    public static class Input
+    {
+        static readonly HashSet<KeyCode> down = [];
+        static readonly bool[] mouseDown = new bool[3];
+
+        public static Vector3 mousePosition { get; private set; }
+        public static string inputString { get; private set; } = "";
+        public static bool anyKeyDown => down.Count > 0 || mouseDown.Any(d => d);
+        public static bool GetKeyDown(KeyCode key) => down.Contains(key);
+        public static bool GetKey(KeyCode key) => down.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => false;
+        public static bool GetMouseButtonDown(int button) => button is >= 0 and < 3 && mouseDown[button];
+        public static bool GetMouseButton(int button) => GetMouseButtonDown(button);
+        public static float GetAxis(string axis) => 0;
+
+        internal static void Press(KeyCode key) => down.Add(key);
+        internal static void Type(string text) => inputString += text;
+        internal static void Mouse(Vector2 screen, int button)
+        {
+            mousePosition = new(screen.x, screen.y, 0);
+            if (button is >= 0 and < 3) mouseDown[button] = true;
+        }
+        internal static void EndFrame() { down.Clear(); Array.Clear(mouseDown); inputString = ""; }
+    }
+
+    public static class Screen
+    {
+        public static int width { get; internal set; } = 1920;
+        public static int height { get; internal set; } = 1080;
+    }
+
+    public enum CursorLockMode { None, Locked, Confined }
+
+    public static class Cursor
+    {
+        public static bool visible { get; set; } = true;
+        public static CursorLockMode lockState { get; set; }
+    }
+
+    public static class Application
+    {
+        public static string persistentDataPath { get; internal set; } = Path.Combine(Path.GetTempPath(), "standin-data");
+        public static string dataPath { get; internal set; } = Path.GetTempPath();
+        public static bool runInBackground { get; set; }
+        public static bool isPlaying => true;
+        public static string unityVersion => "2021.3.standin";
+        public static string version => "1.0";
+        public static event Action? quitting;
+        internal static void RaiseQuitting() => quitting?.Invoke();
+        public static void Quit() => StandInPlayerLoop.QuitRequested = true;
+    }
+
+    public static class Debug
+    {
+        public static void Log(object message) => Console.WriteLine("[Unity] " + message);
+        public static void LogWarning(object message) => Console.WriteLine("[Unity warning] " + message);
+        public static void LogError(object message) => Console.Error.WriteLine("[Unity error] " + message);
+        public static void LogException(Exception e) => Console.Error.WriteLine("[Unity exception] " + e);
+    }
+
+    // What the stand-in host uses to drive the engine.
+    public static class StandInPlayerLoop
+    {
+        /// <summary>Runs one frame of dt seconds: scene load, Start, FixedUpdate, Update, LateUpdate, OnGUI; then clears the fed input.</summary>
+        public static void Frame(float dt) => PlayerLoop.Frame(dt);
+        /// <summary>Registers the builder that SceneManager.LoadScene calls (with the scene's name) after clearing the old scene.</summary>
+        public static void SetSceneBuilder(Action<string> build) => SceneManagement.SceneManager.Builder = build;
+        /// <summary>Sets the build settings: scene paths by build index.</summary>
+        public static void SetBuildSettings(params string[] scenePaths) => SceneManagement.SceneManager.BuildPaths = [.. scenePaths];
+        /// <summary>Presses a key (KeyCode name, e.g. "F8") for the next frame.</summary>
+        public static void PressKey(string name) => Input.Press(Enum.Parse<KeyCode>(name, true));
+        /// <summary>Types text (Input.inputString and the focused GUI text field) in the next frame.</summary>
+        public static void TypeText(string text) => Input.Type(text);
+        /// <summary>Clicks a GUI point (top-left origin) in the next frame.</summary>
+        public static void ClickAt(Vector2 gui) => GUI.Click(gui);
+        /// <summary>What GUI drew last frame, in drawing order, with on-screen rectangles.</summary>
+        public static IReadOnlyList<GuiItem> GuiItems => GUI.LastFrame;
+        /// <summary>Clicks the centre of the last frame's GUI item at index in the next frame.</summary>
+        public static void Click(int index) => GUI.Click(GUI.LastFrame[index].Screen.center);
+        /// <summary>The clipboard (GUIUtility.systemCopyBuffer).</summary>
+        public static string Clipboard { get => GUIUtility.systemCopyBuffer; set => GUIUtility.systemCopyBuffer = value; }
+        /// <summary>Sets the screen size that GUI and Screen report.</summary>
+        public static void SetScreen(int width, int height) { Screen.width = width; Screen.height = height; }
+        /// <summary>Sets Application.persistentDataPath and dataPath.</summary>
+        public static void SetDataPaths(string persistentDataPath, string dataPath) { Application.persistentDataPath = persistentDataPath; Application.dataPath = dataPath; }
+        /// <summary>Sets the loader's Paths.GameRootPath and Paths.ConfigPath.</summary>
+        public static void SetLoaderPaths(string gameRoot, string config) { BepInEx.Paths.GameRootPath = gameRoot; BepInEx.Paths.ConfigPath = config; }
+        /// <summary>Sends OnApplicationQuit to every behaviour and raises Application.quitting.</summary>
+        public static void Quit() => PlayerLoop.Quit();
+        /// <summary>True once the code called Application.Quit.</summary>
+        public static bool QuitRequested { get; internal set; }
+    }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    public enum LoadSceneMode { Single, Additive }
+
+    public readonly struct Scene(int handle) : IEquatable<Scene>
+    {
+        public int handle { get; } = handle;
+        internal SceneManager.Info? Info => SceneManager.Scenes.TryGetValue(handle, out var i) ? i : null;
+        public string name => Info?.Name ?? "";
+        public string path => Info?.Path ?? "";
+        public int buildIndex => Info?.BuildIndex ?? -1;
+        public bool isLoaded => Info is { Loaded: true };
+        public bool IsValid() => Info != null;
+        public int rootCount => GetRootGameObjects().Length;
+        public GameObject[] GetRootGameObjects()
+        {
+            var h = handle;
+            return Object.FindObjectsOfType<GameObject>(true).Where(g => g.transform.parent == null && g.Data.scene == h).ToArray();
+        }
+        public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
+        public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
+        public bool Equals(Scene o) => handle == o.handle;
+        public override bool Equals(object? o) => o is Scene s && Equals(s);
+        public override int GetHashCode() => handle;
+    }
+
+    public static class SceneManager
+    {
+        internal sealed record Info(string Name, string Path, int BuildIndex) { public bool Loaded = true; }
+        internal static readonly Dictionary<int, Info> Scenes = new() { [DontDestroyHandle] = new("DontDestroyOnLoad", "", -1), [1] = new("", "", -1) };
+        internal const int DontDestroyHandle = -1;
+        internal static int ActiveHandle = 1;
+        internal static Action<string>? Builder;
+        internal static List<string> BuildPaths = [];
+        static int nextHandle = 2;
+        static string? pending;
+
+        public static event Action<Scene, LoadSceneMode>? sceneLoaded;
+        public static event Action<Scene>? sceneUnloaded;
+        public static event Action<Scene, Scene>? activeSceneChanged;
+
+        public static int sceneCount => 1;
+        public static int sceneCountInBuildSettings => BuildPaths.Count;
+        public static Scene GetActiveScene() => new(ActiveHandle);
+        public static Scene GetSceneAt(int index) => GetActiveScene();
+        public static Scene GetSceneByName(string name) => new(Scenes.Where(s => s.Key >= 0 && s.Value.Loaded && (s.Value.Name == name || s.Value.Path == name)).Select(s => s.Key).FirstOrDefault());
+        public static Scene GetSceneByBuildIndex(int index) => new(Scenes.Where(s => s.Key >= 0 && s.Value.Loaded && s.Value.BuildIndex == index).Select(s => s.Key).FirstOrDefault());
+
+        // Loading happens at the start of the next frame, as in the engine.
+        public static void LoadScene(string name) => pending = name;
+        public static void LoadScene(int buildIndex) => pending = SceneUtility.NameOf(SceneUtility.GetScenePathByBuildIndex(buildIndex));
+        public static void LoadScene(string name, LoadSceneMode mode) => LoadScene(name);
+        public static void LoadScene(int buildIndex, LoadSceneMode mode) => LoadScene(buildIndex);
+
+        internal static void LoadPending()
+        {
+            if (pending is not { } name) return;
+            pending = null;
+            var old = GetActiveScene();
+            foreach (var root in old.GetRootGameObjects()) Object.Destroy(root);
+            Scenes[old.handle].Loaded = false;
+            sceneUnloaded?.Invoke(old);
+            var path = BuildPaths.FirstOrDefault(p => SceneUtility.NameOf(p) == name || p == name) ?? name;
+            var handle = nextHandle++;
+            Scenes[handle] = new(SceneUtility.NameOf(path), path, BuildPaths.IndexOf(path));
+            ActiveHandle = handle;
+            Time.LevelLoaded();
+            Builder?.Invoke(SceneUtility.NameOf(path));
+            activeSceneChanged?.Invoke(old, new(handle));
+            sceneLoaded?.Invoke(new(handle), LoadSceneMode.Single);
+        }
+    }
+
+    public static class SceneUtility
+    {
+        public static string GetScenePathByBuildIndex(int buildIndex) =>
+            buildIndex >= 0 && buildIndex < SceneManager.BuildPaths.Count ? SceneManager.BuildPaths[buildIndex] : "";
+        public static int GetBuildIndexByScenePath(string path) => SceneManager.BuildPaths.IndexOf(path);
+        internal static string NameOf(string path) => Path.GetFileNameWithoutExtension(path);
+    }
+}
