@@ -15,7 +15,7 @@ namespace MimeZa.GameIntegration;
 /// Event payloads are "source|method|data", where the source names the adapter that replays them.
 /// A guest request is an outbox item whose payload is "ask|source"; the host runs it through that
 /// adapter and publishes the item itself under its RequestId, which is how the guest's outbox
-/// learns it was accepted (the adapter's own events follow under fresh ids).
+/// learns it was taken (the adapter's own events go out under fresh ids before it).
 /// </remarks>
 public sealed class StoryCoopSession : IDisposable
 {
@@ -75,7 +75,7 @@ public sealed class StoryCoopSession : IDisposable
     public bool Ready => ready;
     public bool BlocksInput => !disposed && loader.Loading;
     public string Status => pending is not null ? "Loading shared checkpoint" + (loadError.Length == 0 ? "…" : ": " + loadError)
-        : $"{loader.Status}; {events.Status}; {presentation.Status}; {novella.Status}; {minigame.Status}; {quest.Status}";
+        : $"{loader.Status} ({NativeChapterLoader.PatchFailures} guard failures); {events.Status}; {presentation.Status}; {novella.Status}; {minigame.Status}; {quest.Status}";
     public string MitaStatus => mita.Status + "; " + additional.Status;
     public string EventStatus => host ? $"Hosting story events: {published} published" : $"Story events: {applied} applied, {inbox.PendingCount} pending; {outbox.Status}";
     public long AppliedSequence => applied;
@@ -141,6 +141,13 @@ public sealed class StoryCoopSession : IDisposable
         if (host || disposed) return;
         try { inbox.Add(value); }
         catch (ProtocolException error) { Diagnostic?.Invoke(error.Message); }
+        Accept(value);
+    }
+    // On receipt, not on replay, so a guest still waiting for its scene stops resending.
+    void Accept(GameEvent value)
+    {
+        try { outbox.Accept(value); }
+        catch (ProtocolException error) { Diagnostic?.Invoke(error.Message); }
     }
 
     /// <summary>
@@ -163,6 +170,7 @@ public sealed class StoryCoopSession : IDisposable
                     epoch = value.Epoch; applied = acked = value.CheckpointSequence;
                 }
                 else applied = Math.Max(applied, value.CheckpointSequence);
+                foreach (var item in value.Events) Accept(item);
             }
             if ((!initial && host) || value.GameCheckpoint.Length == 0) return;
             var point = NativeCheckpointPolicy.Parse(value.GameCheckpoint);
@@ -266,8 +274,6 @@ public sealed class StoryCoopSession : IDisposable
             }
             if (error.Length > 0) Diagnostic?.Invoke($"Skipped story event {value.Sequence} ({value.Kind} {value.ObjectId}): {error}");
             inbox.Commit(value.Sequence); applied = value.Sequence;
-            try { outbox.Accept(value); }
-            catch (ProtocolException failure) { Diagnostic?.Invoke(failure.Message); }
         }
     }
 
@@ -332,7 +338,9 @@ public sealed class StoryCoopSession : IDisposable
 
     /// <summary>
     /// Host: runs a guest's outbox item through its adapter and publishes the item under its
-    /// RequestId. A repeat of an item already run is only acknowledged again.
+    /// RequestId, also when the adapter refuses it: adapters re-request on their own (the Mita lease,
+    /// the player's next click), and a refused item left in the guest's ordered outbox would hold
+    /// back every later one. A resent item is only acknowledged again.
     /// </summary>
     public bool TryInteraction(InteractionRequest request, PlayerPose pose)
     {
@@ -341,14 +349,16 @@ public sealed class StoryCoopSession : IDisposable
         try
         {
             item = JsonSerializer.Deserialize<StoryOutgoing>(request.ObjectId);
-            if (item is null) return false;
+            if (item?.Payload?.StartsWith("ask|", StringComparison.Ordinal) != true) return false;
             GameEventProtocol.Validate(new(item.RequestId, item.Kind, item.Id, item.Payload, item.Scene, Guid.Empty.ToString("N")));
         }
         catch (Exception error) when (error is JsonException or ProtocolException) { return false; }
-        if (item.Scene != scene || pose.Scene != scene) return false;
-        if (!handled.Contains(item.RequestId))
+        var accepted = false;
+        if (handled.Add(item.RequestId))
         {
-            var accepted = item.Payload switch
+            handledOrder.Enqueue(item.RequestId);
+            if (handledOrder.Count > 1024) handled.Remove(handledOrder.Dequeue());
+            accepted = item.Scene == scene && pose.Scene == scene && item.Payload switch
             {
                 "ask|native" => events.TryInteraction(item.Id, new Vector3(pose.X, pose.Y, pose.Z)),
                 "ask|novella" => novella.TryRequest(item.Id),
@@ -357,12 +367,9 @@ public sealed class StoryCoopSession : IDisposable
                 "ask|mita" => mita.TryLifecycleRequest(request.PlayerId, item.Id),
                 _ => false
             };
-            if (!accepted) return false;
-            handled.Add(item.RequestId); handledOrder.Enqueue(item.RequestId);
-            if (handledOrder.Count > 1024) handled.Remove(handledOrder.Dequeue());
         }
         Publish(item.Kind, item.Id, item.Payload, item.Scene, item.RequestId);
-        return true;
+        return accepted;
     }
 
     // Publishes run one after another, so events reach the server in the order the game raised them.
