@@ -119,6 +119,9 @@ public class Behaviour : Component
 public class MonoBehaviour : Behaviour
 {
     public MonoBehaviour(IntPtr pointer) : base(pointer) { }
+    public Coroutine StartCoroutine(Il2CppSystem.Collections.IEnumerator routine) => PlayerLoop.StartCoroutine((MonoBehaviour)Primary, routine);
+    public void StopCoroutine(Coroutine routine) => PlayerLoop.StopCoroutines(c => c.Pointer == routine.Pointer);
+    public void StopAllCoroutines() => PlayerLoop.StopCoroutines(c => c.Owner.Pointer == Pointer);
 }
 
 public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }

@@ -57,6 +57,9 @@ namespace Il2CppInterop.Runtime.InteropTypes
             store.TryRemove(Pointer, out _);
         }
 
+        // Engine-only state kept with the object under a key of its own.
+        internal T Slot<T>(string key) where T : new() => (T)N.Fields.GetOrAdd("\u0001" + key, _ => new T())!;
+
         protected T GetField<T>(T fallback = default!, [CallerMemberName] string name = "") =>
             N.Fields.TryGetValue(name, out var v) && v is T t ? t : fallback;
 
@@ -159,5 +162,39 @@ namespace Il2CppSystem
         public string? FullName => Managed.FullName;
         public string? Namespace => Managed.Namespace;
         public override string ToString() => FullName ?? Name;
+    }
+}
+
+namespace Il2CppSystem.Collections
+{
+    // A coroutine body as the interop layer shows it: the engine steps it with MoveNext once a frame.
+    public abstract class IEnumerator : Object
+    {
+        protected IEnumerator(IntPtr pointer) : base(pointer) { }
+        protected IEnumerator() { }
+        public abstract bool MoveNext();
+        public abstract Object? Current { get; }
+        public abstract void Reset();
+    }
+}
+
+namespace Il2CppSystem.Collections.Generic
+{
+    public class List<T> : Object, IEnumerable<T>
+    {
+        public List(IntPtr pointer) : base(pointer) { }
+        public List() { }
+        public List(IEnumerable<T> items) { Items.AddRange(items); }
+        System.Collections.Generic.List<T> Items => Slot<System.Collections.Generic.List<T>>("items");
+        public int Count => Items.Count;
+        public T this[int i] { get => Items[i]; set => Items[i] = value; }
+        public void Add(T item) => Items.Add(item);
+        public bool Remove(T item) => Items.Remove(item);
+        public void RemoveAt(int i) => Items.RemoveAt(i);
+        public void Clear() => Items.Clear();
+        public bool Contains(T item) => Items.Contains(item);
+        public T[] ToArray() => Items.ToArray();
+        public IEnumerator<T> GetEnumerator() => Items.ToList().GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
 }

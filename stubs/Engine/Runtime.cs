@@ -35,6 +35,38 @@ namespace UnityEngine
 
         internal static void Later(float delay, Action run) { lock (later) later.Add((Time.time + delay, run)); }
 
+        static readonly List<Coroutine> coroutines = [];
+
+        // As in the engine, the body runs to its first yield at once, then once a frame after Update.
+        internal static Coroutine StartCoroutine(MonoBehaviour owner, Il2CppSystem.Collections.IEnumerator body)
+        {
+            var c = new Coroutine(owner, body);
+            if (Step(c)) lock (coroutines) coroutines.Add(c);
+            return c;
+        }
+        internal static void StopCoroutines(Predicate<Coroutine> which) { lock (coroutines) coroutines.RemoveAll(which); }
+
+        static bool Step(Coroutine c)
+        {
+            bool more;
+            try { more = c.Body.MoveNext(); }
+            catch (Exception e) { Debug.LogException(e); return false; }
+            if (more && c.Body.Current is WaitForSeconds w) c.WaitUntil = Time.time + w.Seconds;
+            return more;
+        }
+
+        static void StepCoroutines()
+        {
+            Coroutine[] all;
+            lock (coroutines) all = coroutines.ToArray();
+            foreach (var c in all)
+            {
+                if (!c.Owner.Alive || !c.Owner.gameObject.activeInHierarchy) { StopCoroutines(x => x == c); continue; }
+                if (Time.time < c.WaitUntil || c.Body.Current is AsyncOperation { isDone: false }) continue;
+                if (!Step(c)) StopCoroutines(x => x == c);
+            }
+        }
+
         internal static void Frame(float dt)
         {
             Time.Advance(dt);
@@ -43,8 +75,10 @@ namespace UnityEngine
             lock (later) { due = later.Where(l => l.At <= Time.time).ToArray(); later.RemoveAll(l => l.At <= Time.time); }
             foreach (var d in due) d.Run();
             foreach (var b in Running()) if (!b.N.Started && b.isActiveAndEnabled) { b.N.Started = true; Call(b, "Start"); }
-            foreach (var name in new[] { "FixedUpdate", "Update", "LateUpdate" })
-                foreach (var b in Running()) if (b.N.Started && b.isActiveAndEnabled) Call(b, name);
+            foreach (var b in Running()) if (b.N.Started && b.isActiveAndEnabled) Call(b, "FixedUpdate");
+            foreach (var b in Running()) if (b.N.Started && b.isActiveAndEnabled) Call(b, "Update");
+            StepCoroutines();
+            foreach (var b in Running()) if (b.N.Started && b.isActiveAndEnabled) Call(b, "LateUpdate");
             GUI.BeginFrame();
             foreach (var b in Running()) if (b.isActiveAndEnabled) Call(b, "OnGUI");
             GUI.EndFrame();
@@ -223,7 +257,7 @@ namespace UnityEngine.SceneManagement
         internal static Action<string>? Builder;
         internal static List<string> BuildPaths = [];
         static int nextHandle = 2;
-        static string? pending;
+        static (string Name, AsyncOperation Op)? pending;
 
         public static event Action<Scene, LoadSceneMode>? sceneLoaded;
         public static event Action<Scene>? sceneUnloaded;
@@ -236,15 +270,21 @@ namespace UnityEngine.SceneManagement
         public static Scene GetSceneByName(string name) => new(Scenes.Where(s => s.Key >= 0 && s.Value.Loaded && (s.Value.Name == name || s.Value.Path == name)).Select(s => s.Key).FirstOrDefault());
         public static Scene GetSceneByBuildIndex(int index) => new(Scenes.Where(s => s.Key >= 0 && s.Value.Loaded && s.Value.BuildIndex == index).Select(s => s.Key).FirstOrDefault());
 
-        // Loading happens at the start of the next frame, as in the engine.
-        public static void LoadScene(string name) => pending = name;
-        public static void LoadScene(int buildIndex) => pending = SceneUtility.NameOf(SceneUtility.GetScenePathByBuildIndex(buildIndex));
+        // Loading happens at the start of the next frame, as in the engine; a later request replaces an earlier one.
+        public static void LoadScene(string name) => LoadSceneAsync(name);
+        public static void LoadScene(int buildIndex) => LoadSceneAsync(buildIndex);
         public static void LoadScene(string name, LoadSceneMode mode) => LoadScene(name);
         public static void LoadScene(int buildIndex, LoadSceneMode mode) => LoadScene(buildIndex);
+        public static AsyncOperation LoadSceneAsync(string name) { var op = new AsyncOperation(); pending = (name, op); return op; }
+        public static AsyncOperation LoadSceneAsync(string name, LoadSceneMode mode) => LoadSceneAsync(name);
+        public static AsyncOperation LoadSceneAsync(int buildIndex) => LoadSceneAsync(SceneUtility.NameOf(SceneUtility.GetScenePathByBuildIndex(buildIndex)));
+        public static AsyncOperation LoadSceneAsync(int buildIndex, LoadSceneMode mode) => LoadSceneAsync(buildIndex);
 
         internal static void LoadPending()
         {
-            if (pending is not { } name) return;
+            if (pending is not { } p) return;
+            var (name, op) = p;
+            if (!op.allowSceneActivation) { op.progress = 0.9f; return; }
             pending = null;
             var old = GetActiveScene();
             foreach (var root in old.GetRootGameObjects()) Object.Destroy(root);
@@ -257,6 +297,7 @@ namespace UnityEngine.SceneManagement
             Time.LevelLoaded();
             Builder?.Invoke(SceneUtility.NameOf(path));
             activeSceneChanged?.Invoke(old, new(handle));
+            op.progress = 1; op.isDone = true;
             sceneLoaded?.Invoke(new(handle), LoadSceneMode.Single);
         }
     }
