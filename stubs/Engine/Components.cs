@@ -16,6 +16,9 @@ public class Material : Object
     public Material(IntPtr pointer) : base(pointer) { }
     public Material() { }
     public Color color { get => GetField(Color.white); set => SetField(value); }
+    Dictionary<string, Color> Colors => Slot<Dictionary<string, Color>>("colors");
+    public void SetColor(string property, Color value) => Colors[property] = value;
+    public Color GetColor(string property) => Colors.TryGetValue(property, out var c) ? c : Color.black;
 }
 
 public class Renderer : Component
@@ -144,9 +147,12 @@ public struct Ray(Vector3 origin, Vector3 direction)
     public Vector3 origin = origin, direction = direction.normalized;
 }
 
+public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
+
 // The stand-in world has no physics shapes: rays hit nothing.
 public static class Physics
 {
+    public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask, QueryTriggerInteraction query) { hit = default; return false; }
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance) { hit = default; return false; }
     public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hit, float maxDistance, int layerMask) { hit = default; return false; }
     public static bool Raycast(Ray ray, out RaycastHit hit, float maxDistance) { hit = default; return false; }

@@ -83,6 +83,8 @@ public class Component : Object
     public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
     public T[] GetComponents<T>() => gameObject.GetComponents<T>();
     public Component[] GetComponents(Type type) => gameObject.GetComponents(type);
+    public Component[] GetComponents(Il2CppSystem.Type type) => gameObject.GetComponents(type);
+    public Component? GetComponent(Il2CppSystem.Type type) => gameObject.GetComponent(type);
     public T? GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
     public T? GetComponentInParent<T>(bool includeInactive = false) => gameObject.GetComponentInParent<T>(includeInactive);
@@ -198,6 +200,8 @@ public sealed class GameObject : Object
     public bool TryGetComponent<T>(out T component) { component = GetComponent<T>()!; return component != null; }
     public T[] GetComponents<T>() => Own().OfType<T>().ToArray();
     public Component[] GetComponents(Type type) => Own().Where(type.IsInstanceOfType).ToArray();
+    public Component[] GetComponents(Il2CppSystem.Type type) => GetComponents(type.Managed);
+    public Component? GetComponent(Il2CppSystem.Type type) => GetComponent(type.Managed);
 
     IEnumerable<GameObject> Tree(bool includeInactive)
     {

@@ -15,7 +15,7 @@ public class ArgumentCache : Il2CppSystem.Object
 {
     public ArgumentCache(IntPtr pointer) : base(pointer) { }
     public ArgumentCache() { }
-    public Object? objectArgument { get => GetField<Object?>(); set => SetField(value); }
+    public Object? unityObjectArgument { get => GetField<Object?>(); set => SetField(value); }
     public int intArgument { get => GetField<int>(); set => SetField(value); }
     public float floatArgument { get => GetField<float>(); set => SetField(value); }
     public string stringArgument { get => GetField(""); set => SetField(value); }
@@ -38,7 +38,7 @@ public class PersistentCall : Il2CppSystem.Object
         PersistentListenerMode.Int => [arguments.intArgument],
         PersistentListenerMode.Float => [arguments.floatArgument],
         PersistentListenerMode.String => [arguments.stringArgument],
-        PersistentListenerMode.Object => [arguments.objectArgument],
+        PersistentListenerMode.Object => [arguments.unityObjectArgument],
         _ => null,
     };
 }

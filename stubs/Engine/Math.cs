@@ -315,3 +315,12 @@ public struct Bounds(Vector3 center, Vector3 size)
     public void Encapsulate(Vector3 p) { var lo = Vector3.Min(min, p); var hi = Vector3.Max(max, p); center = (lo + hi) * 0.5f; size = hi - lo; }
     public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
 }
+
+public static class Random
+{
+    static System.Random random = new();
+    public static void InitState(int seed) => random = new(seed);
+    public static float value => (float)random.NextDouble();
+    public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : random.Next(minInclusive, maxExclusive);
+    public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)random.NextDouble() * (maxInclusive - minInclusive);
+}

@@ -112,19 +112,21 @@ namespace UnityEngine.Playables
         public void Play() { time = 0; state = PlayState.Playing; Raise("played"); Watch(); }
         public void Play(PlayableAsset asset) { playableAsset = asset; Play(); }
         public void Pause() => state = PlayState.Paused;
-        public void Resume() => state = PlayState.Playing;
+        public void Resume() { state = PlayState.Playing; Watch(); }
         public void Stop() { if (state != PlayState.Playing && time == 0) return; state = PlayState.Paused; time = 0; Raise("stopped"); }
 
         void Raise(string key) { foreach (var a in Slot<List<Action<PlayableDirector>>>(key).ToArray()) a((PlayableDirector)Primary); }
+        // Applies the current time at once (the stand-in has nothing to pose).
+        public void Evaluate() { }
+
         void Watch()
         {
-            var start = Time.time;
             var run = GetField(0, "run") + 1; SetField(run, "run");
             void Tick()
             {
-                if (!Alive || state != PlayState.Playing || GetField(0, "run") != run) return;
-                time = Time.time - start;
-                if (time >= duration) Stop(); else PlayerLoop.Later(0, Tick);
+                if (!Alive || GetField(0, "run") != run) return;
+                if (state == PlayState.Playing) time += Time.deltaTime;
+                if (state == PlayState.Playing && time >= duration) Stop(); else if (state == PlayState.Playing) PlayerLoop.Later(0, Tick);
             }
             PlayerLoop.Later(0, Tick);
         }

@@ -17,10 +17,18 @@ public class Texture2D : Texture
     public static Texture2D whiteTexture => white ??= new(4, 4) { name = "white" };
 }
 
+public class RenderTexture : Texture
+{
+    public RenderTexture(IntPtr pointer) : base(pointer) { }
+    public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
+}
+
 public class Camera : Behaviour
 {
     public Camera(IntPtr pointer) : base(pointer) { }
     public float fieldOfView { get => GetField(60f); set => SetField(value); }
+    public float aspect { get => GetField((float)Screen.width / Screen.height); set => SetField(value); }
+    public RenderTexture? targetTexture { get => GetField<RenderTexture?>(); set => SetField(value); }
     public static Camera? main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.CompareTag("MainCamera"));
 
     // Perspective projection: x, y in pixels from the bottom-left, z the depth in front of the camera.

@@ -280,6 +280,24 @@ namespace UnityEngine.SceneManagement
         public static AsyncOperation LoadSceneAsync(int buildIndex) => LoadSceneAsync(SceneUtility.NameOf(SceneUtility.GetScenePathByBuildIndex(buildIndex)));
         public static AsyncOperation LoadSceneAsync(int buildIndex, LoadSceneMode mode) => LoadSceneAsync(buildIndex);
 
+        // Unloads a loaded scene other than the active one, at the next frame start.
+        public static AsyncOperation UnloadSceneAsync(string name)
+        {
+            var op = new AsyncOperation();
+            PlayerLoop.Later(0, () =>
+            {
+                var s = GetSceneByName(name);
+                if (s.IsValid() && s.handle != ActiveHandle)
+                {
+                    foreach (var root in s.GetRootGameObjects()) Object.Destroy(root);
+                    Scenes[s.handle].Loaded = false;
+                    sceneUnloaded?.Invoke(s);
+                }
+                op.progress = 1; op.isDone = true;
+            });
+            return op;
+        }
+
         internal static void LoadPending()
         {
             if (pending is not { } p) return;
