@@ -48,7 +48,7 @@ namespace BepInEx.Unity.IL2CPP
         // The component lives on its own object that survives scene loads.
         public T AddComponent<T>() where T : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
         {
-            var go = new GameObject(typeof(T).FullName) { hideFlags = HideFlags.HideAndDontSave };
+            var go = new GameObject(typeof(T).Name) { hideFlags = HideFlags.HideAndDontSave };
             UnityEngine.Object.DontDestroyOnLoad(go);
             return (T)(object)go.AddComponent(typeof(T));
         }

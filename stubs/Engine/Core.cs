@@ -15,7 +15,7 @@ public class Object : Il2CppSystem.Object
     public Object(IntPtr pointer) : base(pointer) { Register(); }
     public Object() { Register(); }
 
-    void Register() { if (N.Primary == this && !N.Destroyed) lock (live) live.Add(this); }
+    void Register() { if (ReferenceEquals(N.Primary, this) && !N.Destroyed) lock (live) live.Add(this); }
 
     // Live engine objects (first wrappers) in creation order.
     internal static Object[] Live() { lock (live) return live.ToArray(); }

@@ -143,7 +143,13 @@ namespace UnityEngine
         public static bool GetMouseButton(int button) => GetMouseButtonDown(button);
         public static float GetAxis(string axis) => 0;
 
-        internal static void Press(KeyCode key) => down.Add(key);
+        // As in the engine, Backspace and Return also reach inputString.
+        internal static void Press(KeyCode key)
+        {
+            down.Add(key);
+            if (key == KeyCode.Backspace) inputString += "\b";
+            else if (key is KeyCode.Return or KeyCode.KeypadEnter) inputString += "\n";
+        }
         internal static void Type(string text) => inputString += text;
         internal static void Mouse(Vector2 screen, int button)
         {
@@ -215,6 +221,20 @@ namespace UnityEngine
         public static void SetDataPaths(string persistentDataPath, string dataPath) { Application.persistentDataPath = persistentDataPath; Application.dataPath = dataPath; }
         /// <summary>Sets the loader's Paths.GameRootPath and Paths.ConfigPath.</summary>
         public static void SetLoaderPaths(string gameRoot, string config) { BepInEx.Paths.GameRootPath = gameRoot; BepInEx.Paths.ConfigPath = config; }
+        /// <summary>Adds a persistent call (scene data) to an event: the target's method by name, with the argument its mode names.</summary>
+        public static void AddPersistentCall(Events.UnityEventBase e, Object target, string method, Events.PersistentListenerMode mode = Events.PersistentListenerMode.Void, object? argument = null)
+        {
+            var a = new Events.ArgumentCache();
+            switch (argument)
+            {
+                case bool b: a.boolArgument = b; break;
+                case int i: a.intArgument = i; break;
+                case float f: a.floatArgument = f; break;
+                case string s: a.stringArgument = s; break;
+                case Object o: a.unityObjectArgument = o; break;
+            }
+            e.m_PersistentCalls.m_Calls.Add(new() { target = target, methodName = method, mode = mode, arguments = a });
+        }
         /// <summary>Sends OnApplicationQuit to every behaviour and raises Application.quitting.</summary>
         public static void Quit() => PlayerLoop.Quit();
         /// <summary>True once the code called Application.Quit.</summary>
