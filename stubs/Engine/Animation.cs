@@ -15,7 +15,6 @@ public class AnimationClip : Motion
     public AnimationClip(IntPtr pointer) : base(pointer) { }
     public AnimationClip() { }
     public float length { get => GetField(1f); set => SetField(value); }
-    public bool isLooping { get => GetField(true); set => SetField(value); }
 }
 
 public class Avatar : Object
@@ -53,7 +52,6 @@ public class RuntimeAnimatorController : Object
     /// <summary>Stand-in setup: adds a parameter with its default value.</summary>
     public void AddParameter(string parameterName, AnimatorControllerParameterType type, float value = 0) =>
         Parameters.Add(new() { name = parameterName, type = type, defaultFloat = value, defaultInt = (int)value, defaultBool = value != 0 });
-    public AnimationClip[] animationClips => [];
 }
 
 public class AnimatorOverrideController : RuntimeAnimatorController
@@ -68,16 +66,10 @@ public class AnimatorOverrideController : RuntimeAnimatorController
 
 public struct AnimatorStateInfo
 {
-    internal int shortHash, fullHash;
-    internal float time, clipLength, stateSpeed;
-    public int shortNameHash => shortHash;
+    internal int fullHash;
+    internal float time;
     public int fullPathHash => fullHash;
-    public int nameHash => fullHash;
     public float normalizedTime => time;
-    public float length => clipLength;
-    public float speed => stateSpeed;
-    public bool loop => true;
-    public bool IsName(string name) => Animator.StringToHash(name) is var h && (h == shortHash || h == fullHash);
 }
 
 public class Animator : Behaviour
@@ -122,14 +114,10 @@ public class Animator : Behaviour
     List<RuntimeAnimatorController.Layer> ControllerLayers => R.Controller?.Layers ?? [];
 
     public int layerCount => R.Layers.Length;
-    public string GetLayerName(int layer) => ControllerLayers[layer].Name;
-    public int GetLayerIndex(string layerName) => ControllerLayers.FindIndex(l => l.Name == layerName);
     public float GetLayerWeight(int layer) => R.Weights[layer];
     public void SetLayerWeight(int layer, float weight) => R.Weights[layer] = Mathf.Clamp01(weight);
 
-    public AnimatorControllerParameter[] parameters => R.Controller?.Parameters.ToArray() ?? [];
     public int parameterCount => R.Controller?.Parameters.Count ?? 0;
-    public AnimatorControllerParameter GetParameter(int index) => parameters[index];
 
     public bool HasState(int layer, int stateHash) => layer >= 0 && layer < layerCount && Find(layer, stateHash) >= 0;
     int Find(int layer, int hash) => ControllerLayers[layer].States.FindIndex(s => s.ShortHash == hash || s.FullHash == hash);
@@ -139,14 +127,10 @@ public class Animator : Behaviour
         var p = R.Layers[layer];
         var s = ControllerLayers[layer].States.ElementAtOrDefault(p.State);
         if (s == null) return default;
-        return new() { shortHash = s.ShortHash, fullHash = s.FullHash, clipLength = s.Length, stateSpeed = speed, time = p.From + (Time.time - p.Start) * speed / MathF.Max(s.Length, 1e-4f) };
+        return new() { fullHash = s.FullHash, time = p.From + (Time.time - p.Start) * speed / MathF.Max(s.Length, 1e-4f) };
     }
 
-    public void Play(string stateName) => Play(stateName, -1, float.NegativeInfinity);
-    public void Play(string stateName, int layer) => Play(stateName, layer, float.NegativeInfinity);
     public void Play(string stateName, int layer, float normalizedTime) => Play(StringToHash(stateName), layer, normalizedTime);
-    public void Play(int stateNameHash) => Play(stateNameHash, -1, float.NegativeInfinity);
-    public void Play(int stateNameHash, int layer) => Play(stateNameHash, layer, float.NegativeInfinity);
     public void Play(int stateNameHash, int layer, float normalizedTime)
     {
         var layers = layer >= 0 ? [layer] : Enumerable.Range(0, layerCount);
@@ -161,33 +145,19 @@ public class Animator : Behaviour
         }
         Debug.LogWarning($"Animator.Play: state {stateNameHash} not found");
     }
-    public void CrossFade(string stateName, float duration) => Play(stateName);
-    public void CrossFade(string stateName, float duration, int layer) => Play(stateName, layer);
-    public void CrossFade(string stateName, float duration, int layer, float normalizedTime) => Play(stateName, layer, normalizedTime);
-    public void CrossFade(int stateHash, float duration) => Play(stateHash);
-    public void CrossFade(int stateHash, float duration, int layer) => Play(stateHash, layer);
-    public void CrossFade(int stateHash, float duration, int layer, float normalizedTime) => Play(stateHash, layer, normalizedTime);
-    public void CrossFadeInFixedTime(string stateName, float duration) => Play(stateName);
-    public void Rebind() => Slot<Runtime>("runtime").Controller = null;
+    // The fade is not blended: the state starts at once.
+    public void CrossFade(string stateName, float duration, int layer) => Play(stateName, layer, float.NegativeInfinity);
 
     float Get(int hash) => R.Values.TryGetValue(hash, out var v) ? v : 0;
     void Set(int hash, float v) { if (R.Values.ContainsKey(hash)) R.Values[hash] = v; }
-    public float GetFloat(string name) => Get(StringToHash(name));
     public float GetFloat(int id) => Get(id);
-    public void SetFloat(string name, float value) => Set(StringToHash(name), value);
     public void SetFloat(int id, float value) => Set(id, value);
-    public int GetInteger(string name) => (int)Get(StringToHash(name));
     public int GetInteger(int id) => (int)Get(id);
-    public void SetInteger(string name, int value) => Set(StringToHash(name), value);
     public void SetInteger(int id, int value) => Set(id, value);
     public bool GetBool(string name) => Get(StringToHash(name)) != 0;
     public bool GetBool(int id) => Get(id) != 0;
     public void SetBool(string name, bool value) => Set(StringToHash(name), value ? 1 : 0);
     public void SetBool(int id, bool value) => Set(id, value ? 1 : 0);
-    public void SetTrigger(string name) => Set(StringToHash(name), 1);
-    public void SetTrigger(int id) => Set(id, 1);
-    public void ResetTrigger(string name) => Set(StringToHash(name), 0);
-    public void ResetTrigger(int id) => Set(id, 0);
 
     static readonly uint[] crc = Enumerable.Range(0, 256).Select(n =>
     {

@@ -34,8 +34,6 @@ public class Object : Il2CppSystem.Object
     public override int GetHashCode() => Pointer.GetHashCode();
 
     public static void Destroy(Object obj) { if (IsAlive(obj)) ((Object)obj.Primary).DestroyNow(); }
-    public static void Destroy(Object obj, float t) { if (t <= 0) Destroy(obj); else PlayerLoop.Later(t, () => Destroy(obj)); }
-    public static void DestroyImmediate(Object obj) => Destroy(obj);
 
     internal virtual void DestroyNow() => Drop();
     internal void Drop()
@@ -53,9 +51,6 @@ public class Object : Il2CppSystem.Object
     public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
     public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object =>
         Live().OfType<T>().Where(o => o.Alive && (includeInactive || Active(o))).ToArray();
-    public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
-    public static Object[] FindObjectsOfType(Type type, bool includeInactive) =>
-        Live().Where(o => type.IsInstanceOfType(o) && o.Alive && (includeInactive || Active(o))).ToArray();
     public static T? FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>(false).FirstOrDefault();
     public static T? FindObjectOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
 
@@ -75,7 +70,6 @@ public class Component : Object
     public GameObject gameObject => (GameObject)N.Owner!;
     public Transform transform => gameObject.transform;
     public override string name { get => gameObject.name; set => gameObject.name = value; }
-    public string tag { get => gameObject.tag; set => gameObject.tag = value; }
     public bool CompareTag(string tag) => gameObject.CompareTag(tag);
 
     public T? GetComponent<T>() => gameObject.GetComponent<T>();
@@ -122,11 +116,8 @@ public class MonoBehaviour : Behaviour
 {
     public MonoBehaviour(IntPtr pointer) : base(pointer) { }
     public Coroutine StartCoroutine(Il2CppSystem.Collections.IEnumerator routine) => PlayerLoop.StartCoroutine((MonoBehaviour)Primary, routine);
-    public void StopCoroutine(Coroutine routine) => PlayerLoop.StopCoroutines(c => c.Pointer == routine.Pointer);
     public void StopAllCoroutines() => PlayerLoop.StopCoroutines(c => c.Owner.Pointer == Pointer);
 }
-
-public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
 public sealed class GameObject : Object
 {
@@ -134,9 +125,9 @@ public sealed class GameObject : Object
     {
         public Transform transform = null!;
         public readonly List<Component> components = [];
-        public bool active = true, isStatic;
+        public bool active = true;
         public string tag = "Untagged";
-        public int layer, scene;
+        public int scene;
     }
 
     public GameObject(IntPtr pointer) : base(pointer) { }
@@ -157,8 +148,6 @@ public sealed class GameObject : Object
     public GameObject gameObject => this;
     public string tag { get => Data.tag; set => Data.tag = value; }
     public bool CompareTag(string tag) => Data.tag == tag;
-    public int layer { get => Data.layer; set => Data.layer = value; }
-    public bool isStatic { get => Data.isStatic; set => Data.isStatic = value; }
     public bool activeSelf => Data.active;
     public bool activeInHierarchy => Alive && Data.active && (transform.parent is not { } p || p.gameObject.activeInHierarchy);
     public SceneManagement.Scene scene => new(transform.root.gameObject.Data.scene);
@@ -252,9 +241,7 @@ public sealed class GameObject : Object
             return !rooted || t == null;
         });
     }
-    public static GameObject? FindGameObjectWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-    public static GameObject[] FindGameObjectsWithTag(string tag) => FindObjectsOfType<GameObject>(false).Where(g => g.CompareTag(tag)).ToArray();
-    public static GameObject CreatePrimitive(PrimitiveType type) => new(type.ToString());
+    public static GameObject? FindGameObjectWithTag(string tag) => FindObjectsOfType<GameObject>(false).FirstOrDefault(g => g.CompareTag(tag));
 }
 
 public class Transform : Component
@@ -272,8 +259,7 @@ public class Transform : Component
     State S => (State)(N.Engine ??= new State());
     internal IEnumerable<Transform> Children() => S.children.Where(c => c.Alive);
 
-    public Transform? parent { get => S.parent; set => SetParent(value); }
-    public void SetParent(Transform? p) => SetParent(p, true);
+    public Transform? parent => S.parent;
     public void SetParent(Transform? p, bool worldPositionStays)
     {
         Vector3 pos = position, scale = lossyScale; var rot = rotation;
@@ -309,8 +295,7 @@ public class Transform : Component
     public Vector3 localPosition { get => S.localPosition; set => S.localPosition = value; }
     public Quaternion localRotation { get => S.localRotation; set => S.localRotation = value.normalized; }
     public Vector3 localScale { get => S.localScale; set => S.localScale = value; }
-    public Vector3 localEulerAngles { get => localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
-    public Vector3 lossyScale => parent is { } p ? Vector3.Scale(p.lossyScale, localScale) : localScale;
+    Vector3 lossyScale => parent is { } p ? Vector3.Scale(p.lossyScale, localScale) : localScale;
 
     public Vector3 position
     {
@@ -322,25 +307,15 @@ public class Transform : Component
         get => parent is { } p ? p.rotation * localRotation : localRotation;
         set => localRotation = parent is { } p ? Quaternion.Inverse(p.rotation) * value : value;
     }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
-    public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-    public Vector3 right => rotation * Vector3.right;
-    public Vector3 up => rotation * Vector3.up;
-    public Matrix4x4 localToWorldMatrix => Matrix4x4.TRS(position, rotation, lossyScale);
+    public Vector3 eulerAngles => rotation.eulerAngles;
 
     public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-    public Vector3 TransformPoint(Vector3 p) => rotation * Vector3.Scale(lossyScale, p) + position;
+    Vector3 TransformPoint(Vector3 p) => rotation * Vector3.Scale(lossyScale, p) + position;
     public Vector3 InverseTransformPoint(Vector3 p)
     {
         var s = lossyScale; var v = Quaternion.Inverse(rotation) * (p - position);
         return new(v.x / NonZero(s.x), v.y / NonZero(s.y), v.z / NonZero(s.z));
     }
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
-    public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-    public void LookAt(Transform target) => LookAt(target.position);
-    public void LookAt(Vector3 point) { var d = point - position; if (d.sqrMagnitude > 1e-10f) rotation = Quaternion.LookRotation(d); }
-    public void Rotate(Vector3 euler) => localRotation = localRotation * Quaternion.Euler(euler);
-    public void Translate(Vector3 d) => position += TransformDirection(d);
 
     static float NonZero(float v) => MathF.Abs(v) < 1e-8f ? 1e-8f : v;
 }

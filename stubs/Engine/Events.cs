@@ -5,8 +5,6 @@ using System.Runtime.CompilerServices;
 namespace UnityEngine.Events;
 
 public delegate void UnityAction();
-public delegate void UnityAction<T0>(T0 arg0);
-public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
 public enum PersistentListenerMode { EventDefined, Void, Object, Int, Float, String, Bool }
 public enum UnityEventCallState { Off, EditorAndRuntime, RuntimeOnly }
@@ -77,8 +75,6 @@ public abstract class UnityEventBase : Il2CppSystem.Object
     public Object? GetPersistentTarget(int index) => m_PersistentCalls.GetListener(index)?.target;
     public string GetPersistentMethodName(int index) => m_PersistentCalls.GetListener(index)?.methodName ?? "";
     public UnityEventCallState GetPersistentListenerState(int index) => m_PersistentCalls.GetListener(index)?.callState ?? UnityEventCallState.Off;
-    public void SetPersistentListenerState(int index, UnityEventCallState state) { if (m_PersistentCalls.GetListener(index) is { } c) c.callState = state; }
-    public void RemoveAllListeners() => m_Calls.m_RuntimeCalls.Clear();
 
     // Persistent calls go to the target's method by name; a missing target or method is skipped, as the engine does.
     protected void InvokeAll(object?[] args)
@@ -117,11 +113,3 @@ public class UnityEvent : UnityEventBase
     [MethodImpl(MethodImplOptions.NoInlining)] public void Invoke() => InvokeAll([]);
 }
 
-public class UnityEvent<T0> : UnityEventBase
-{
-    public UnityEvent(IntPtr pointer) : base(pointer) { }
-    public UnityEvent() { }
-    public void AddListener(UnityAction<T0> call) => Add(call);
-    public void RemoveListener(UnityAction<T0> call) => Remove(call);
-    public void Invoke(T0 arg0) => InvokeAll([arg0]);
-}

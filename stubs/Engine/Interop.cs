@@ -85,26 +85,15 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         protected readonly T[] items;
         public Il2CppArrayBase(T[] items) { this.items = items; }
         public int Length => items.Length;
-        public int Count => items.Length;
         public T this[int i] { get => items[i]; set => items[i] = value; }
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
-        public T[] ToArray() => (T[])items.Clone();
-        public static implicit operator T[](Il2CppArrayBase<T> a) => a.items;
     }
 
     public class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : Il2CppObjectBase
     {
         public Il2CppReferenceArray(T[] items) : base(items) { }
-        public Il2CppReferenceArray(long size) : base(new T[size]) { }
         public static implicit operator Il2CppReferenceArray<T>(T[] a) => new(a);
-    }
-
-    public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : unmanaged
-    {
-        public Il2CppStructArray(T[] items) : base(items) { }
-        public Il2CppStructArray(long size) : base(new T[size]) { }
-        public static implicit operator Il2CppStructArray<T>(T[] a) => new(a);
     }
 
     public class Il2CppStringArray : Il2CppArrayBase<string>
@@ -112,6 +101,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public Il2CppStringArray(string[] items) : base(items) { }
         public static implicit operator Il2CppStringArray(string[] a) => new(a);
     }
+
 }
 
 namespace Il2CppInterop.Runtime.Attributes
@@ -126,20 +116,9 @@ namespace Il2CppInterop.Runtime.Injection
     public static class ClassInjector
     {
         public static void RegisterTypeInIl2Cpp<T>() where T : class { }
-        public static void RegisterTypeInIl2Cpp(Type type) { }
-        public static bool IsTypeRegisteredInIl2Cpp<T>() where T : class => true;
-        public static bool IsTypeRegisteredInIl2Cpp(Type type) => true;
     }
 }
 
-namespace Il2CppInterop.Runtime
-{
-    public static class Il2CppType
-    {
-        public static Il2CppSystem.Type Of<T>() => Il2CppSystem.Type.From(typeof(T));
-        public static Il2CppSystem.Type From(Type type) => Il2CppSystem.Type.From(type);
-    }
-}
 
 namespace Il2CppSystem
 {
@@ -160,7 +139,6 @@ namespace Il2CppSystem
         internal System.Type Managed { get => GetField<System.Type>(typeof(object)); init => SetField(value); }
         public string Name => Managed.Name;
         public string? FullName => Managed.FullName;
-        public string? Namespace => Managed.Namespace;
         public override string ToString() => FullName ?? Name;
     }
 }
@@ -184,15 +162,11 @@ namespace Il2CppSystem.Collections.Generic
     {
         public List(IntPtr pointer) : base(pointer) { }
         public List() { }
-        public List(IEnumerable<T> items) { Items.AddRange(items); }
         System.Collections.Generic.List<T> Items => Slot<System.Collections.Generic.List<T>>("items");
         public int Count => Items.Count;
         public T this[int i] { get => Items[i]; set => Items[i] = value; }
         public void Add(T item) => Items.Add(item);
         public bool Remove(T item) => Items.Remove(item);
-        public void RemoveAt(int i) => Items.RemoveAt(i);
-        public void Clear() => Items.Clear();
-        public bool Contains(T item) => Items.Contains(item);
         public T[] ToArray() => Items.ToArray();
         public IEnumerator<T> GetEnumerator() => Items.ToList().GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();

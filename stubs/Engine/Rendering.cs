@@ -5,22 +5,20 @@ public class Texture : Object
 {
     public Texture(IntPtr pointer) : base(pointer) { }
     public Texture() { }
-    public int width { get => GetField(0); set => SetField(value); }
-    public int height { get => GetField(0); set => SetField(value); }
 }
 
 public class Texture2D : Texture
 {
     public Texture2D(IntPtr pointer) : base(pointer) { }
-    public Texture2D(int width, int height) { this.width = width; this.height = height; }
+    public Texture2D() { }
     static Texture2D? white;
-    public static Texture2D whiteTexture => white ??= new(4, 4) { name = "white" };
+    public static Texture2D whiteTexture => white ??= new() { name = "white" };
 }
 
 public class RenderTexture : Texture
 {
     public RenderTexture(IntPtr pointer) : base(pointer) { }
-    public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
+    public RenderTexture() { }
 }
 
 public class Camera : Behaviour

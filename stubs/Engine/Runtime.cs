@@ -48,11 +48,8 @@ namespace UnityEngine
 
         static bool Step(Coroutine c)
         {
-            bool more;
-            try { more = c.Body.MoveNext(); }
+            try { return c.Body.MoveNext(); }
             catch (Exception e) { Debug.LogException(e); return false; }
-            if (more && c.Body.Current is WaitForSeconds w) c.WaitUntil = Time.time + w.Seconds;
-            return more;
         }
 
         static void StepCoroutines()
@@ -62,7 +59,6 @@ namespace UnityEngine
             foreach (var c in all)
             {
                 if (!c.Owner.Alive || !c.Owner.gameObject.activeInHierarchy) { StopCoroutines(x => x == c); continue; }
-                if (Time.time < c.WaitUntil || c.Body.Current is AsyncOperation { isDone: false }) continue;
                 if (!Step(c)) StopCoroutines(x => x == c);
             }
         }
@@ -101,12 +97,8 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
-        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
-        public static float timeSinceLevelLoad => time - levelLoaded;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1;
         public static int frameCount { get; private set; }
-        static float levelLoaded;
 
         internal static void Advance(float dt)
         {
@@ -114,7 +106,6 @@ namespace UnityEngine
             unscaledDeltaTime = dt; unscaledTime += dt; realtimeSinceStartup += dt;
             deltaTime = dt * timeScale; time += deltaTime;
         }
-        internal static void LevelLoaded() => levelLoaded = time;
     }
 
     public enum KeyCode
@@ -135,13 +126,9 @@ namespace UnityEngine
 
         public static Vector3 mousePosition { get; private set; }
         public static string inputString { get; private set; } = "";
-        public static bool anyKeyDown => down.Count > 0 || mouseDown.Any(d => d);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
         public static bool GetKey(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => false;
         public static bool GetMouseButtonDown(int button) => button is >= 0 and < 3 && mouseDown[button];
-        public static bool GetMouseButton(int button) => GetMouseButtonDown(button);
-        public static float GetAxis(string axis) => 0;
 
         // As in the engine, Backspace and Return also reach inputString.
         internal static void Press(KeyCode key)
@@ -151,10 +138,10 @@ namespace UnityEngine
             else if (key is KeyCode.Return or KeyCode.KeypadEnter) inputString += "\n";
         }
         internal static void Type(string text) => inputString += text;
-        internal static void Mouse(Vector2 screen, int button)
+        internal static void Mouse(Vector3 screen, int button)
         {
-            mousePosition = new(screen.x, screen.y, 0);
-            if (button is >= 0 and < 3) mouseDown[button] = true;
+            mousePosition = screen;
+            mouseDown[button] = true;
         }
         internal static void EndFrame() { down.Clear(); Array.Clear(mouseDown); inputString = ""; }
     }
@@ -176,14 +163,10 @@ namespace UnityEngine
     public static class Application
     {
         public static string persistentDataPath { get; internal set; } = Path.Combine(Path.GetTempPath(), "standin-data");
-        public static string dataPath { get; internal set; } = Path.GetTempPath();
         public static bool runInBackground { get; set; }
-        public static bool isPlaying => true;
         public static string unityVersion => "2021.3.standin";
-        public static string version => "1.0";
         public static event Action? quitting;
         internal static void RaiseQuitting() => quitting?.Invoke();
-        public static void Quit() => StandInPlayerLoop.QuitRequested = true;
     }
 
     public static class Debug
@@ -207,8 +190,6 @@ namespace UnityEngine
         public static void PressKey(string name) => Input.Press(Enum.Parse<KeyCode>(name, true));
         /// <summary>Types text (Input.inputString and the focused GUI text field) in the next frame.</summary>
         public static void TypeText(string text) => Input.Type(text);
-        /// <summary>Clicks a GUI point (top-left origin) in the next frame.</summary>
-        public static void ClickAt(Vector2 gui) => GUI.Click(gui);
         /// <summary>What GUI drew last frame, in drawing order, with on-screen rectangles.</summary>
         public static IReadOnlyList<GuiItem> GuiItems => GUI.LastFrame;
         /// <summary>Clicks the centre of the last frame's GUI item at index in the next frame.</summary>
@@ -217,8 +198,8 @@ namespace UnityEngine
         public static string Clipboard { get => GUIUtility.systemCopyBuffer; set => GUIUtility.systemCopyBuffer = value; }
         /// <summary>Sets the screen size that GUI and Screen report.</summary>
         public static void SetScreen(int width, int height) { Screen.width = width; Screen.height = height; }
-        /// <summary>Sets Application.persistentDataPath and dataPath.</summary>
-        public static void SetDataPaths(string persistentDataPath, string dataPath) { Application.persistentDataPath = persistentDataPath; Application.dataPath = dataPath; }
+        /// <summary>Sets Application.persistentDataPath.</summary>
+        public static void SetPersistentDataPath(string path) => Application.persistentDataPath = path;
         /// <summary>Sets the loader's Paths.GameRootPath and Paths.ConfigPath.</summary>
         public static void SetLoaderPaths(string gameRoot, string config) { BepInEx.Paths.GameRootPath = gameRoot; BepInEx.Paths.ConfigPath = config; }
         /// <summary>Adds a persistent call (scene data) to an event: the target's method by name, with the argument its mode names.</summary>
@@ -237,8 +218,6 @@ namespace UnityEngine
         }
         /// <summary>Sends OnApplicationQuit to every behaviour and raises Application.quitting.</summary>
         public static void Quit() => PlayerLoop.Quit();
-        /// <summary>True once the code called Application.Quit.</summary>
-        public static bool QuitRequested { get; internal set; }
     }
 }
 
@@ -255,7 +234,6 @@ namespace UnityEngine.SceneManagement
         public int buildIndex => Info?.BuildIndex ?? -1;
         public bool isLoaded => Info is { Loaded: true };
         public bool IsValid() => Info != null;
-        public int rootCount => GetRootGameObjects().Length;
         public GameObject[] GetRootGameObjects()
         {
             var h = handle;
@@ -279,26 +257,15 @@ namespace UnityEngine.SceneManagement
         static int nextHandle = 2;
         static (string Name, AsyncOperation Op)? pending;
 
-        public static event Action<Scene, LoadSceneMode>? sceneLoaded;
-        public static event Action<Scene>? sceneUnloaded;
-        public static event Action<Scene, Scene>? activeSceneChanged;
-
-        public static int sceneCount => 1;
         public static int sceneCountInBuildSettings => BuildPaths.Count;
         public static Scene GetActiveScene() => new(ActiveHandle);
-        public static Scene GetSceneAt(int index) => GetActiveScene();
         public static Scene GetSceneByName(string name) => new(Scenes.Where(s => s.Key >= 0 && s.Value.Loaded && (s.Value.Name == name || s.Value.Path == name)).Select(s => s.Key).FirstOrDefault());
-        public static Scene GetSceneByBuildIndex(int index) => new(Scenes.Where(s => s.Key >= 0 && s.Value.Loaded && s.Value.BuildIndex == index).Select(s => s.Key).FirstOrDefault());
 
         // Loading happens at the start of the next frame, as in the engine; a later request replaces an earlier one.
         public static void LoadScene(string name) => LoadSceneAsync(name);
-        public static void LoadScene(int buildIndex) => LoadSceneAsync(buildIndex);
-        public static void LoadScene(string name, LoadSceneMode mode) => LoadScene(name);
-        public static void LoadScene(int buildIndex, LoadSceneMode mode) => LoadScene(buildIndex);
+        public static void LoadScene(int buildIndex) => LoadSceneAsync(SceneUtility.NameOf(SceneUtility.GetScenePathByBuildIndex(buildIndex)));
         public static AsyncOperation LoadSceneAsync(string name) { var op = new AsyncOperation(); pending = (name, op); return op; }
         public static AsyncOperation LoadSceneAsync(string name, LoadSceneMode mode) => LoadSceneAsync(name);
-        public static AsyncOperation LoadSceneAsync(int buildIndex) => LoadSceneAsync(SceneUtility.NameOf(SceneUtility.GetScenePathByBuildIndex(buildIndex)));
-        public static AsyncOperation LoadSceneAsync(int buildIndex, LoadSceneMode mode) => LoadSceneAsync(buildIndex);
 
         // Unloads a loaded scene other than the active one, at the next frame start.
         public static AsyncOperation UnloadSceneAsync(string name)
@@ -311,9 +278,8 @@ namespace UnityEngine.SceneManagement
                 {
                     foreach (var root in s.GetRootGameObjects()) Object.Destroy(root);
                     Scenes[s.handle].Loaded = false;
-                    sceneUnloaded?.Invoke(s);
                 }
-                op.progress = 1; op.isDone = true;
+                op.progress = 1;
             });
             return op;
         }
@@ -327,16 +293,12 @@ namespace UnityEngine.SceneManagement
             var old = GetActiveScene();
             foreach (var root in old.GetRootGameObjects()) Object.Destroy(root);
             Scenes[old.handle].Loaded = false;
-            sceneUnloaded?.Invoke(old);
             var path = BuildPaths.FirstOrDefault(p => SceneUtility.NameOf(p) == name || p == name) ?? name;
             var handle = nextHandle++;
             Scenes[handle] = new(SceneUtility.NameOf(path), path, BuildPaths.IndexOf(path));
             ActiveHandle = handle;
-            Time.LevelLoaded();
             Builder?.Invoke(SceneUtility.NameOf(path));
-            activeSceneChanged?.Invoke(old, new(handle));
-            op.progress = 1; op.isDone = true;
-            sceneLoaded?.Invoke(new(handle), LoadSceneMode.Single);
+            op.progress = 1;
         }
     }
 
@@ -344,7 +306,6 @@ namespace UnityEngine.SceneManagement
     {
         public static string GetScenePathByBuildIndex(int buildIndex) =>
             buildIndex >= 0 && buildIndex < SceneManager.BuildPaths.Count ? SceneManager.BuildPaths[buildIndex] : "";
-        public static int GetBuildIndexByScenePath(string path) => SceneManager.BuildPaths.IndexOf(path);
         internal static string NameOf(string path) => Path.GetFileNameWithoutExtension(path);
     }
 }
