@@ -20,19 +20,16 @@ namespace BepInEx
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
+    public enum LogLevel { Error = 2, Warning = 4, Info = 16 }
 
     // Writes each line to standard output, as the loader's console does.
     public class ManualLogSource(string sourceName)
     {
         public string SourceName { get; } = sourceName;
         public void Log(LogLevel level, object data) { lock (Console.Out) Console.WriteLine($"[{level,-7}:{SourceName}] {data}"); }
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 
@@ -43,7 +40,6 @@ namespace BepInEx.Unity.IL2CPP
         protected BasePlugin() => Log = new(GetType().GetCustomAttributes(typeof(BepInPlugin), false) is [BepInPlugin p, ..] ? p.Name : GetType().Name);
         public Logging.ManualLogSource Log { get; }
         public abstract void Load();
-        public virtual bool Unload() => false;
 
         // The component lives on its own object that survives scene loads.
         public T AddComponent<T>() where T : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
