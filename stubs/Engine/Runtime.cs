@@ -188,7 +188,7 @@ namespace UnityEngine
         public static void SetBuildSettings(params string[] scenePaths) => SceneManagement.SceneManager.BuildPaths = [.. scenePaths];
         /// <summary>Presses a key (KeyCode name, e.g. "F8") for the next frame.</summary>
         public static void PressKey(string name) => Input.Press(Enum.Parse<KeyCode>(name, true));
-        /// <summary>Types text (Input.inputString and the focused GUI text field) in the next frame.</summary>
+        /// <summary>Types text into Input.inputString for the next frame.</summary>
         public static void TypeText(string text) => Input.Type(text);
         /// <summary>What GUI drew last frame, in drawing order, with on-screen rectangles.</summary>
         public static IReadOnlyList<GuiItem> GuiItems => GUI.LastFrame;
