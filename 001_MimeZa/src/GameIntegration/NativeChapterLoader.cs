@@ -140,7 +140,7 @@ public sealed class NativeChapterLoader : IDisposable
         {
             Scene = scene,
             Checkpoint = activeStory ? GetCurrentCheckpoint(scene, files)
-                : NativeCheckpointPolicy.ResolveContinue(scene, files, catalog),
+                : NativeCheckpointPolicy.ResolveContinue(scene, files, catalog, 0),
             Seed = seed,
             Files = files
         };
@@ -521,7 +521,7 @@ public sealed class NativeChapterLoader : IDisposable
             if (start is null || !NativePatchSafety.IsSafe(start)) throw new MissingMethodException("Unsafe World.Start native body.");
             patches.Patch(start, new(typeof(NativeChapterLoader), nameof(WorldStartPrefix)),
                 new(typeof(NativeChapterLoader), nameof(WorldStartPostfix)), null,
-                new(typeof(NativeChapterLoader), nameof(WorldStartFinalizer)), null);
+                new(typeof(NativeChapterLoader), nameof(WorldStartFinalizer)));
         }
         catch { PatchFailures++; }
         Patch(typeof(BlackScreen), nameof(BlackScreen.NextLevel), nameof(BlackScreenPrefix));
@@ -538,7 +538,7 @@ public sealed class NativeChapterLoader : IDisposable
                 }
                 patches.Patch(native,
                     new(typeof(NativeChapterLoader), nameof(NativeLoadPrefix)), null, null,
-                    new(typeof(NativeChapterLoader), nameof(NativeLoadFinalizer)), null);
+                    new(typeof(NativeChapterLoader), nameof(NativeLoadFinalizer)));
             }
             catch { PatchFailures++; }
         }
@@ -549,7 +549,7 @@ public sealed class NativeChapterLoader : IDisposable
             patches.Patch(update,
                 new(typeof(NativeChapterLoader), nameof(NativeLoadUpdatePrefix)),
                 new(typeof(NativeChapterLoader), nameof(NativeLoadUpdatePostfix)), null,
-                new(typeof(NativeChapterLoader), nameof(NativeLoadUpdateFinalizer)), null);
+                new(typeof(NativeChapterLoader), nameof(NativeLoadUpdateFinalizer)));
         }
         catch { PatchFailures++; }
     }

@@ -778,7 +778,7 @@ public sealed partial class NativeEventRegistry : IDisposable
             // global and shared.
             if (registries.Count == 0 && installed)
             {
-                harmony.UnpatchSelf();
+                harmony.UnpatchAll(harmony.Id);
                 installed = false;
                 // Drop reflection and identity caches tied to the removed patch set.
                 iteratorOwners.Clear();

@@ -68,7 +68,7 @@ public sealed class ProgressSaveIsolation : IDisposable
             // On a failed patch, the static slot is cleared and earlier hooks removed, so the game
             // is left unhooked.
             active = null;
-            patches.UnpatchSelf();
+            patches.UnpatchAll(patches.Id);
             throw;
         }
     }
@@ -176,6 +176,6 @@ public sealed class ProgressSaveIsolation : IDisposable
 
     public void Dispose()
     {
-        if (active == this) { active = null; patches.UnpatchSelf(); }
+        if (active == this) { active = null; patches.UnpatchAll(patches.Id); }
     }
 }
