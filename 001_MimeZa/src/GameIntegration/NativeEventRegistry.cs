@@ -23,7 +23,8 @@ public sealed partial class NativeEventRegistry
             id = Id("nativeEvent:", native, member);
             replay[id] = () => { if (events.TryGetValue(id, out var tracked)) { if (tracked.Visibility is null) tracked.Event.Invoke(); else ReplayVisibility(tracked); } };
         }
-        var entry = new EventEntry(this, id, value, visibility, entering, native as Location18_Mita);
+        var appearance = NativeEventRegistryPolicy.ReplaysAppearance(native.GetIl2CppType().Name, member) ? native as Location18_Mita : null;
+        var entry = new EventEntry(this, id, value, visibility, entering, appearance);
         events[id] = entry;
         Hooks.Track(entry);
     }
