@@ -19,5 +19,5 @@ internal sealed class MitaBrainState{
  /// All values are checked before any is written, so a bool other than 0 or 1 or a fractional int
  /// leaves every property unchanged.
  /// </summary>
- internal void Apply(string text){if(!controller || !StateWire.TryRead(text,fields.Length,out var values))return;for(int i=0;i<fields.Length;i++){var t=fields[i].PropertyType;if(t==typeof(bool) && values[i]!=0 && values[i]!=1)return;if(t==typeof(int) && values[i]!=MathF.Truncate(values[i]))return;}for(int i=0;i<fields.Length;i++){var t=fields[i].PropertyType;object boxed=t==typeof(bool)?values[i]==1:t==typeof(int)?(int)values[i]:values[i];fields[i].SetValue(controller,boxed);}}
+ internal void Apply(string text){if(!controller || !StateWire.TryRead(text,fields.Length,out var values))return;for(int i=0;i<fields.Length;i++){var t=fields[i].PropertyType;if(t==typeof(bool) && values[i]!=0 && values[i]!=1)return;if(t==typeof(int) && values[i]!=MathF.Truncate(values[i]))return;}for(int i=0;i<fields.Length;i++){var t=fields[i].PropertyType;object boxed=t==typeof(bool)?values[i]==1:t==typeof(int)?(object)(int)values[i]:values[i];fields[i].SetValue(controller,boxed);}}
 }
