@@ -33,7 +33,6 @@ public sealed class StoryCoopSession : IDisposable
     readonly AdditionalEncounterAuthority additional = new();
     readonly StoryEventInbox inbox = new();
     readonly ReliableStoryOutbox outbox = new();
-    readonly Dictionary<string, float> seen = new(StringComparer.Ordinal);
     readonly HashSet<string> handled = new(StringComparer.Ordinal);
     readonly Queue<string> handledOrder = new();
     readonly NativeChapterLoader loader = null!;
@@ -41,7 +40,6 @@ public sealed class StoryCoopSession : IDisposable
     readonly string session;
     ProgressSaveIsolation? saves;
     CoopClient? client;
-    SessionSnapshot? lastSnapshot;
     NativeStoryCheckpoint? baseline, pending;
     Dictionary<string, string> restore = new();
     Task publishing = Task.CompletedTask;
@@ -216,22 +214,18 @@ public sealed class StoryCoopSession : IDisposable
     }
 
     /// <summary>
-    /// Peers are the snapshot's players, each last seen when a snapshot listing it connected
-    /// arrived, plus the local player at its live position.
+    /// Peers are the snapshot's players plus the local player at its live position. The server
+    /// sends a snapshot only when something changed and drops silent connections, so while this
+    /// client is connected every player it lists as connected counts as seen now.
     /// </summary>
     List<MitaPeerPosition> Peers(Transform? localPlayer, float now)
     {
-        var snapshot = client?.LatestSnapshot;
-        if (snapshot is not null && !ReferenceEquals(snapshot, lastSnapshot))
-        {
-            lastSnapshot = snapshot;
-            foreach (var player in snapshot.Players) if (player.Connected) seen[player.PlayerId] = now;
-        }
         var peers = new List<MitaPeerPosition>();
         if (localPlayer != null && localPlayer) { var at = localPlayer.position; peers.Add(new(localId, scene, at.x, at.y, at.z, now)); }
-        foreach (var player in lastSnapshot?.Players ?? [])
+        if (client is not { IsConnected: true } c) return peers;
+        foreach (var player in c.LatestSnapshot.Players)
             if (player.PlayerId != localId && player.Pose is { } v)
-                peers.Add(new(player.PlayerId, v.Scene, v.X, v.Y, v.Z, seen.GetValueOrDefault(player.PlayerId, float.NegativeInfinity), player.Connected,
+                peers.Add(new(player.PlayerId, v.Scene, v.X, v.Y, v.Z, player.Connected ? now : float.NegativeInfinity, player.Connected,
                     v.ViewYaw, v.Pitch, v.FieldOfView, v.ViewAspect, v.HasView, v.EyeX, v.EyeY, v.EyeZ));
         return peers;
     }
