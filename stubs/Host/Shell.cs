@@ -12,6 +12,8 @@ namespace StandInHost;
 sealed class Shell
 {
     const double Step = 1.0 / 60;
+    // Input is taken in one frame and what it changed is drawn in the next.
+    const int Settle = 2;
     const string Help = "commands: frames N | wait SECONDS | key NAME | click N | click TEXT | type TEXT | screen | move X Y Z | scene NAME | find NAME | quit";
     static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
     readonly Stopwatch clock = Stopwatch.StartNew();
@@ -25,6 +27,12 @@ sealed class Shell
         double last = clock.Elapsed.TotalSeconds;
         while (true)
         {
+            var sleep = last + Step - clock.Elapsed.TotalSeconds;
+            if (sleep > 0) Thread.Sleep(TimeSpan.FromSeconds(sleep));
+            var now = clock.Elapsed.TotalSeconds;
+            StandInPlayerLoop.Frame((float)Math.Min(now - last, .1));
+            last = now;
+            if (frames > 0) frames--;
             // Commands run between frames; one that feeds input, or asks for frames or time, lets the loop run first.
             while (frames == 0 && clock.Elapsed.TotalSeconds >= waitUntil)
             {
@@ -32,12 +40,6 @@ sealed class Shell
                 try { if (!Command(line.TrimEnd('\r'))) goto quit; }
                 catch (Exception e) when (e is FormatException or OverflowException or ArgumentException) { Say("bad command: " + e.Message + "\n" + Help); }
             }
-            var sleep = last + Step - clock.Elapsed.TotalSeconds;
-            if (sleep > 0) Thread.Sleep(TimeSpan.FromSeconds(sleep));
-            var now = clock.Elapsed.TotalSeconds;
-            StandInPlayerLoop.Frame((float)Math.Min(now - last, .1));
-            last = now;
-            if (frames > 0) frames--;
         }
     quit:
         StandInPlayerLoop.Quit();
@@ -54,8 +56,8 @@ sealed class Shell
             case "quit": return false;
             case "frames": frames = int.Parse(rest, Invariant); break;
             case "wait": waitUntil = clock.Elapsed.TotalSeconds + double.Parse(rest, Invariant); break;
-            case "key": StandInPlayerLoop.PressKey(rest.Trim()); frames = 1; break;
-            case "type": StandInPlayerLoop.TypeText(rest); frames = 1; break;
+            case "key": StandInPlayerLoop.PressKey(rest.Trim()); frames = Settle; break;
+            case "type": StandInPlayerLoop.TypeText(rest); frames = Settle; break;
             case "click": Click(rest.Trim()); break;
             case "screen": Screen(); break;
             case "move": Move(rest); break;
@@ -91,7 +93,7 @@ sealed class Shell
             : boxes.Where(i => items[i].Text == what).Concat(boxes.Where(i => items[i].Text.Contains(what, StringComparison.OrdinalIgnoreCase))).DefaultIfEmpty(-1).First();
         if (index < 0) { Say("nothing to click: " + what); return; }
         StandInPlayerLoop.Click(index);
-        frames = 1;
+        frames = Settle;
         Say($"clicked {index} {Flat(items[index].Text)}");
     }
 
@@ -102,7 +104,7 @@ sealed class Shell
         var player = Object.FindObjectOfType<PlayerMove>();
         if (!player) { Say("no player in this scene"); return; }
         player!.transform.position = new(p[0], p[1], p[2]);
-        frames = 1;
+        frames = Settle;
         Say("player at " + Point(player.transform.position));
     }
 
@@ -110,7 +112,7 @@ sealed class Shell
     {
         if (!Scenes.Names.Contains(scene)) { Say("unknown scene: " + scene + "; scenes: " + string.Join(", ", Scenes.Names)); return; }
         SceneManager.LoadScene(scene);
-        frames = 1;
+        frames = Settle;
         Say("loading " + scene);
     }
 
