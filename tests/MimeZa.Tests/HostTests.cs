@@ -84,7 +84,8 @@ public sealed class HostTests
         // The shared checkpoint, saved in another chapter, reaches the server's save and the guest joining later.
         host.Send("scene Chapter2", "click Players");
         await host.Until("screen", o => o.Contains("Chapter2  •  PlayerMove bound"));
-        host.Send("click Save shared checkpoint");
+        // Once the new scene's world is published: a checkpoint on the revision before it is refused as stale.
+        host.Send("wait 1", "click Save shared checkpoint");
         var save = Path.Combine(host.Config, "server", "saves", "MimeZa", "multiplayer", "default.json");
         await Game.Until(() => File.Exists(save) && File.ReadAllText(save).Contains("Chapter2"));
 
