@@ -407,13 +407,19 @@ public sealed class StoryCoopSession : IDisposable
             var values = snapshot.World.Scene == scene ? new Dictionary<string, string>(snapshot.World.Values) : new();
             Capture(values);
             var world = new WorldState(scene, scene, values);
-            // Events after the checkpoint belong to its new epoch, so the chain waits (up to 5 s)
-            // for the bootstrap that opens it.
+            // Events after the checkpoint belong to its new epoch, so the chain waits for the
+            // bootstrap that opens it. A world publish can raise the revision while the checkpoint
+            // is on its way, and the server then refuses it as stale: it is sent again with the
+            // revision as it is then.
             Chain(async () =>
             {
                 var old = c.EventEpoch;
-                await c.PublishCheckpointAsync(world, c.LatestSnapshot.Revision, data).ConfigureAwait(false);
-                for (var i = 0; i < 250 && c.EventEpoch == old; i++) await Task.Delay(20).ConfigureAwait(false);
+                for (var attempt = 0; attempt < 3 && c.EventEpoch == old; attempt++)
+                {
+                    await c.PublishCheckpointAsync(world, c.LatestSnapshot.Revision, data).ConfigureAwait(false);
+                    for (var i = 0; i < 100 && c.EventEpoch == old; i++) await Task.Delay(20).ConfigureAwait(false);
+                }
+                if (c.EventEpoch == old) Report("Shared checkpoint was not accepted by the server.");
             });
             baseline = point;
         }
