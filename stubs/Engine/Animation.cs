@@ -114,6 +114,7 @@ public class Animator : Behaviour
     List<RuntimeAnimatorController.Layer> ControllerLayers => R.Controller?.Layers ?? [];
 
     public int layerCount => R.Layers.Length;
+    internal IEnumerable<string> StateNames => ControllerLayers.Select((l, i) => l.Name + "." + l.States.ElementAtOrDefault(R.Layers[i].State)?.Name);
     public float GetLayerWeight(int layer) => R.Weights[layer];
     public void SetLayerWeight(int layer, float weight) => R.Weights[layer] = Mathf.Clamp01(weight);
 

@@ -216,6 +216,8 @@ namespace UnityEngine
             }
             e.m_PersistentCalls.m_Calls.Add(new() { target = target, methodName = method, mode = mode, arguments = a });
         }
+        /// <summary>The state each of the animator's layers plays, as "Layer.State".</summary>
+        public static IEnumerable<string> AnimatorStates(Animator animator) => animator.StateNames;
         /// <summary>Sends OnApplicationQuit to every behaviour and raises Application.quitting.</summary>
         public static void Quit() => PlayerLoop.Quit();
     }

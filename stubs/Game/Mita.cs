@@ -88,6 +88,20 @@ public class Location5_MitaFollowPlayer : MonoBehaviour
     public Animator anim { get => GetField<Animator>(); set => SetField(value); }
     public Transform target { get => GetField<Transform>(); set => SetField(value); }
     public Character_Look characterLook { get => GetField<Character_Look>(); set => SetField(value); }
+    // She walks after her target and stops a step away from it, playing Walk or Idle.
+    [MethodImpl(NoInlining)] public void Update()
+    {
+        if (!target || !anim) return;
+        var to = target.position - transform.position; to.y = 0;
+        var walk = to.magnitude > 1.5f;
+        if (walk)
+        {
+            transform.rotation = Quaternion.Euler(0, MathF.Atan2(to.x, to.z) * Mathf.Rad2Deg, 0);
+            transform.position += to.normalized * MathF.Min(1.5f * Time.deltaTime, to.magnitude - 1.5f);
+        }
+        anim.SetBool("Walk", walk);
+        anim.CrossFade(walk ? "Walk" : "Idle", .2f, 0);
+    }
 }
 
 public class Location5_MitaLegs : MonoBehaviour

@@ -70,6 +70,9 @@ static class Scenes
         person.nma = mitaRoot.AddComponent<NavMeshAgent>();
         person.animMita = Child(mitaRoot.transform, "MitaRig").gameObject.AddComponent<Animator>();
         person.animMita.runtimeAnimatorController = mita ??= MitaController();
+        var follow = mitaRoot.AddComponent<Location5_MitaFollowPlayer>();
+        follow.anim = person.animMita;
+        follow.target = player.transform;
 
         // Checkpoint 1 of the chapter starts the player beside the lamp.
         var checkpoint = new UnityEvent();

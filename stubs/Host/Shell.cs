@@ -116,11 +116,12 @@ sealed class Shell
         Say("loading " + scene);
     }
 
-    // Every object whose name is or begins with NAME, inactive ones too.
+    // Every object whose name is or begins with NAME, inactive ones too, with the states its animator plays.
     static void Find(string name)
     {
         var found = Object.FindObjectsOfType<GameObject>(true).Where(g => g.name.StartsWith(name, StringComparison.Ordinal))
-            .Select(g => $"{g.name} at {Point(g.transform.position)} rotation {Point(g.transform.eulerAngles)} {(g.activeInHierarchy ? "active" : "inactive")}").ToArray();
+            .Select(g => $"{g.name} at {Point(g.transform.position)} rotation {Point(g.transform.eulerAngles)} {(g.activeInHierarchy ? "active" : "inactive")}" +
+                (g.GetComponent<Animator>() is { } a && a ? " playing " + string.Join(", ", StandInPlayerLoop.AnimatorStates(a)) : "")).ToArray();
         Say(found.Length == 0 ? "not found: " + name : string.Join("\n", found));
     }
 }
