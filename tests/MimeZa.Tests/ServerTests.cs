@@ -9,7 +9,7 @@ namespace MimeZa.Tests;
 
 public sealed class ServerTests
 {
-    private static readonly WorldState Door = new("S", "Chapter 2", new() { ["door"] = "open" });
+    internal static readonly WorldState Door = new("S", "Chapter 2", new() { ["door"] = "open" });
 
     [Fact]
     public async Task Started_server_carries_a_session_between_host_and_guest_and_quits()
@@ -114,7 +114,7 @@ public sealed class ServerTests
         Directory.Delete(folder, true);
     }
 
-    private static string NewFolder(int maxPlayers)
+    internal static string NewFolder(int maxPlayers)
     {
         var folder = Directory.CreateTempSubdirectory("mimeza-server-").FullName;
         File.WriteAllText(Path.Combine(folder, "server.json"), JsonSerializer.Serialize(
@@ -122,7 +122,7 @@ public sealed class ServerTests
         return folder;
     }
 
-    private static Task<CoopClient> Connect(ServerStatus status, string name, string? hostKey = null, string? resume = null) =>
+    internal static Task<CoopClient> Connect(ServerStatus status, string name, string? hostKey = null, string? resume = null) =>
         CoopClient.ConnectAsync("127.0.0.1", status.Port, status.CertificatePin, status.Password, name, hostKey, resume);
 
     private static async Task<ServerStatus> ReadStatus(string folder, int processId, Func<bool> ended)
@@ -137,14 +137,14 @@ public sealed class ServerTests
         throw new TimeoutException("The server wrote no status.");
     }
 
-    private static async Task Until(Func<bool> condition)
+    internal static async Task Until(Func<bool> condition)
     {
         for (var i = 0; i < 500 && !condition(); i++) await Task.Delay(20);
         Assert.True(condition());
     }
 
     /// <summary>The server's entry run in this process, stopped with "quit" on its input.</summary>
-    private sealed class InProcess : IAsyncDisposable
+    internal sealed class InProcess : IAsyncDisposable
     {
         private readonly AnonymousPipeServerStream input = new(PipeDirection.Out);
         private Task<int> run = Task.FromResult(1);
