@@ -213,7 +213,7 @@ public class Location18_ButtonPointer : MonoBehaviour
     [MethodImpl(NoInlining)] public void OnPointerDown(PointerEventData eventData) { if (active) eventDown.Invoke(); }
 }
 
-// Noughts and crosses against Mita: caseClick holds 0 (free), 1 (player) or 2 (Mita) for the nine cells.
+// Noughts and crosses against Mita: caseClick holds 0 (free), 2 (player) or 1 (Mita) for the nine cells, the marks the plug-in reads.
 public class Location18_TicTacToe : MonoBehaviour
 {
     static readonly int[][] lines = [[0, 1, 2], [3, 4, 5], [6, 7, 8], [0, 3, 6], [1, 4, 7], [2, 5, 8], [0, 4, 8], [2, 4, 6]];
@@ -231,7 +231,7 @@ public class Location18_TicTacToe : MonoBehaviour
     [MethodImpl(NoInlining)] public void ClickCase(int index, bool player)
     {
         if (destroyGame || Cell(index) != 0) return;
-        caseClick![index] = player ? 1 : 2;
+        caseClick![index] = player ? 2 : 1;
         step++;
         CanClick(false);
         if (Winner() != 0 || Enumerable.Range(0, 9).All(i => Cell(i) != 0)) Finish();
