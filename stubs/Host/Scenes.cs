@@ -1,4 +1,4 @@
-// Stands in for the game's build settings and scene contents: a menu scene and two story scenes, each built as a small world when it loads.
+// Stands in for the game's build settings and scene contents: a menu scene and five story scenes, each built as a small world when it loads.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using UnityEngine.AI;
@@ -9,7 +9,7 @@ namespace StandInHost;
 static class Scenes
 {
     public const string Menu = "SceneMenu", First = "Chapter1";
-    static readonly string[] story = ["Chapter1", "Chapter2"];
+    static readonly string[] story = ["Chapter1", "Chapter2", "Chapter3", "Chapter4", "Chapter5"];
     public static readonly string[] Names = [Menu, .. story];
     // Controllers are assets: made once, shared by every scene that uses them.
     static RuntimeAnimatorController? rig, mita;

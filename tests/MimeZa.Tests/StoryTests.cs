@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 namespace MimeZa.Tests;
 
 // Each job of the shared story session, run by a host and a guest process of the stand-in game.
-public sealed class StoryTests
+public sealed partial class StoryTests
 {
     [Fact]
     public async Task A_switch_pressed_on_either_side_runs_on_the_host_and_lights_both_lamps()
