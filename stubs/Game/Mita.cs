@@ -114,7 +114,7 @@ public class Location5_MitaLegs : MonoBehaviour
     public bool ending { get => GetField<bool>(); set => SetField(value); }
 }
 
-// Kill ends in PlayerLose, which darkens the player's view.
+// Kill stops the player it catches, plays the kill and ends in PlayerLose, which darkens the player's view.
 public class Location6_MitaKiller : MonoBehaviour
 {
     public Location6_MitaKiller(IntPtr pointer) : base(pointer) { }
@@ -129,13 +129,15 @@ public class Location6_MitaKiller : MonoBehaviour
     [MethodImpl(NoInlining)] public void Kill()
     {
         killNow = true;
+        if (player && player.GetComponent<PlayerMove>() is { } caught && caught) caught.dontMove = true;
         if (animationKill) animationKill.AnimationPlay();
         PlayerLose();
     }
     [MethodImpl(NoInlining)] public void PlayerLose() { if (worldPlayer) worldPlayer.CameraVignetteActive(true); }
 }
 
-// The grab: MolestStart locks the player (scrPlayer) and plays its clip, MolestPlayerDrop lets go, MolestFinish gives the controls back.
+// The grab: MolestStart locks the player (scrPlayer), plays its clip and raises its start event (Mita's clips and timeline);
+// MolestPlayerDrop lets go and raises its stop event, whose timeline ends in MolestFinish, which gives the controls back.
 public class Location8_MitaBrokeLife : MonoBehaviour
 {
     public Location8_MitaBrokeLife(IntPtr pointer) : base(pointer) { }
@@ -163,9 +165,14 @@ public class Location8_MitaBrokeLife : MonoBehaviour
         if (Victim is { } p && p) { p.dontMove = true; p.stopMouseMove = true; }
         var clip = oneTime ? animationPlayerMolestOneTime : animationPlayerMolest;
         if (clip) clip.AnimationPlay();
+        (oneTime ? eventMolestStartOne : eventMolestStart).Invoke();
     }
     [MethodImpl(NoInlining)] public void MolestOneTime() { oneTime = true; MolestStart(); }
-    [MethodImpl(NoInlining)] public void MolestPlayerDrop() => molest = false;
+    [MethodImpl(NoInlining)] public void MolestPlayerDrop()
+    {
+        molest = false;
+        (oneTime ? eventMolestStopOne : eventMolestStop).Invoke();
+    }
     [MethodImpl(NoInlining)] public void MolestFinish()
     {
         molest = false;
@@ -262,6 +269,7 @@ public class Mob_ChibiMita_Animation : MonoBehaviour
 }
 
 // The mannequin chase: these are the members the encounter guards wrap and the fields they replicate.
+// Start readies it (fs); StartKillPlayer turns it to its player and plays the kill, which Update counts down.
 public class Mob_Maneken : MonoBehaviour
 {
     public Mob_Maneken(IntPtr pointer) : base(pointer) { }
@@ -280,7 +288,8 @@ public class Mob_Maneken : MonoBehaviour
     public bool castPlayer { get => GetField<bool>(); set => SetField(value); }
     public bool invalidStatus { get => GetField<bool>(); set => SetField(value); }
     public float animationTimeKill { get => GetField<float>(); set => SetField(value); }
-    [MethodImpl(NoInlining)] public void Start() { }
+    const float KillSeconds = 3f;
+    [MethodImpl(NoInlining)] public void Start() => fs = true;
     [MethodImpl(NoInlining)] public void OnEnable() { }
     [MethodImpl(NoInlining)] public void Update() { if (animationTimeKill > 0) animationTimeKill = Math.Max(0, animationTimeKill - Time.deltaTime); }
     [MethodImpl(NoInlining)] public void FixedUpdate() { }
@@ -289,7 +298,14 @@ public class Mob_Maneken : MonoBehaviour
     [MethodImpl(NoInlining)] public void Stop() => stop = true;
     [MethodImpl(NoInlining)] public void ResetManeken() { active = false; stop = false; }
     [MethodImpl(NoInlining)] public void DeactivationManeken() => active = false;
-    [MethodImpl(NoInlining)] public void StartKillPlayer() { }
+    [MethodImpl(NoInlining)] public void StartKillPlayer()
+    {
+        var target = player ? player : playerT;
+        if (target) { var to = target.position - transform.position; transform.rotation = Quaternion.Euler(0, MathF.Atan2(to.x, to.z) * Mathf.Rad2Deg, 0); }
+        destroyed = true;
+        animationTimeKill = KillSeconds;
+        if (anim) anim.Play("Kill", 0, 0);
+    }
     [MethodImpl(NoInlining)] public void BitePlayer() { }
 }
 

@@ -1,0 +1,129 @@
+// Stands in for Chapter5's scene data: one of each of Mita's encounters (kill, block, grab) on a second Mita, and the mannequin.
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using UnityEngine;
+using UnityEngine.AI;
+using UnityEngine.Events;
+using Object = UnityEngine.Object;
+
+namespace StandInHost;
+
+static partial class Scenes
+{
+    static RuntimeAnimatorController? encounterMita, maneken;
+
+    static void Encounters()
+    {
+        var player = GlobalTag.player;
+        var root = new GameObject("EncounterMita");
+        root.transform.position = new(10, 0, 0);
+        var mita = root.AddComponent<MitaPerson>();
+        mita.nma = root.AddComponent<NavMeshAgent>();
+        var rig = Child(root.transform, "EncounterMitaRig").gameObject;
+        mita.animMita = rig.AddComponent<Animator>();
+        mita.animMita.runtimeAnimatorController = encounterMita ??= EncounterController();
+        var clips = rig.AddComponent<Animator_FunctionsOverride>();
+        clips.anim = mita.animMita;
+
+        // Kill: the switch calls Kill; its clip plays 4 s before everyone restarts.
+        var killer = root.AddComponent<Location6_MitaKiller>();
+        killer.mita = root.transform;
+        killer.player = player.transform;
+        killer.animationKill = root.AddComponent<ObjectAnimationPlayer>();
+        killer.animationKill.animationStart = Clip("Kill", 4);
+        Switch("KillSwitch", new(8, 0, -3), killer, nameof(Location6_MitaKiller.Kill));
+
+        // Block: her zone stops the player who walks into it and lets them go when they leave.
+        var block = root.AddComponent<Location34_Communication>();
+        block.mita = mita;
+        block.playerT = player.transform;
+        block.cameraT = player.GetComponentInChildren<Camera>().transform;
+        var zone = Zone("MitaZone", new(10, 0, 3), new(2, 2, 2), player);
+        StandInPlayerLoop.AddPersistentCall(zone.eventEnter, block, nameof(Location34_Communication.MitaBlockPlayer));
+        StandInPlayerLoop.AddPersistentCall(zone.eventExit, block, nameof(Location34_Communication.CancelBlockPlayer));
+
+        // Grab: her grab zone calls MolestStart; its start event plays her Grab clip and the timeline that holds it.
+        // The release switch, in reach of the held player, calls MolestPlayerDrop; its stop event plays Release and
+        // the release timeline, which ends in MolestFinish and shows VisibleMita when its clip has run.
+        var grab = root.AddComponent<Location8_MitaBrokeLife>();
+        grab.maitaPerson = mita;
+        grab.scrPlayer = player.GetComponent<PlayerMove>();
+        grab.player = player.transform;
+        var holding = Clip("Grab", 1);
+        StandInPlayerLoop.AddPersistentCall(grab.eventMolestStart, clips, nameof(Animator_FunctionsOverride.AnimationClipSimple), PersistentListenerMode.Object, holding);
+        var hold = Timeline(root, "GrabTimeline", 0, holding, clips, nameof(Animator_FunctionsOverride.AnimationClipSimpleNext), holding);
+        StandInPlayerLoop.AddPersistentCall(grab.eventMolestStart, hold, nameof(Time_Events.YieldRestart));
+        var letting = Clip("Release", 1);
+        StandInPlayerLoop.AddPersistentCall(grab.eventMolestStop, clips, nameof(Animator_FunctionsOverride.AnimationClipSimpleNext), PersistentListenerMode.Object, letting);
+        var release = Timeline(root, "ReleaseTimeline", 1, null, grab, nameof(Location8_MitaBrokeLife.MolestFinish), null);
+        StandInPlayerLoop.AddPersistentCall(grab.eventMolestStop, release, nameof(Time_Events.YieldRestart));
+        var shown = Child(root.transform, "VisibleMita").gameObject;
+        shown.SetActive(false);
+        var played = release.gameObject.AddComponent<ObjectAnimationPlayer>();
+        played.animationStart = letting;
+        StandInPlayerLoop.AddPersistentCall(played.eventFinish, shown, nameof(GameObject.SetActive), PersistentListenerMode.Bool, true);
+        StandInPlayerLoop.AddPersistentCall(Zone("GrabZone", new(13, 0, -3), new(2, 2, 2), player).eventEnter, grab, nameof(Location8_MitaBrokeLife.MolestStart));
+        Switch("GrabRelease", new(13, 0, -4.5f), grab, nameof(Location8_MitaBrokeLife.MolestPlayerDrop));
+
+        // The mannequin: a switch activates it, its reach zone starts its kill.
+        var body = new GameObject("Maneken");
+        body.transform.position = new(12, 0, 10);
+        var mob = body.AddComponent<Mob_Maneken>();
+        mob.anim = body.AddComponent<Animator>();
+        mob.anim.runtimeAnimatorController = maneken ??= ManekenController();
+        mob.rend = body.AddComponent<MeshRenderer>();
+        mob.player = mob.playerT = player.transform;
+        Switch("ManekenSwitch", new(14, 0, 7), mob, nameof(Mob_Maneken.Activation));
+        StandInPlayerLoop.AddPersistentCall(Zone("ManekenReach", new(12, 0, 10), new(3, 2, 3), player).eventEnter, mob, nameof(Mob_Maneken.StartKillPlayer));
+    }
+
+    static void Switch(string name, Vector3 at, Object target, string method)
+    {
+        var button = new GameObject(name);
+        button.transform.position = at;
+        StandInPlayerLoop.AddPersistentCall(button.AddComponent<ObjectInteractive>().eventClick, target, method);
+    }
+
+    static Trigger_Event Zone(string name, Vector3 at, Vector3 size, GameObject player)
+    {
+        var zone = new GameObject(name);
+        zone.transform.position = at;
+        var box = zone.AddComponent<BoxCollider>();
+        box.isTrigger = true;
+        box.size = size;
+        var trigger = zone.AddComponent<Trigger_Event>();
+        trigger.objectTarget = player;
+        return trigger;
+    }
+
+    // A timeline of one step: wait, then call method on target (with clip as its argument, if any).
+    static Time_Events Timeline(GameObject parent, string name, float wait, AnimationClip? length, Object target, string method, AnimationClip? argument)
+    {
+        var step = new TimeEvent { time = wait, timeAnimationClip = length! };
+        StandInPlayerLoop.AddPersistentCall(step._event, target, method, argument ? PersistentListenerMode.Object : PersistentListenerMode.Void, argument);
+        var events = Child(parent.transform, name).gameObject.AddComponent<Time_Events>();
+        events.EventsOnTime = new Il2CppReferenceArray<TimeEvent>([step]);
+        return events;
+    }
+
+    static AnimationClip Clip(string name, float length) => new() { name = name, length = length };
+
+    // The verified Mita layout (its name, layers and parameters), with her grab clips as states.
+    static RuntimeAnimatorController EncounterController()
+    {
+        var c = new RuntimeAnimatorController("MitaStandIn");
+        c.AddLayer("Base Layer", 2, "Idle", "Walk", "Grab", "Release");
+        c.AddLayer("Face", 1, "Neutral", "Smile");
+        c.AddParameter("Speed", AnimatorControllerParameterType.Float);
+        c.AddParameter("Emotion", AnimatorControllerParameterType.Int);
+        c.AddParameter("Walk", AnimatorControllerParameterType.Bool);
+        c.AddParameter("Wave", AnimatorControllerParameterType.Trigger);
+        return c;
+    }
+
+    static RuntimeAnimatorController ManekenController()
+    {
+        var c = new RuntimeAnimatorController("ManekenStandIn");
+        c.AddLayer("Base Layer", 1, "Idle", "Kill");
+        return c;
+    }
+}
