@@ -1,0 +1,108 @@
+using System.Text.Json;
+using System.Text.RegularExpressions;
+
+namespace MimeZa.Tests;
+
+// Mita's encounters in Chapter5, aimed at the guest, the player nearest to her, while the host stands further off.
+public sealed partial class StoryTests
+{
+    [Fact]
+    public async Task Mitas_kill_plays_on_the_guest_alone_and_then_both_restart_from_the_save_point()
+    {
+        using var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort() });
+        using var guest = Game.Start(Game.NewFolder());
+        await InChapter5(host, guest);
+        host.Send("move -2 0 0");
+        guest.Send("move 8 0 -2.5");
+        await host.Until("find PrinoTia_Remote", o => o.Contains("at (8.00, 0.00, -2.50)"));
+        guest.Send("key F8", "key E");
+        await Held(guest, true);
+        await Held(host, false);
+        await host.Until("find Player", o => o.Contains("Player at (0.00, 0.00, 0.00)"));
+        await guest.Until("find Player", o => o.Contains("Player at (0.00, 0.00, 0.00)"));
+        await Held(guest, false);
+        await Clean(host, guest);
+    }
+
+    [Fact]
+    public async Task Mitas_zone_stops_the_guest_who_walks_in_and_lets_it_go_when_it_leaves()
+    {
+        using var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort() });
+        using var guest = Game.Start(Game.NewFolder());
+        await InChapter5(host, guest);
+        guest.Send("move 10 0 3");
+        await Held(guest, true);
+        await Held(host, false);
+        guest.Send("move 10 0 6");
+        await Held(guest, false);
+        await Clean(host, guest);
+    }
+
+    [Fact]
+    public async Task Mitas_grab_holds_the_guest_until_the_host_finishes_its_release_and_saves_a_checkpoint()
+    {
+        using var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort() });
+        using var guest = Game.Start(Game.NewFolder());
+        await InChapter5(host, guest);
+        guest.Send("move 13 0 -3");
+        await host.Until("find EncounterMitaRig", o => o.Contains("playing Base Layer.Grab"));
+        await guest.Until("find EncounterMitaRig", o => o.Contains("playing Base Layer.Grab"));
+        await Held(guest, true);
+        // A release asked within 2 s of the grab is held back by the lease and asked again when it may be.
+        guest.Send("key F8", "key E");
+        await host.Until("find VisibleMita", o => Regex.IsMatch(o, @"^VisibleMita at .* active$", RegexOptions.Multiline));
+        await Held(guest, false);
+        var save = Path.Combine(host.Config, "server", "saves", "MimeZa", "multiplayer", "default.json");
+        await Game.Until(() => File.Exists(save) && File.ReadAllText(save).Contains("Chapter5"));
+        await Clean(host, guest);
+    }
+
+    [Fact]
+    public async Task The_mannequin_is_held_while_the_guest_watches_it_and_its_kill_plays_on_the_guest()
+    {
+        using var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort() });
+        using var guest = Game.Start(Game.NewFolder());
+        await InChapter5(host, guest);
+        guest.Send("move 14 0 6.5");
+        await host.Until("find PrinoTia_Remote", o => o.Contains("at (14.00, 0.00, 6.50)"));
+        // It stands ahead of the guest at (12, 6), behind it at (12, 14); (13, 11) is in its reach.
+        guest.Send("key F8", "key E", "move 12 0 6");
+        await host.Status(s => Mita(s).Contains("1 remote gaze holds") && s.GetProperty("RemoteWatchers").EnumerateObject().Single().Value.GetInt32() == 1);
+        guest.Send("move 12 0 14");
+        await host.Status(s => Mita(s).Contains("0 remote gaze holds"));
+        guest.Send("move 13 0 11");
+        await guest.Until("find Maneken", o => o.Contains("Maneken at (12.00, 0.00, 10.00) rotation (0.00, 45.00, 0.00) active playing Base Layer.Kill"));
+        Assert.Contains("Maneken at (12.00, 0.00, 10.00) rotation (0.00, 0.00, 0.00) active playing Base Layer.Idle", await host.Until("find Maneken", o => o.Contains("playing")));
+        await Clean(host, guest);
+    }
+
+    static string Mita(JsonElement status) => status.GetProperty("MitaStatus").GetString()!;
+
+    static async Task InChapter5(Game host, Game guest)
+    {
+        await Join(host, guest);
+        host.Send("scene Chapter5");
+        guest.Send("scene Chapter5");
+        await host.Status(s => Mita(s).StartsWith("Mita authority: 2 actors"));
+        await guest.Status(s => Mita(s).StartsWith("Mita authority: 2 actors"));
+    }
+
+    // The player's dontMove, as the F9 inspection writes it.
+    static Task Held(Game game, bool held)
+    {
+        var file = Path.Combine(game.Config, "inspection", "Chapter5.json");
+        File.Delete(file);
+        return Game.Until(() =>
+        {
+            game.Send("key F9");
+            try { return File.Exists(file) && File.ReadAllText(file).Contains("\"dontMove\": " + (held ? "true" : "false")); }
+            catch (IOException) { return false; }
+        });
+    }
+
+    static async Task Clean(Game host, Game guest)
+    {
+        foreach (var game in new[] { host, guest })
+            await game.Status(s => Regex.IsMatch(Mita(s), @"0 patch failures, 0 discovery failures, \d+ paused coroutine ticks, 0 errors; Additional encounters: 1 controllers, \d remote gaze holds; 0 guard failures, 0 errors$"));
+    }
+}
