@@ -15,6 +15,7 @@ public class Material : Object
     public Material(IntPtr pointer) : base(pointer) { }
     public Material() { }
     public void SetColor(string property, Color value) => Slot<Dictionary<string, Color>>("colors")[property] = value;
+    public Color GetColor(string property) => Slot<Dictionary<string, Color>>("colors").GetValueOrDefault(property);
 }
 
 public class Renderer : Component

@@ -43,9 +43,16 @@ public class Location7_HammerButton : MonoBehaviour
     public AudioClip soundStop { get => GetField<AudioClip>(); set => SetField(value); }
     public AudioClip soundGo { get => GetField<AudioClip>(); set => SetField(value); }
     static void Show(Component c, bool value) { if (c) c.gameObject.SetActive(value); }
-    [MethodImpl(NoInlining)] public void StartTimer() { timeTimer = 3; timeTimerMili = 1; Show(timer, true); AudioPlay(soundTik); }
+    [MethodImpl(NoInlining)] public void StartTimer() { timeTimer = 3; timeTimerMili = 1; Show(timer, true); if (timer) timer.text = "3"; AudioPlay(soundTik); }
     [MethodImpl(NoInlining)] public void ButtonOn() { canButtonDown = true; Show(imgCanButton, true); Show(imgCantButton, false); AudioPlay(soundGo); }
-    [MethodImpl(NoInlining)] public void PlayGame() { timeStartPlay = 1; StartTimer(); }
+    // Each round starts afresh: the key up, the faces hidden, the button not yet live.
+    [MethodImpl(NoInlining)] public void PlayGame()
+    {
+        timeStartPlay = 1; canButtonDown = false; playerWantButtonDown = false;
+        if (keyDownButton) keyDownButton.keyDown = false;
+        Show(imgCanButton, false); Show(imgCantButton, true); Show(imgSad, false); Show(imgSmile, false);
+        StartTimer();
+    }
     [MethodImpl(NoInlining)] public void ButtonDownPlayer()
     {
         playerWantButtonDown = true;

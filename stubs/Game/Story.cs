@@ -228,15 +228,16 @@ public class Location18_TicTacToe : MonoBehaviour
     public bool destroyGame { get => GetField<bool>(); set => SetField(value); }
     public UnityEvent eventFinish { get => GetField<UnityEvent>() ?? (eventFinish = new()); set => SetField(value); }
     int Cell(int i) => caseClick is { } c && i < c.Count ? c[i] : -1;
+    // A move marks the cell and shows it (the cell's first child for the player, its second for Mita); after Mita's the board waits for a click.
     [MethodImpl(NoInlining)] public void ClickCase(int index, bool player)
     {
         if (destroyGame || Cell(index) != 0) return;
         caseClick![index] = player ? 2 : 1;
         step++;
+        if (cases is { } c && index < c.Count && c[index] is { } cell && cell && cell.transform.childCount > (player ? 0 : 1)) cell.transform.GetChild(player ? 0 : 1).gameObject.SetActive(true);
         CanClick(false);
-        if (Winner() != 0 || Enumerable.Range(0, 9).All(i => Cell(i) != 0)) Finish();
-        else if (player) StepMita();
-        else waitClick = true;
+        if (Over) Finish();
+        else if (!player) waitClick = true;
     }
     [MethodImpl(NoInlining)] public void CanClick(bool value)
     {
@@ -252,12 +253,16 @@ public class Location18_TicTacToe : MonoBehaviour
     [MethodImpl(NoInlining)] public void MitaCheckRightStep() { }
     [MethodImpl(NoInlining)] public void Finish() { CanClick(false); eventFinish.Invoke(); }
     [MethodImpl(NoInlining)] public void DestroyGame() { destroyGame = true; CanClick(false); Destroy(gameObject); }
+    // The click the board waits for makes the free cells clickable; Mita answers the player's move (odd steps) in a frame of her own.
     [MethodImpl(NoInlining)] public void Update()
     {
+        if (waitClick && (Input.GetMouseButtonDown(0) || Input.GetKeyDown(KeyCode.Space) || Input.GetKeyDown(KeyCode.Return))) { waitClick = false; CanClick(true); }
+        else if (!destroyGame && step % 2 == 1 && !Over) StepMita();
         if (timeDialogueNext <= 0) return;
         timeDialogueNext -= Time.deltaTime;
         if (timeDialogueNext <= 0 && main) main.NextDialogue();
     }
+    bool Over => Winner() != 0 || Enumerable.Range(0, 9).All(i => Cell(i) != 0);
     int Winner() => lines.Select(l => Cell(l[0]) > 0 && Cell(l[0]) == Cell(l[1]) && Cell(l[1]) == Cell(l[2]) ? Cell(l[0]) : 0).FirstOrDefault(x => x != 0);
 }
 

@@ -116,12 +116,18 @@ sealed class Shell
         Say("loading " + scene);
     }
 
+    // What the object shows: its text, its sprite, or the glow of its material.
+    static string Shows(GameObject g) =>
+        g.GetComponent<UnityEngine.UI.Text>() is { } t && t ? $" text \"{Flat(t.text)}\"" :
+        g.GetComponent<UnityEngine.UI.Image>() is { } i && i && i.sprite is { } s && s ? " sprite " + s.name :
+        g.GetComponent<Renderer>() is { } r && r && r.material is { } m && m && m.GetColor("_EmissionColor") is var c ? string.Format(Invariant, " glow ({0:0.00}, {1:0.00}, {2:0.00})", c.r, c.g, c.b) : "";
+
     // Every object whose name is or begins with NAME, inactive ones too, with the states its animator plays.
     static void Find(string name)
     {
         var found = Object.FindObjectsOfType<GameObject>(true).Where(g => g.name.StartsWith(name, StringComparison.Ordinal))
             .Select(g => $"{g.name} at {Point(g.transform.position)} rotation {Point(g.transform.eulerAngles)} {(g.activeInHierarchy ? "active" : "inactive")}" +
-                (g.GetComponent<Animator>() is { } a && a ? " playing " + string.Join(", ", StandInPlayerLoop.AnimatorStates(a)) : "")).ToArray();
+                Shows(g) + (g.GetComponent<Animator>() is { } a && a ? " playing " + string.Join(", ", StandInPlayerLoop.AnimatorStates(a)) : "")).ToArray();
         Say(found.Length == 0 ? "not found: " + name : string.Join("\n", found));
     }
 }
