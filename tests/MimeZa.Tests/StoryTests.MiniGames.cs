@@ -81,6 +81,10 @@ public sealed partial class StoryTests
             guest.Send("move 18 0 0", "wait 1", "key E");
             await host.Until("find DoorLamp", o => !Glows(o));
             await guest.Until("find DoorLamp", o => !Glows(o));
+            // An idle lamp leaves the world as it is: the saved lamp holds the revision of its two presses, not one a frame.
+            host.Send("key F8", "click Players", "click Save shared checkpoint");
+            var save = Path.Combine(host.Config, "server", "saves", "MimeZa", "multiplayer", "default.json");
+            await Game.Until(() => File.Exists(save) && File.ReadAllText(save).Contains(@"Location17_DoorLamp[0]\u0022:\u00221|2|0|0|0|0|0|1|0\u0022"));
             await host.Status(s => s.GetProperty("AdapterStatus").GetString()!.Contains("Native minigames: 1 hammers, 1 lamps; 0 guard failures, 0 errors"));
         }
     }

@@ -144,8 +144,9 @@ public sealed class MiniGameAuthority : IDisposable
                     Actions.Add(new(4, Before));
             }
             // ShouldJournal decides from the action count and the phases before and after whether
-            // a frame is published. Updates where nothing changed are dropped here.
-            if (!MiniGamePolicy.ShouldJournal(Actions.Count, Phase, phase)) return;
+            // a frame is published. Updates where nothing changed are dropped here, with the
+            // revision the frame raised, so an idle minigame leaves the world unchanged.
+            if (!MiniGamePolicy.ShouldJournal(Actions.Count, Phase, phase)) { if (Hammer != null) Hammer.Revision--; else Lamp.Revision--; return; }
             var value = JsonSerializer.Serialize(new MiniGameFrame(Before, after, [.. Actions]));
             if (!MiniGamePolicy.TryFrame(value, Hammer != null, out _)) { Owner.errors++; return; }
             Owner.EventOccurred?.Invoke(Hammer?.Id ?? Lamp.Id, Hammer != null ? "HammerFrame" : "LampFrame", value);
