@@ -25,6 +25,7 @@ static partial class Scenes
         Transition();
         if (scene == Menu) { BuildMenu(); return; }
         if (story.Contains(scene)) BuildStory();
+        if (scene == "Chapter3") BuildMiniGames();
         if (scene == "Chapter5") Encounters();
     }
 
