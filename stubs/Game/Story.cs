@@ -35,14 +35,18 @@ public class Dialogue_3DText : MonoBehaviour
     }
 }
 
-// A cutscene on a PlayableDirector: Play starts it, and its stop raises eventStop.
+// A cutscene on a PlayableDirector: Play starts it, and its director's stop raises eventStop.
 public class Playable_Animation : MonoBehaviour
 {
     public Playable_Animation(IntPtr pointer) : base(pointer) { }
     public PlayableDirector scrpd { get => GetField<PlayableDirector>(); set => SetField(value); }
     public UnityEvent eventStart { get => GetField<UnityEvent>() ?? (eventStart = new()); set => SetField(value); }
     public UnityEvent eventStop { get => GetField<UnityEvent>() ?? (eventStop = new()); set => SetField(value); }
-    [MethodImpl(NoInlining)] public void Start() { if (!scrpd) scrpd = GetComponent<PlayableDirector>(); }
+    [MethodImpl(NoInlining)] public void Start()
+    {
+        if (!scrpd) scrpd = GetComponent<PlayableDirector>();
+        if (scrpd) scrpd.stopped += OnPlayableDirectorStopped;
+    }
     [MethodImpl(NoInlining)] public void Play()
     {
         if (scrpd) scrpd.Play();
@@ -51,7 +55,7 @@ public class Playable_Animation : MonoBehaviour
     [MethodImpl(NoInlining)] public void OnPlayableDirectorStopped(PlayableDirector director) => eventStop.Invoke();
 }
 
-// The phone quest dialogue: speakers' lines printed one at a time; each finished line raises its eventFinishText.
+// The phone quest dialogue: speakers' lines printed one at a time, advanced with Space; each finished line raises its eventFinishText.
 public class Location14_GameQuestPlayer : MonoBehaviour
 {
     public Location14_GameQuestPlayer(IntPtr pointer) : base(pointer) { }
@@ -64,6 +68,12 @@ public class Location14_GameQuestPlayer : MonoBehaviour
     public bool dialoguePrint { get => GetField<bool>(); set => SetField(value); }
     public bool waitQuest { get => GetField<bool>(); set => SetField(value); }
     public float timeDontClickSkip { get => GetField<float>(); set => SetField(value); }
+    // Space finishes the printing line, or goes on to the next, while the frame shows and nothing holds clicks back.
+    [MethodImpl(NoInlining)] public void Update()
+    {
+        if (componentDialogue && frameDialogue && frameDialogue.activeInHierarchy && Time.timeScale > 0f && timeDontClickSkip == 0f && !waitQuest
+            && Input.GetKeyDown(KeyCode.Space)) DialogueNext();
+    }
     Location14_Dialogue.Speaker Speaker => componentDialogue is { } d && d && d.dialogue is { } s && indexDialogueSpeaker >= 0 && indexDialogueSpeaker < s.Length ? s[indexDialogueSpeaker] : null;
     [MethodImpl(NoInlining)] public void DialoguePlay(Location14_Dialogue dialogue)
     {
