@@ -6,7 +6,7 @@ using UnityEngine.Events;
 
 namespace StandInHost;
 
-static class Scenes
+static partial class Scenes
 {
     public const string Menu = "SceneMenu", First = "Chapter1";
     static readonly string[] story = ["Chapter1", "Chapter2", "Chapter3", "Chapter4", "Chapter5"];
@@ -25,6 +25,7 @@ static class Scenes
         Transition();
         if (scene == Menu) { BuildMenu(); return; }
         if (story.Contains(scene)) BuildStory();
+        if (scene == "Chapter4") BuildPresentation();
     }
 
     static void Transition()

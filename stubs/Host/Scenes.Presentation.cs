@@ -1,0 +1,69 @@
+// Stands in for the scene data of Chapter4's story presentation: the phone quest dialogue, a dialogue line in the world and a cutscene, each started by a switch.
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.Playables;
+
+namespace StandInHost;
+
+static partial class Scenes
+{
+    // Each switch (key E within 2 m) starts one piece; the markers its events switch on and off show each step.
+    static void BuildPresentation()
+    {
+        // The phone plays a dialogue of two lines; each printed line and the dialogue's end light a marker.
+        var phone = new GameObject("Phone");
+        phone.transform.position = new(8, 1, 0);
+        var quest = phone.AddComponent<Location14_GameQuestPlayer>();
+        quest.frameDialogue = Child(phone.transform, "PhoneFrame").gameObject;
+        quest.frameDialogue.SetActive(false);
+        var dialogue = Child(phone.transform, "PhoneDialogue").gameObject.AddComponent<Location14_Dialogue>();
+        dialogue.main = quest;
+        dialogue.dialogue = new([new() { text = new([Line(Marker("PhoneLine1", new(8, 2, 0))), Line(Marker("PhoneLine2", new(8, 2.5f, 0)))]) }]);
+        Show(dialogue.eventFinish, Marker("PhoneEnd", new(8, 3, 0)), true);
+        Switch("PhoneSwitch", new(8, 0, 0), quest, nameof(Location14_GameQuestPlayer.DialoguePlay), PersistentListenerMode.Object, dialogue);
+
+        // The line finishes by its time or by a skip (Space): its print and its end light a marker each.
+        var line = Marker("WorldLine", new(11, 2, 0)).AddComponent<Dialogue_3DText>();
+        line.timeFinish = 8;
+        Show(line.eventFinishPrint, Marker("WorldLinePrinted", new(11, 2.5f, 0)), true);
+        Show(line.eventFinish, Marker("WorldLineDone", new(11, 3, 0)), true);
+        Switch("WorldLineSwitch", new(11, 0, 0), line.gameObject, nameof(GameObject.SetActive), PersistentListenerMode.Bool, true);
+
+        // The cutscene's timeline runs 3 s; its marker shows from its start to its stop.
+        var cutscene = new GameObject("Cutscene");
+        cutscene.transform.position = new(14, 2, 0);
+        var director = cutscene.AddComponent<PlayableDirector>();
+        director.playableAsset = new PlayableAsset { name = "CutsceneTimeline", duration = 3 };
+        var animation = cutscene.AddComponent<Playable_Animation>();
+        animation.scrpd = director;
+        var playing = Marker("CutscenePlaying", new(14, 3, 0));
+        Show(animation.eventStart, playing, true);
+        Show(animation.eventStop, playing, false);
+        Switch("CutsceneSwitch", new(14, 0, 0), animation, nameof(Playable_Animation.Play));
+    }
+
+    static GameObject Marker(string name, Vector3 at)
+    {
+        var marker = new GameObject(name);
+        marker.transform.position = at;
+        marker.SetActive(false);
+        return marker;
+    }
+
+    static void Show(UnityEvent e, GameObject marker, bool on) => StandInPlayerLoop.AddPersistentCall(e, marker, nameof(GameObject.SetActive), PersistentListenerMode.Bool, on);
+
+    static Location14_Dialogue.Line Line(GameObject marker)
+    {
+        var line = new Location14_Dialogue.Line();
+        Show(line.eventFinishText, marker, true);
+        return line;
+    }
+
+    static void Switch(string name, Vector3 at, UnityEngine.Object target, string method, PersistentListenerMode mode = PersistentListenerMode.Void, object? argument = null)
+    {
+        var button = new GameObject(name);
+        button.transform.position = at;
+        StandInPlayerLoop.AddPersistentCall(button.AddComponent<ObjectInteractive>().eventClick, target, method, mode, argument);
+    }
+}
