@@ -273,7 +273,11 @@ public sealed class StoryPresentation : IDisposable
                     // reported separately. The completion event already carries it.
                     if (!(e.Method == "FinishPrint" && e.Owner.dialogues.TryGetValue(e.Id, out var printed)
                         && printed.CoupledCompletion && StoryPresentationPolicy.CoupledPrint(printed.Finished, printed.EmittedGeneration, printed.Generation)))
+                    {
                         e.Owner.EventOccurred?.Invoke(e.Id, e.Method);
+                        // A print reported on its own is not carried again by its cycle's completion.
+                        if (e.Method == "FinishPrint" && e.Owner.dialogues.TryGetValue(e.Id, out var alone)) alone.CoupledCompletion = false;
+                    }
                     __state = NativeEventRegistry.EnterSemanticDispatch();
                 }
             }
@@ -585,10 +589,11 @@ public sealed class StoryPresentation : IDisposable
     }
     void BeforeCutscene(Playable_Animation native, string method)
     {
-        if (!host || replayDepth > 0) return;
+        if (replayDepth > 0) return;
         var c = cutscenes.Values.FirstOrDefault(x => x.Native && x.Native.GetInstanceID() == native.GetInstanceID());
         if (c == null) return;
-        // Each host Play starts a new generation, which is what tells guests to replay.
+        // Each host Play starts a new generation, which is what tells guests to replay. A guest's
+        // replayed Play starts it too, so Apply does not play the same cycle again.
         if (method == nameof(Playable_Animation.Play)) { c.Generation++; c.Started = true; c.Finished = false; c.Asset = AssetName(native); }
         else { c.Finished = true; c.CompletedGeneration = c.Generation; }
         if (GuestReplayScope.AllowsGuestReplay || NativeEventRegistry.IsDispatching) return;
