@@ -23,18 +23,22 @@ static partial class Scenes
         Show(dialogue.eventFinish, Marker("PhoneEnd", new(8, 3, 0)), true);
         Switch("PhoneSwitch", new(8, 0, 0), quest, nameof(Location14_GameQuestPlayer.DialoguePlay), PersistentListenerMode.Object, dialogue);
 
-        // The line finishes by its time or by a skip (Space): its print and its end light a marker each.
-        var line = Marker("WorldLine", new(11, 2, 0)).AddComponent<Dialogue_3DText>();
-        line.timeFinish = 8;
-        Show(line.eventFinishPrint, Marker("WorldLinePrinted", new(11, 2.5f, 0)), true);
-        Show(line.eventFinish, Marker("WorldLineDone", new(11, 3, 0)), true);
-        Switch("WorldLineSwitch", new(11, 0, 0), line.gameObject, nameof(GameObject.SetActive), PersistentListenerMode.Bool, true);
+        // Two lines, each finished by its time (8 s) or by a skip (Space): its print and its end light a marker each.
+        for (var n = 1; n <= 2; n++)
+        {
+            float z = (n - 1) * 4;
+            var line = Marker($"WorldLine{n}", new(11, 2, z)).AddComponent<Dialogue_3DText>();
+            line.timeFinish = 8;
+            Show(line.eventFinishPrint, Marker($"WorldLine{n}Printed", new(11, 2.5f, z)), true);
+            Show(line.eventFinish, Marker($"WorldLine{n}Done", new(11, 3, z)), true);
+            Switch($"WorldLine{n}Switch", new(11, 0, z), line.gameObject, nameof(GameObject.SetActive), PersistentListenerMode.Bool, true);
+        }
 
-        // The cutscene's timeline runs 3 s; its marker shows from its start to its stop.
+        // The cutscene's timeline runs 4 s; its marker shows from its start to its stop.
         var cutscene = new GameObject("Cutscene");
         cutscene.transform.position = new(14, 2, 0);
         var director = cutscene.AddComponent<PlayableDirector>();
-        director.playableAsset = new PlayableAsset { name = "CutsceneTimeline", duration = 3 };
+        director.playableAsset = new PlayableAsset { name = "CutsceneTimeline", duration = 4 };
         var animation = cutscene.AddComponent<Playable_Animation>();
         animation.scrpd = director;
         var playing = Marker("CutscenePlaying", new(14, 3, 0));
