@@ -26,6 +26,7 @@ static partial class Scenes
         if (scene == Menu) { BuildMenu(); return; }
         if (story.Contains(scene)) BuildStory();
         if (scene == "Chapter3") BuildMiniGames();
+        if (scene == "Chapter4") BuildPresentation();
         if (scene == "Chapter5") Encounters();
     }
 
