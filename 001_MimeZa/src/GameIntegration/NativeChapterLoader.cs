@@ -443,15 +443,15 @@ public sealed class NativeChapterLoader : IDisposable
     }
     /// <summary>
     /// This reports only on the host. It reads the edges between the pre-Update and post-Update
-    /// values. If loadFinish turns true while nextOnReadyProgress is on, that counts as an
-    /// automatic GoScene. If loadPause clears after the load has finished, that counts as
+    /// values. If loadFinish turns true while nextOnReadyProgress is on and no pause holds it, that
+    /// counts as an automatic GoScene. If loadPause clears after the load has finished, that counts as
     /// GoSceneAfterPause. The host therefore reports activations that never call the patched
     /// methods.
     /// </summary>
     static void NativeLoadUpdatePostfix(Scene_Load __instance, NativeLoadBefore __state)
     {
         if (active is not { disposed: false, host: true } || !__instance) return;
-        if (!__state.Finished && __instance.loadFinish && __instance.nextOnReadyProgress) active.ObserveLoad(__instance, nameof(Scene_Load.GoScene));
+        if (!__state.Finished && __instance.loadFinish && __instance.nextOnReadyProgress && !__instance.loadPause) active.ObserveLoad(__instance, nameof(Scene_Load.GoScene));
         if (__state.Pause && !__instance.loadPause && __instance.loadFinish) active.ObserveLoad(__instance, nameof(Scene_Load.GoSceneAfterPause));
     }
 
