@@ -1,4 +1,4 @@
-// Stands in for the game's core classes: the player, the world and its chapter loads, the menu, the saves and the globals.
+// Stands in for the game's core classes: the player and its interaction, the world and its chapter loads and save points, the menu and its buttons, the saves and the globals.
 using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
@@ -47,9 +47,18 @@ public class PlayerMove : MonoBehaviour
     public bool sit { get => GetField<bool>(); set => SetField(value); }
     public bool needRun { get => GetField<bool>(); set => SetField(value); }
     public bool animationRun { get => GetField<bool>(); set => SetField(value); }
+    const float Reach = 2f;
     public void Awake() => GlobalTag.player = gameObject;
-    // The host moves the player itself; these are the frame methods the input guard wraps.
-    [MethodImpl(NoInlining)] public void Update() { }
+    // The host moves the player itself; the player's own input is E, which clicks the nearest interactive
+    // object within reach unless interaction is blocked. These are the frame methods the input guard wraps.
+    [MethodImpl(NoInlining)] public void Update()
+    {
+        if (blockInteractive > 0 || !Input.GetKeyDown(KeyCode.E)) return;
+        var near = FindObjectsOfType<ObjectInteractive>().Where(i => i.active)
+            .Select(i => (Native: i, Distance: ((i.objectInteractive ? i.objectInteractive.transform.position : i.transform.position) - transform.position).sqrMagnitude))
+            .Where(x => x.Distance <= Reach * Reach).OrderBy(x => x.Distance).Select(x => x.Native).FirstOrDefault();
+        if (near) near!.Click();
+    }
     [MethodImpl(NoInlining)] public void FixedUpdate() { }
 }
 
@@ -100,9 +109,18 @@ public class Menu : MonoBehaviour
     }
 }
 
+// A menu button: drawn at its place on screen, a click on it raises eventClick; a disabled one is neither drawn nor clicked.
 public class ButtonMouseMenu : MonoBehaviour
 {
     public ButtonMouseMenu(IntPtr pointer) : base(pointer) { }
+    public string text { get => GetField(""); set => SetField(value); }
+    public Rect place { get => GetField<Rect>(); set => SetField(value); }
+    public UnityEvent eventClick { get => GetField<UnityEvent>() ?? (eventClick = new()); set => SetField(value); }
+    public void OnGUI()
+    {
+        GUI.Box(place, text, GUI.skin.button);
+        if (Input.GetMouseButtonDown(0) && place.Contains(new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y))) eventClick.Invoke();
+    }
 }
 
 public class BlackScreen : MonoBehaviour
@@ -134,6 +152,8 @@ public class Scene_Load : MonoBehaviour
         asyncLoad.allowSceneActivation = true;
         if (!string.IsNullOrEmpty(nameSceneUnload)) SceneManager.UnloadSceneAsync(nameSceneUnload);
     }
+    // A save point: the Continue entry names this scene on its first line and the checkpoint marker (the menu case's) on its fifth.
+    [MethodImpl(NoInlining)] public void SaveGame(string marker) => GlobalAM.SaveData("Continue", string.Join("\n", gameObject.scene.name, "", "", "", marker));
     [MethodImpl(NoInlining)] public void GoSceneAfterPause()
     {
         loadPause = false;

@@ -35,10 +35,9 @@ public class ObjectDoor : MonoBehaviour
     }
 }
 
-// Clicking raises eventClick; the player clicks with E when within reach of it.
+// Clicking raises eventClick; the player clicks it (PlayerMove.Update).
 public class ObjectInteractive : MonoBehaviour
 {
-    const float Reach = 2f;
     public ObjectInteractive(IntPtr pointer) : base(pointer) { }
     public bool active { get => GetField(true); set => SetField(value); }
     public GameObject objectInteractive { get => GetField<GameObject>(); set => SetField(value); }
@@ -53,13 +52,6 @@ public class ObjectInteractive : MonoBehaviour
         if (destroyObjectInteractive && objectInteractive) Destroy(objectInteractive);
         if (deactiveObject) gameObject.SetActive(false);
         if (destroyComponent) Destroy(this);
-    }
-    [MethodImpl(NoInlining)] public void Update()
-    {
-        var player = GlobalTag.player;
-        if (!active || !player || !Input.GetKeyDown(KeyCode.E)) return;
-        var at = objectInteractive ? objectInteractive.transform.position : transform.position;
-        if ((at - player.transform.position).sqrMagnitude <= Reach * Reach) Click();
     }
 }
 

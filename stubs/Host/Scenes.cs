@@ -6,7 +6,7 @@ using UnityEngine.Events;
 
 namespace StandInHost;
 
-static class Scenes
+static partial class Scenes
 {
     public const string Menu = "SceneMenu", First = "Chapter1";
     static readonly string[] story = ["Chapter1", "Chapter2", "Chapter3", "Chapter4", "Chapter5"];
@@ -23,8 +23,8 @@ static class Scenes
     static void Build(string scene)
     {
         Transition();
-        if (scene == Menu) { BuildMenu(); return; }
-        if (story.Contains(scene)) BuildStory();
+        if (scene == Menu) { BuildMenu(); MenuButton(); return; }
+        if (story.Contains(scene)) { BuildStory(); Ways(scene); }
     }
 
     static void Transition()

@@ -12,7 +12,8 @@ public sealed partial class StoryTests
         using var guest = Game.Start(Game.NewFolder());
         await Join(host, guest);
         // The guest's press goes to the host as a request; its lamp lights from the event that comes back.
-        guest.Send("move -1 0 1.5", "key E");
+        // The co-op menu holds the player's input while it is open.
+        guest.Send("key F8", "move -1 0 1.5", "key E");
         await host.Until("find Lamp", Lit);
         await guest.Until("find Lamp", Lit);
         await guest.Status(s => s.GetProperty("StoryEventStatus").GetString()!.EndsWith("All story actions accepted") && s.GetProperty("PendingEvents").GetInt32() == 0);
@@ -20,7 +21,7 @@ public sealed partial class StoryTests
         // In a fresh scene on both, the host presses it.
         guest.Send("scene Chapter2");
         await guest.Until("find Lamp", o => !Lit(o));
-        host.Send("scene Chapter2", "move -1 0 1.5", "key E");
+        host.Send("scene Chapter2", "key F8", "move -1 0 1.5", "key E");
         await host.Until("find Lamp", Lit);
         await guest.Until("find Lamp", Lit);
     }

@@ -1,0 +1,85 @@
+// Stands in for the scene data of the ways through the story: each story scene's exit and save point, Chapter2's
+// background load, Chapter1's trigger zone and timed event, and the menu scene's button.
+using UnityEngine;
+using UnityEngine.Events;
+using Object = UnityEngine.Object;
+
+namespace StandInHost;
+
+static partial class Scenes
+{
+    // A story scene's own content at x <= -4: its exit to the next chapter (at -4, 0, -2) and a save point (at -4, 0, 1).
+    static void Ways(string scene)
+    {
+        var black = Object.FindObjectOfType<BlackScreen>()!;
+        Switch("Exit", new(-4, 0, -2), black, nameof(BlackScreen.NextLevel), PersistentListenerMode.String, story[(Array.IndexOf(story, scene) + 1) % story.Length]);
+        var save = Switch("SavePoint", new(-4, 0, 1), null, "", PersistentListenerMode.Void, null);
+        StandInPlayerLoop.AddPersistentCall(save.eventClick, save.gameObject.AddComponent<Scene_Load>(), nameof(Scene_Load.SaveGame), PersistentListenerMode.String, scene + "Lamp");
+        if (scene == "Chapter1") { Zone(); Timer(); }
+        if (scene == "Chapter2") Preload();
+    }
+
+    // Chapter1 loads in the background from one switch (at -4, 0, 4), held by its pause, and goes from another (at -4, 0, 7).
+    static void Preload()
+    {
+        var load = new GameObject("SceneLoad").AddComponent<Scene_Load>();
+        load.transform.position = new(-6, 0, 7);
+        load.nameSceneLoad = "Chapter1";
+        load.nextOnReadyProgress = true;
+        load.loadPause = true;
+        Switch("Preload", new(-4, 0, 4), load, nameof(Scene_Load.StartLoad), PersistentListenerMode.Void, null);
+        Switch("Portal", new(-4, 0, 7), load, nameof(Scene_Load.GoSceneAfterPause), PersistentListenerMode.Void, null);
+    }
+
+    // A zone 2 m wide around (-8, 0, 0) whose target is the player: entering shows ZoneMarker, leaving hides it.
+    static void Zone()
+    {
+        var marker = Marker("ZoneMarker", new(-8, 3, 0));
+        var zone = new GameObject("Zone");
+        zone.transform.position = new(-8, 0, 0);
+        var box = zone.AddComponent<BoxCollider>();
+        box.size = new(2, 4, 2);
+        box.isTrigger = true;
+        var trigger = zone.AddComponent<Trigger_Event>();
+        trigger.objectTarget = GlobalTag.player;
+        StandInPlayerLoop.AddPersistentCall(trigger.eventEnter, marker, nameof(GameObject.SetActive), PersistentListenerMode.Bool, true);
+        StandInPlayerLoop.AddPersistentCall(trigger.eventExit, marker, nameof(GameObject.SetActive), PersistentListenerMode.Bool, false);
+    }
+
+    // A switch (at -4, 0, -5) starts a 2 s timer that then shows TimerMarker.
+    static void Timer()
+    {
+        var timer = new GameObject("Timer").AddComponent<Time_SimpleEvent>();
+        timer.transform.position = new(-6, 0, -5);
+        timer.time = 2;
+        StandInPlayerLoop.AddPersistentCall(timer._event, Marker("TimerMarker", new(-6, 3, -5)), nameof(GameObject.SetActive), PersistentListenerMode.Bool, true);
+        Switch("TimerSwitch", new(-4, 0, -5), timer, nameof(Time_SimpleEvent.StartTime), PersistentListenerMode.Void, null);
+    }
+
+    // The menu's "Play" button starts the first chapter.
+    static void MenuButton()
+    {
+        var button = new GameObject("ButtonPlay").AddComponent<ButtonMouseMenu>();
+        button.text = "Play";
+        button.place = new(40, 900, 240, 60);
+        StandInPlayerLoop.AddPersistentCall(button.eventClick, Object.FindObjectOfType<BlackScreen>(), nameof(BlackScreen.NextLevel), PersistentListenerMode.String, First);
+    }
+
+    static ObjectInteractive Switch(string name, Vector3 at, Object? target, string method, PersistentListenerMode mode, object? argument)
+    {
+        var button = new GameObject(name);
+        button.transform.position = at;
+        var click = button.AddComponent<ObjectInteractive>();
+        if (target is not null) StandInPlayerLoop.AddPersistentCall(click.eventClick, target, method, mode, argument);
+        return click;
+    }
+
+    static GameObject Marker(string name, Vector3 at)
+    {
+        var marker = new GameObject(name);
+        marker.transform.position = at;
+        marker.AddComponent<MeshRenderer>();
+        marker.SetActive(false);
+        return marker;
+    }
+}
