@@ -56,11 +56,11 @@ static partial class Scenes
         Switch("TimerSwitch", new(-4, 0, -5), timer, nameof(Time_SimpleEvent.StartTime), PersistentListenerMode.Void, null);
     }
 
-    // The menu's "Play" button starts the first chapter.
+    // The menu's "New game" button starts the first chapter.
     static void MenuButton()
     {
         var button = new GameObject("ButtonPlay").AddComponent<ButtonMouseMenu>();
-        button.text = "Play";
+        button.text = "New game";
         button.place = new(40, 900, 240, 60);
         StandInPlayerLoop.AddPersistentCall(button.eventClick, Object.FindObjectOfType<BlackScreen>(), nameof(BlackScreen.NextLevel), PersistentListenerMode.String, First);
     }

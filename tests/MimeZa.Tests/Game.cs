@@ -16,6 +16,7 @@ internal sealed class Game : IDisposable
     int mark;
     public string Folder { get; }
     public string Config => Path.Combine(Folder, "BepInEx", "config", "MimeZa");
+    public string Output { get { lock (output) return output.ToString(); } }
 
     Game(string folder)
     {
