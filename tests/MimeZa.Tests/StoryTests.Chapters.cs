@@ -47,8 +47,13 @@ public sealed partial class StoryTests
         await Game.Until(() => File.Exists(save) && File.ReadAllText(save).Contains("Chapter2Lamp"));
 
         using var guest = Game.Start(Game.NewFolder());
-        host.Send("click Host");
-        await Join(host, guest);
+        host.Send("click Host", "click Copy private join details");
+        var details = await host.Screen();
+        guest.Send("click Join");
+        await guest.Field("Port", Game.Value(details, "Port"));
+        await guest.Field("Server SHA-256 fingerprint", Game.Value(details, "Fingerprint"));
+        await guest.Field("Session password", Game.Value(details, "Password"));
+        guest.Send("click Join Game");
         // Checkpoint 1 starts the player beside the lamp.
         await guest.Until("find Player", o => o.Contains("Player at (-1.00, 0.00, 2.00)"));
         var joined = Path.Combine(guest.Folder, "persistent", "MimeZa", "multiplayer", "native");
@@ -67,8 +72,8 @@ public sealed partial class StoryTests
         await guest.Until("find ZoneMarker", Shown);
         host.Send("move -8 0 0");
         await guest.Until("find PrinoTia_Remote", o => o.Contains("at (-8.00, 0.00, 0.00)"));
-        guest.Send("move 0 0 0");
-        await host.Until("find PrinoTia_Remote", o => o.Contains("at (0.00, 0.00, 0.00)"));
+        guest.Send("move 1 0 4");
+        await host.Until("find PrinoTia_Remote", o => o.Contains("at (1.00, 0.00, 4.00)"));
         Assert.True(Shown(await host.Until("find ZoneMarker", o => o.Contains("ZoneMarker at"))));
         Assert.True(Shown(await guest.Until("find ZoneMarker", o => o.Contains("ZoneMarker at"))));
         host.Send("move 0 0 0");
