@@ -11,7 +11,7 @@ static partial class Scenes
 {
     static RuntimeAnimatorController? encounterMita, maneken;
 
-    static void Encounters()
+    static void BuildEncounters()
     {
         var player = GlobalTag.player;
         var root = new GameObject("EncounterMita");

@@ -23,11 +23,11 @@ static partial class Scenes
     static void Build(string scene)
     {
         Transition();
-        if (scene == Menu) { BuildMenu(); return; }
-        if (story.Contains(scene)) BuildStory();
+        if (scene == Menu) { BuildMenu(); MenuButton(); return; }
+        if (story.Contains(scene)) { BuildStory(); Ways(scene); }
         if (scene == "Chapter3") BuildMiniGames();
         if (scene == "Chapter4") BuildPresentation();
-        if (scene == "Chapter5") Encounters();
+        if (scene == "Chapter5") BuildEncounters();
     }
 
     static void Transition()
