@@ -13,7 +13,7 @@ static partial class Scenes
     {
         var black = Object.FindObjectOfType<BlackScreen>()!;
         Switch("Exit", new(-4, 0, -2), black, nameof(BlackScreen.NextLevel), PersistentListenerMode.String, story[(Array.IndexOf(story, scene) + 1) % story.Length]);
-        var save = Switch("SavePoint", new(-4, 0, 1), null, "", PersistentListenerMode.Void, null);
+        var save = Switch("SavePoint", new(-4, 0, 1), null, "");
         StandInPlayerLoop.AddPersistentCall(save.eventClick, save.gameObject.AddComponent<Scene_Load>(), nameof(Scene_Load.SaveGame), PersistentListenerMode.String, scene + "Lamp");
         if (scene == "Chapter1") { Zone(); Timer(); }
         if (scene == "Chapter2") Preload();
@@ -27,21 +27,15 @@ static partial class Scenes
         load.nameSceneLoad = "Chapter1";
         load.nextOnReadyProgress = true;
         load.loadPause = true;
-        Switch("Preload", new(-4, 0, 4), load, nameof(Scene_Load.StartLoad), PersistentListenerMode.Void, null);
-        Switch("Portal", new(-4, 0, 7), load, nameof(Scene_Load.GoSceneAfterPause), PersistentListenerMode.Void, null);
+        Switch("Preload", new(-4, 0, 4), load, nameof(Scene_Load.StartLoad));
+        Switch("Portal", new(-4, 0, 7), load, nameof(Scene_Load.GoSceneAfterPause));
     }
 
     // A zone 2 m wide around (-8, 0, 0) whose target is the player: entering shows ZoneMarker, leaving hides it.
     static void Zone()
     {
         var marker = Marker("ZoneMarker", new(-8, 3, 0));
-        var zone = new GameObject("Zone");
-        zone.transform.position = new(-8, 0, 0);
-        var box = zone.AddComponent<BoxCollider>();
-        box.size = new(2, 4, 2);
-        box.isTrigger = true;
-        var trigger = zone.AddComponent<Trigger_Event>();
-        trigger.objectTarget = GlobalTag.player;
+        var trigger = Zone("Zone", new(-8, 0, 0), new(2, 4, 2), GlobalTag.player);
         StandInPlayerLoop.AddPersistentCall(trigger.eventEnter, marker, nameof(GameObject.SetActive), PersistentListenerMode.Bool, true);
         StandInPlayerLoop.AddPersistentCall(trigger.eventExit, marker, nameof(GameObject.SetActive), PersistentListenerMode.Bool, false);
     }
@@ -53,7 +47,7 @@ static partial class Scenes
         timer.transform.position = new(-6, 0, -5);
         timer.time = 2;
         StandInPlayerLoop.AddPersistentCall(timer._event, Marker("TimerMarker", new(-6, 3, -5)), nameof(GameObject.SetActive), PersistentListenerMode.Bool, true);
-        Switch("TimerSwitch", new(-4, 0, -5), timer, nameof(Time_SimpleEvent.StartTime), PersistentListenerMode.Void, null);
+        Switch("TimerSwitch", new(-4, 0, -5), timer, nameof(Time_SimpleEvent.StartTime));
     }
 
     // The menu's "New game" button starts the first chapter.
@@ -63,23 +57,5 @@ static partial class Scenes
         button.text = "New game";
         button.place = new(40, 900, 240, 60);
         StandInPlayerLoop.AddPersistentCall(button.eventClick, Object.FindObjectOfType<BlackScreen>(), nameof(BlackScreen.NextLevel), PersistentListenerMode.String, First);
-    }
-
-    static ObjectInteractive Switch(string name, Vector3 at, Object? target, string method, PersistentListenerMode mode, object? argument)
-    {
-        var button = new GameObject(name);
-        button.transform.position = at;
-        var click = button.AddComponent<ObjectInteractive>();
-        if (target is not null) StandInPlayerLoop.AddPersistentCall(click.eventClick, target, method, mode, argument);
-        return click;
-    }
-
-    static GameObject Marker(string name, Vector3 at)
-    {
-        var marker = new GameObject(name);
-        marker.transform.position = at;
-        marker.AddComponent<MeshRenderer>();
-        marker.SetActive(false);
-        return marker;
     }
 }

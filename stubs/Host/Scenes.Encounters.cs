@@ -76,25 +76,6 @@ static partial class Scenes
         StandInPlayerLoop.AddPersistentCall(Zone("ManekenReach", new(12, 0, 10), new(3, 2, 3), player).eventEnter, mob, nameof(Mob_Maneken.StartKillPlayer));
     }
 
-    static void Switch(string name, Vector3 at, Object target, string method)
-    {
-        var button = new GameObject(name);
-        button.transform.position = at;
-        StandInPlayerLoop.AddPersistentCall(button.AddComponent<ObjectInteractive>().eventClick, target, method);
-    }
-
-    static Trigger_Event Zone(string name, Vector3 at, Vector3 size, GameObject player)
-    {
-        var zone = new GameObject(name);
-        zone.transform.position = at;
-        var box = zone.AddComponent<BoxCollider>();
-        box.isTrigger = true;
-        box.size = size;
-        var trigger = zone.AddComponent<Trigger_Event>();
-        trigger.objectTarget = player;
-        return trigger;
-    }
-
     // A timeline of one step: wait, then call method on target (with clip as its argument, if any).
     static Time_Events Timeline(GameObject parent, string name, float wait, AnimationClip? length, Object target, string method, AnimationClip? argument)
     {

@@ -75,19 +75,7 @@ static partial class Scenes
     }
 
     // A marker object, off until the event's scene-data call switches it on.
-    static void Show(UnityEvent e, string marker)
-    {
-        var target = new GameObject(marker);
-        target.SetActive(false);
-        StandInPlayerLoop.AddPersistentCall(e, target, nameof(GameObject.SetActive), PersistentListenerMode.Bool, true);
-    }
-
-    static void Switch(string name, Vector3 at, UnityEngine.Object target, string method)
-    {
-        var button = new GameObject(name);
-        button.transform.position = at;
-        StandInPlayerLoop.AddPersistentCall(button.AddComponent<ObjectInteractive>().eventClick, target, method);
-    }
+    static void Show(UnityEvent e, string marker) => Show(e, Marker(marker, default), true);
 
     static T Part<T>(Component parent, string name, bool active) where T : Component
     {

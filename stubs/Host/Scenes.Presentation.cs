@@ -47,14 +47,6 @@ static partial class Scenes
         Switch("CutsceneSwitch", new(14, 0, 0), animation, nameof(Playable_Animation.Play));
     }
 
-    static GameObject Marker(string name, Vector3 at)
-    {
-        var marker = new GameObject(name);
-        marker.transform.position = at;
-        marker.SetActive(false);
-        return marker;
-    }
-
     static void Show(UnityEvent e, GameObject marker, bool on) => StandInPlayerLoop.AddPersistentCall(e, marker, nameof(GameObject.SetActive), PersistentListenerMode.Bool, on);
 
     static Location14_Dialogue.Line Line(GameObject marker)
@@ -62,12 +54,5 @@ static partial class Scenes
         var line = new Location14_Dialogue.Line();
         Show(line.eventFinishText, marker, true);
         return line;
-    }
-
-    static void Switch(string name, Vector3 at, UnityEngine.Object target, string method, PersistentListenerMode mode = PersistentListenerMode.Void, object? argument = null)
-    {
-        var button = new GameObject(name);
-        button.transform.position = at;
-        StandInPlayerLoop.AddPersistentCall(button.AddComponent<ObjectInteractive>().eventClick, target, method, mode, argument);
     }
 }

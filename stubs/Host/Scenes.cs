@@ -3,6 +3,7 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Events;
+using Object = UnityEngine.Object;
 
 namespace StandInHost;
 
@@ -105,6 +106,36 @@ static partial class Scenes
         move.animPerson.avatar = new Avatar { name = "PlayerAvatar" };
         move.animPerson.runtimeAnimatorController = rig ??= RigController();
         return move;
+    }
+
+    static ObjectInteractive Switch(string name, Vector3 at, Object? target, string method, PersistentListenerMode mode = PersistentListenerMode.Void, object? argument = null)
+    {
+        var button = new GameObject(name);
+        button.transform.position = at;
+        var click = button.AddComponent<ObjectInteractive>();
+        if (target is not null) StandInPlayerLoop.AddPersistentCall(click.eventClick, target, method, mode, argument);
+        return click;
+    }
+
+    static GameObject Marker(string name, Vector3 at)
+    {
+        var marker = new GameObject(name);
+        marker.transform.position = at;
+        marker.AddComponent<MeshRenderer>();
+        marker.SetActive(false);
+        return marker;
+    }
+
+    static Trigger_Event Zone(string name, Vector3 at, Vector3 size, GameObject player)
+    {
+        var zone = new GameObject(name);
+        zone.transform.position = at;
+        var box = zone.AddComponent<BoxCollider>();
+        box.isTrigger = true;
+        box.size = size;
+        var trigger = zone.AddComponent<Trigger_Event>();
+        trigger.objectTarget = player;
+        return trigger;
     }
 
     static Transform Child(Transform parent, string name)
