@@ -47,13 +47,8 @@ public sealed partial class StoryTests
         await Game.Until(() => File.Exists(save) && File.ReadAllText(save).Contains("Chapter2Lamp"));
 
         using var guest = Game.Start(Game.NewFolder());
-        host.Send("click Host", "click Copy private join details");
-        var details = await host.Screen();
-        guest.Send("click Join");
-        await guest.Field("Port", Game.Value(details, "Port"));
-        await guest.Field("Server SHA-256 fingerprint", Game.Value(details, "Fingerprint"));
-        await guest.Field("Session password", Game.Value(details, "Password"));
-        guest.Send("click Join Game");
+        host.Send("click Host");
+        await Admit(host, guest);
         // Checkpoint 1 starts the player beside the lamp.
         await guest.Until("find Player", o => o.Contains("Player at (-1.00, 0.00, 2.00)"));
         var joined = Path.Combine(guest.Folder, "persistent", "MimeZa", "multiplayer", "native");
@@ -113,5 +108,5 @@ public sealed partial class StoryTests
         await game.Until("find Player", o => o.Contains("Player at"));
     }
 
-    static bool Shown(string found) => System.Text.RegularExpressions.Regex.IsMatch(found, @"Marker at .* active$", System.Text.RegularExpressions.RegexOptions.Multiline);
+    static bool Shown(string found) => Active(found, "ZoneMarker") || Active(found, "TimerMarker");
 }

@@ -8,102 +8,84 @@ public sealed partial class StoryTests
     [Fact]
     public async Task The_host_starts_the_novella_and_the_guests_space_prints_and_advances_it_on_both()
     {
-        var (host, guest) = await Chapter3();
-        using (host) using (guest)
+        using var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort() });
+        using var guest = Game.Start(Game.NewFolder());
+        await InScene(host, guest, "Chapter3", "NovellaSwitch");
+        host.Send("move 8 0 0", "key E");
+        foreach (var marker in new[] { "NovellaShown1", "NovellaPrinted1", "NovellaShown2", "NovellaPrinted2", "NovellaEnd" })
         {
-            host.Send("move 8 0 0", "key E");
-            foreach (var marker in new[] { "NovellaShown1", "NovellaPrinted1", "NovellaShown2", "NovellaPrinted2", "NovellaEnd" })
-            {
-                // Each Space goes to the host as a request once the guest shows the step before it.
-                if (marker != "NovellaShown1") guest.Send("key Space");
-                await host.Until("find " + marker, o => On(o, marker));
-                await guest.Until("find " + marker, o => On(o, marker));
-            }
-            await guest.Status(s => s.GetProperty("PendingEvents").GetInt32() == 0 && s.GetProperty("StoryEventStatus").GetString()!.EndsWith("All story actions accepted"));
-            await host.Status(s => s.GetProperty("AdapterStatus").GetString()!.Contains("Novella: 2 controls, 1 dialogues; 0 guard failures, 0 errors"));
+            // Each Space goes to the host as a request once the guest shows the step before it.
+            if (marker != "NovellaShown1") guest.Send("key Space");
+            await host.Until("find " + marker, o => Active(o, marker));
+            await guest.Until("find " + marker, o => Active(o, marker));
         }
+        await guest.Status(s => s.GetProperty("PendingEvents").GetInt32() == 0 && s.GetProperty("StoryEventStatus").GetString()!.EndsWith("All story actions accepted"));
+        await host.Status(s => s.GetProperty("AdapterStatus").GetString()!.Contains("Novella: 2 controls, 1 dialogues; 0 guard failures, 0 errors"));
     }
 
     [Fact]
     public async Task Board_moves_from_either_side_and_Mitas_replies_show_on_both_until_the_game_ends()
     {
-        var (host, guest) = await Chapter3();
-        using (host) using (guest)
+        using var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort() });
+        using var guest = Game.Start(Game.NewFolder());
+        await InScene(host, guest, "Chapter3", "NovellaSwitch");
+        // A click (Space) makes the cells clickable; the host takes the centre and Mita answers.
+        host.Send("key Space", "move 10.5 0 5.5", "key E");
+        var board = await guest.Until("find Board", o => Active(o, "BoardMarkPlayer4") && Marks(o, "Mita") == 1);
+        await host.Until("find Board", o => Active(o, "BoardMarkPlayer4") && Marks(o, "Mita") == 1);
+        // The guest plays on, each move asked of the host, until the game ends.
+        while (!Active(board, "BoardEnd"))
         {
-            // A click (Space) makes the cells clickable; the host takes the centre and Mita answers.
-            host.Send("key Space", "move 10.5 0 5.5", "key E");
-            var board = await guest.Until("find Board", o => On(o, "BoardMarkPlayer4") && Marks(o, "Mita") == 1);
-            await host.Until("find Board", o => On(o, "BoardMarkPlayer4") && Marks(o, "Mita") == 1);
-            // The guest plays on, each move asked of the host, until the game ends.
-            while (!On(board, "BoardEnd"))
-            {
-                var free = Enumerable.Range(0, 9).First(i => !On(board, "BoardMarkPlayer" + i) && !On(board, "BoardMarkMita" + i));
-                var moves = Marks(board, "Player") + 1;
-                guest.Send("key Space", $"move {8 + 2.5 * (free % 3)} 0 {3 + 2.5 * (free / 3)}", "wait 1", "key E");
-                board = await guest.Until("find Board", o => On(o, "BoardMarkPlayer" + free) && (On(o, "BoardEnd") || Marks(o, "Mita") == moves));
-            }
-            var end = await host.Until("find Board", o => On(o, "BoardEnd"));
-            Assert.Equal(Marks(board, "Player") + Marks(board, "Mita"), Marks(end, "Player") + Marks(end, "Mita"));
+            var free = Enumerable.Range(0, 9).First(i => !Active(board, "BoardMarkPlayer" + i) && !Active(board, "BoardMarkMita" + i));
+            var moves = Marks(board, "Player") + 1;
+            guest.Send("key Space", $"move {8 + 2.5 * (free % 3)} 0 {3 + 2.5 * (free / 3)}", "wait 1", "key E");
+            board = await guest.Until("find Board", o => Active(o, "BoardMarkPlayer" + free) && (Active(o, "BoardEnd") || Marks(o, "Mita") == moves));
         }
+        var end = await host.Until("find Board", o => Active(o, "BoardEnd"));
+        Assert.Equal(Marks(board, "Player") + Marks(board, "Mita"), Marks(end, "Player") + Marks(end, "Mita"));
     }
 
     [Fact]
     public async Task A_hammer_round_counts_down_on_both_each_press_costs_the_right_heart_and_a_second_round_plays()
     {
-        var (host, guest) = await Chapter3();
-        using (host) using (guest)
-        {
-            // The host starts the round and presses before "go": the player's heart breaks.
-            host.Send("move 10.5 0 0", "key E", "move 13 0 0", "key E");
-            await guest.Until("find Hammer", o => On(o, "HammerSad") && o.Contains("HammerHeartPlayer2 at") && Broken(o, "Player2"));
-            await guest.Until("find HammerTimer", o => o.Contains("active text \"1\""));
-            // After "go" the guest's press breaks Mita's heart.
-            await guest.Until("find HammerCan", o => On(o, "HammerCan "));
-            guest.Send("move 13 0 0", "wait 1", "key E");
-            await host.Until("find Hammer", o => On(o, "HammerSmile") && Broken(o, "Mita2"));
-            await guest.Until("find Hammer", o => On(o, "HammerSmile") && Broken(o, "Mita2"));
-            // A second round: faces hidden again, and the host's press after "go" breaks another of Mita's hearts.
-            host.Send("move 10.5 0 0", "key E");
-            await guest.Until("find Hammer", o => !On(o, "HammerSmile") && On(o, "HammerCan "));
-            host.Send("move 13 0 0", "key E");
-            await guest.Until("find Hammer", o => On(o, "HammerSmile") && Broken(o, "Mita1") && !Broken(o, "Player1"));
-        }
+        using var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort() });
+        using var guest = Game.Start(Game.NewFolder());
+        await InScene(host, guest, "Chapter3", "NovellaSwitch");
+        // The host starts the round and presses before "go": the player's heart breaks.
+        host.Send("move 10.5 0 0", "key E", "move 13 0 0", "key E");
+        await guest.Until("find Hammer", o => Active(o, "HammerSad") && o.Contains("HammerHeartPlayer2 at") && Broken(o, "Player2"));
+        await guest.Until("find HammerTimer", o => o.Contains("active text \"1\""));
+        // After "go" the guest's press breaks Mita's heart.
+        await guest.Until("find HammerCan", o => Active(o, "HammerCan"));
+        guest.Send("move 13 0 0", "wait 1", "key E");
+        await host.Until("find Hammer", o => Active(o, "HammerSmile") && Broken(o, "Mita2"));
+        await guest.Until("find Hammer", o => Active(o, "HammerSmile") && Broken(o, "Mita2"));
+        // A second round: faces hidden again, and the host's press after "go" breaks another of Mita's hearts.
+        host.Send("move 10.5 0 0", "key E");
+        await guest.Until("find Hammer", o => !Active(o, "HammerSmile") && Active(o, "HammerCan"));
+        host.Send("move 13 0 0", "key E");
+        await guest.Until("find Hammer", o => Active(o, "HammerSmile") && Broken(o, "Mita1") && !Broken(o, "Player1"));
     }
 
     [Fact]
     public async Task Each_door_lamp_switch_pressed_on_either_side_turns_the_lamp_on_both()
     {
-        var (host, guest) = await Chapter3();
-        using (host) using (guest)
-        {
-            host.Send("move 15.5 0 0", "key E");
-            await guest.Until("find DoorLamp", o => Glows(o));
-            guest.Send("move 18 0 0", "wait 1", "key E");
-            await host.Until("find DoorLamp", o => !Glows(o));
-            await guest.Until("find DoorLamp", o => !Glows(o));
-            // An idle lamp leaves the world as it is: the saved lamp holds the revision of its two presses, not one a frame.
-            host.Send("key F8", "click Players", "click Save shared checkpoint");
-            var save = Path.Combine(host.Config, "server", "saves", "MimeZa", "multiplayer", "default.json");
-            await Game.Until(() => File.Exists(save) && File.ReadAllText(save).Contains(@"Location17_DoorLamp[0]\u0022:\u00221|2|0|0|0|0|0|1|0\u0022"));
-            await host.Status(s => s.GetProperty("AdapterStatus").GetString()!.Contains("Native minigames: 1 hammers, 1 lamps; 0 guard failures, 0 errors"));
-        }
+        using var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort() });
+        using var guest = Game.Start(Game.NewFolder());
+        await InScene(host, guest, "Chapter3", "NovellaSwitch");
+        host.Send("move 15.5 0 0", "key E");
+        await guest.Until("find DoorLamp", o => Glows(o));
+        guest.Send("move 18 0 0", "wait 1", "key E");
+        await host.Until("find DoorLamp", o => !Glows(o));
+        await guest.Until("find DoorLamp", o => !Glows(o));
+        // An idle lamp leaves the world as it is: the saved lamp holds the revision of its two presses, not one a frame.
+        host.Send("key F8", "click Players", "click Save shared checkpoint");
+        var save = Path.Combine(host.Config, "server", "saves", "MimeZa", "multiplayer", "default.json");
+        await Game.Until(() => File.Exists(save) && File.ReadAllText(save).Contains(@"Location17_DoorLamp[0]\u0022:\u00221|2|0|0|0|0|0|1|0\u0022"));
+        await host.Status(s => s.GetProperty("AdapterStatus").GetString()!.Contains("Native minigames: 1 hammers, 1 lamps; 0 guard failures, 0 errors"));
     }
 
-    static bool On(string found, string name) => Regex.IsMatch(found, "^" + name + @".* active\b", RegexOptions.Multiline);
     static int Marks(string found, string side) => Regex.Matches(found, "^BoardMark" + side + @"\d at .* active\b", RegexOptions.Multiline).Count;
     static bool Broken(string found, string heart) => Regex.IsMatch(found, "^HammerHeart" + heart + @" at .* sprite HeartBroke$", RegexOptions.Multiline);
     static bool Glows(string found) => Regex.IsMatch(found, @"^DoorLamp at .* glow \(1\.00, 1\.00, 1\.00\)$", RegexOptions.Multiline);
-
-    // Host and guest joined, both in Chapter3 with the co-op menu closed.
-    static async Task<(Game, Game)> Chapter3()
-    {
-        var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort() });
-        var guest = Game.Start(Game.NewFolder());
-        await Join(host, guest);
-        guest.Send("scene Chapter3", "key F8");
-        await guest.Until("find NovellaSwitch", o => o.Contains("NovellaSwitch at"));
-        host.Send("scene Chapter3", "key F8");
-        await host.Until("find NovellaSwitch", o => o.Contains("NovellaSwitch at"));
-        return (host, guest);
-    }
 }

@@ -1,5 +1,3 @@
-using System.Text.RegularExpressions;
-
 namespace MimeZa.Tests;
 
 // Chapter4's story presentation, run by a host and a guest process: the phone quest dialogue, a dialogue line in the world and a cutscene.
@@ -10,18 +8,18 @@ public sealed partial class StoryTests
     {
         using var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort() });
         using var guest = Game.Start(Game.NewFolder());
-        await InChapter4(host, guest);
+        await InScene(host, guest, "Chapter4", "PhoneSwitch");
         host.Send("move 8 0 1", "key E");
-        await guest.Until("find PhoneFrame", o => Presented(o, "PhoneFrame"));
+        await guest.Until("find PhoneFrame", o => Active(o, "PhoneFrame"));
         // Space prints the line; the next goes on to the second line, and the one after prints it.
         host.Send("key Space");
-        await guest.Until("find PhoneLine1", o => Presented(o, "PhoneLine1"));
+        await guest.Until("find PhoneLine1", o => Active(o, "PhoneLine1"));
         host.Send("key Space", "key Space");
-        await guest.Until("find PhoneLine2", o => Presented(o, "PhoneLine2"));
+        await guest.Until("find PhoneLine2", o => Active(o, "PhoneLine2"));
         // The guest's Space asks the host, which goes on past the last line.
         guest.Send("key Space");
-        await host.Until("find Phone", o => Presented(o, "PhoneEnd") && !Presented(o, "PhoneFrame"));
-        await guest.Until("find Phone", o => Presented(o, "PhoneEnd") && !Presented(o, "PhoneFrame"));
+        await host.Until("find Phone", o => Active(o, "PhoneEnd") && !Active(o, "PhoneFrame"));
+        await guest.Until("find Phone", o => Active(o, "PhoneEnd") && !Active(o, "PhoneFrame"));
         await guest.Status(s => s.GetProperty("StoryEventStatus").GetString()!.EndsWith("All story actions accepted"));
         foreach (var game in new[] { host, guest })
             await game.Status(s => s.GetProperty("AdapterStatus").GetString() is { } a && a.Contains("Story presentation: 2 dialogues, 1 cutscenes; 0 guard failures, 0 errors")
@@ -33,20 +31,20 @@ public sealed partial class StoryTests
     {
         using var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort() });
         using var guest = Game.Start(Game.NewFolder());
-        await InChapter4(host, guest);
+        await InScene(host, guest, "Chapter4", "PhoneSwitch");
         host.Send("move 11 0 1", "key E");
-        await guest.Until("find WorldLine1", o => Presented(o, "WorldLine1"));
+        await guest.Until("find WorldLine1", o => Active(o, "WorldLine1"));
         // The guest's skip ends it on neither side; its 8 s do, on both.
         guest.Send("key Space");
-        Assert.False(Presented(await guest.Until("find WorldLine1Done", o => o.Contains("WorldLine1Done at")), "WorldLine1Done"));
-        Assert.False(Presented(await host.Until("find WorldLine1Done", o => o.Contains("WorldLine1Done at")), "WorldLine1Done"));
-        await host.Until("find WorldLine1", o => Presented(o, "WorldLine1Printed") && Presented(o, "WorldLine1Done"));
-        await guest.Until("find WorldLine1", o => Presented(o, "WorldLine1Printed") && Presented(o, "WorldLine1Done"));
+        Assert.False(Active(await guest.Until("find WorldLine1Done", o => o.Contains("WorldLine1Done at")), "WorldLine1Done"));
+        Assert.False(Active(await host.Until("find WorldLine1Done", o => o.Contains("WorldLine1Done at")), "WorldLine1Done"));
+        await host.Until("find WorldLine1", o => Active(o, "WorldLine1Printed") && Active(o, "WorldLine1Done"));
+        await guest.Until("find WorldLine1", o => Active(o, "WorldLine1Printed") && Active(o, "WorldLine1Done"));
 
         // The host's skip ends the second line at once.
         host.Send("move 11 0 5", "key E", "key Space");
-        Assert.True(Presented(await host.Until("find WorldLine2Done", o => o.Contains("WorldLine2Done at")), "WorldLine2Done"));
-        await guest.Until("find WorldLine2", o => Presented(o, "WorldLine2Printed") && Presented(o, "WorldLine2Done"));
+        Assert.True(Active(await host.Until("find WorldLine2Done", o => o.Contains("WorldLine2Done at")), "WorldLine2Done"));
+        await guest.Until("find WorldLine2", o => Active(o, "WorldLine2Printed") && Active(o, "WorldLine2Done"));
     }
 
     [Fact]
@@ -54,27 +52,14 @@ public sealed partial class StoryTests
     {
         using var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort() });
         using var guest = Game.Start(Game.NewFolder());
-        await InChapter4(host, guest);
+        await InScene(host, guest, "Chapter4", "PhoneSwitch");
         foreach (var starter in new[] { host, guest })
         {
             starter.Send("move 14 0 1", "key E");
-            await host.Until("find CutscenePlaying", o => Presented(o, "CutscenePlaying"));
-            await guest.Until("find CutscenePlaying", o => Presented(o, "CutscenePlaying"));
-            await host.Until("find CutscenePlaying", o => !Presented(o, "CutscenePlaying"));
-            await guest.Until("find CutscenePlaying", o => !Presented(o, "CutscenePlaying"));
+            await host.Until("find CutscenePlaying", o => Active(o, "CutscenePlaying"));
+            await guest.Until("find CutscenePlaying", o => Active(o, "CutscenePlaying"));
+            await host.Until("find CutscenePlaying", o => !Active(o, "CutscenePlaying"));
+            await guest.Until("find CutscenePlaying", o => !Active(o, "CutscenePlaying"));
         }
-    }
-
-    static bool Presented(string found, string name) => Regex.IsMatch(found, "^" + name + @" at .* active$", RegexOptions.Multiline);
-
-    // Joined, the co-op overlay closed (so E and Space reach the game) and both in Chapter4, the guest first.
-    static async Task InChapter4(Game host, Game guest)
-    {
-        await Join(host, guest);
-        host.Send("key F8");
-        guest.Send("key F8", "scene Chapter4");
-        await guest.Until("find PhoneSwitch", o => o.Contains("PhoneSwitch at"));
-        host.Send("scene Chapter4");
-        await host.Until("find PhoneSwitch", o => o.Contains("PhoneSwitch at"));
     }
 }

@@ -57,12 +57,31 @@ public sealed partial class StoryTests
         await again.Until("screen", o => o.Contains("Hosting • TLS connected") && o.Contains("Chapter2  •  PlayerMove bound"));
     }
 
-    static bool Lit(string found) => Regex.IsMatch(found, @"^Lamp at .* active$", RegexOptions.Multiline);
+    static bool Lit(string found) => Active(found, "Lamp");
+    // Whether the object of that name is active, as find shows it.
+    static bool Active(string found, string name) => Regex.IsMatch(found, "^" + name + @" at .* active\b", RegexOptions.Multiline);
 
     static async Task Join(Game host, Game guest)
     {
         host.Send("click Host Game");
         await host.Until("screen", o => o.Contains("Hosting • TLS connected"));
+        await Admit(host, guest);
+    }
+
+    // Joined, the co-op overlay closed (so E and Space reach the game) and both in the scene, the guest first.
+    static async Task InScene(Game host, Game guest, string scene, string probe)
+    {
+        await Join(host, guest);
+        foreach (var game in new[] { guest, host })
+        {
+            game.Send("key F8", "scene " + scene);
+            await game.Until("find " + probe, o => o.Contains(probe + " at"));
+        }
+    }
+
+    // The guest joins with the details the hosting host copies.
+    static async Task Admit(Game host, Game guest)
+    {
         host.Send("click Copy private join details");
         var details = await host.Screen();
         guest.Send("click Join");
