@@ -258,7 +258,14 @@ public sealed class StoryCoopSession : IDisposable
         {
             string error = "";
             bool done;
-            try { done = (value.Scene == scene || value.Payload.StartsWith("ask|", StringComparison.Ordinal)) && Route(value); }
+            try
+            {
+                // The guest's own replayed click may take it where the host's transition leads before that arrives:
+                // a chapter event then still brings the host's checkpoint and seed, and a load has nothing left to do.
+                var arrived = value.Scene != scene && Destination(value) == scene;
+                done = arrived && value.Payload.StartsWith("load|", StringComparison.Ordinal)
+                    || (value.Scene == scene || arrived || value.Payload.StartsWith("ask|", StringComparison.Ordinal)) && Route(value);
+            }
             catch (Exception failure) { done = false; error = failure.Message; }
             if (!done && error.Length == 0)
             {
@@ -270,6 +277,14 @@ public sealed class StoryCoopSession : IDisposable
             inbox.Commit(value.Sequence); applied = value.Sequence;
         }
     }
+
+    // Where a transition event leads: the chapter it names, or the scene its native load brings in.
+    static string? Destination(GameEvent value) => value.Payload.Split('|', 3) switch
+    {
+        ["chapter", ..] => value.ObjectId,
+        ["load", _, var intent] => JsonSerializer.Deserialize<NativeSceneLoadIntent>(intent)?.Scene,
+        _ => null
+    };
 
     bool Route(GameEvent value)
     {
