@@ -13,8 +13,7 @@ public sealed partial class StoryTests
         using var guest = Game.Start(Game.NewFolder());
         await InChapter5(host, guest);
         host.Send("move -2 0 0");
-        guest.Send("move 8 0 -2.5");
-        await host.Until("find PrinoTia_Remote", o => o.Contains("at (8.00, 0.00, -2.50)"));
+        await Reach(host, guest, 8, -2.5f);
         guest.Send("key F8", "key E");
         await Held(guest, true);
         await Held(host, false);
@@ -63,8 +62,7 @@ public sealed partial class StoryTests
         using var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort() });
         using var guest = Game.Start(Game.NewFolder());
         await InChapter5(host, guest);
-        guest.Send("move 14 0 6.5");
-        await host.Until("find PrinoTia_Remote", o => o.Contains("at (14.00, 0.00, 6.50)"));
+        await Reach(host, guest, 14, 6.5f);
         // It stands ahead of the guest at (12, 6), behind it at (12, 14); (13, 11) is in its reach.
         guest.Send("key F8", "key E", "move 12 0 6");
         await host.Status(s => Mita(s).Contains("1 remote gaze holds") && s.GetProperty("RemoteWatchers").EnumerateObject().Single().Value.GetInt32() == 1);

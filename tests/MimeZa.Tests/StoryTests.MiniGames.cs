@@ -38,7 +38,9 @@ public sealed partial class StoryTests
         {
             var free = Enumerable.Range(0, 9).First(i => !Active(board, "BoardMarkPlayer" + i) && !Active(board, "BoardMarkMita" + i));
             var moves = Marks(board, "Player") + 1;
-            guest.Send("key Space", $"move {8 + 2.5 * (free % 3)} 0 {3 + 2.5 * (free / 3)}", "wait 1", "key E");
+            guest.Send("key Space");
+            await Reach(host, guest, 8 + 2.5f * (free % 3), 3 + 2.5f * (free / 3));
+            guest.Send("key E");
             board = await guest.Until("find Board", o => Active(o, "BoardMarkPlayer" + free) && (Active(o, "BoardEnd") || Marks(o, "Mita") == moves));
         }
         var end = await host.Until("find Board", o => Active(o, "BoardEnd"));
@@ -57,7 +59,8 @@ public sealed partial class StoryTests
         await guest.Until("find HammerTimer", o => o.Contains("active text \"1\""));
         // After "go" the guest's press breaks Mita's heart.
         await guest.Until("find HammerCan", o => Active(o, "HammerCan"));
-        guest.Send("move 13 0 0", "wait 1", "key E");
+        await Reach(host, guest, 13, 0);
+        guest.Send("key E");
         await host.Until("find Hammer", o => Active(o, "HammerSmile") && Broken(o, "Mita2"));
         await guest.Until("find Hammer", o => Active(o, "HammerSmile") && Broken(o, "Mita2"));
         // A second round: faces hidden again, and the host's press after "go" breaks another of Mita's hearts.
@@ -75,7 +78,8 @@ public sealed partial class StoryTests
         await InScene(host, guest, "Chapter3", "NovellaSwitch");
         host.Send("move 15.5 0 0", "key E");
         await guest.Until("find DoorLamp", o => Glows(o));
-        guest.Send("move 18 0 0", "wait 1", "key E");
+        await Reach(host, guest, 18, 0);
+        guest.Send("key E");
         await host.Until("find DoorLamp", o => !Glows(o));
         await guest.Until("find DoorLamp", o => !Glows(o));
         // An idle lamp leaves the world as it is: the saved lamp holds the revision of its two presses, not one a frame.

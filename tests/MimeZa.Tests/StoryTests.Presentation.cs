@@ -53,9 +53,11 @@ public sealed partial class StoryTests
         using var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort() });
         using var guest = Game.Start(Game.NewFolder());
         await InScene(host, guest, "Chapter4", "PhoneSwitch");
+        host.Send("move 14 0 1");
+        await Reach(host, guest, 14, 1);
         foreach (var starter in new[] { host, guest })
         {
-            starter.Send("move 14 0 1", "key E");
+            starter.Send("key E");
             await host.Until("find CutscenePlaying", o => Active(o, "CutscenePlaying"));
             await guest.Until("find CutscenePlaying", o => Active(o, "CutscenePlaying"));
             await host.Until("find CutscenePlaying", o => !Active(o, "CutscenePlaying"));

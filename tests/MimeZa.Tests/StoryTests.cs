@@ -79,6 +79,14 @@ public sealed partial class StoryTests
         }
     }
 
+    // Moves the guest and waits until the host sees it there, for the host judges a guest's reach by what it sees.
+    static Task Reach(Game host, Game guest, float x, float z)
+    {
+        guest.Send(FormattableString.Invariant($"move {x} 0 {z}"));
+        var at = FormattableString.Invariant($" at ({x:0.00}, 0.00, {z:0.00})");
+        return host.Until("find PrinoTia_Remote", o => o.Contains(at));
+    }
+
     // The guest joins with the details the hosting host copies.
     static async Task Admit(Game host, Game guest)
     {
