@@ -5,6 +5,9 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
+// Each game test starts its own game and server processes on a machine of two cores: one test at a time keeps their timings.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace MimeZa.Tests;
 
 // The stand-in game process (stubs/Host) with its game folder, driven through its standard input as a user would.

@@ -155,7 +155,8 @@ public sealed class HostTests
             try { await from.GetStream().CopyToAsync(to.GetStream()); } catch (Exception e) when (e is IOException or ObjectDisposedException or InvalidOperationException) { }
             from.Close(); to.Close();
         }
-        public void Drop() { while (open.TryTake(out var c)) c.Close(); }
+        // Reset, not a quiet close, so that the guest sees its connection end at once.
+        public void Drop() { while (open.TryTake(out var c)) { if (c.Client is { } socket) socket.LingerState = new(true, 0); c.Close(); } }
         public void Dispose() { listener.Stop(); Drop(); }
     }
 }
