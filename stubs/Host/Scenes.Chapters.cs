@@ -36,8 +36,8 @@ static partial class Scenes
     {
         var marker = Marker("ZoneMarker", new(-8, 3, 0));
         var trigger = Zone("Zone", new(-8, 0, 0), new(2, 4, 2), GlobalTag.player);
-        StandInPlayerLoop.AddPersistentCall(trigger.eventEnter, marker, nameof(GameObject.SetActive), PersistentListenerMode.Bool, true);
-        StandInPlayerLoop.AddPersistentCall(trigger.eventExit, marker, nameof(GameObject.SetActive), PersistentListenerMode.Bool, false);
+        Show(trigger.eventEnter, marker, true);
+        Show(trigger.eventExit, marker, false);
     }
 
     // A switch (at -4, 0, -5) starts a 2 s timer that then shows TimerMarker.
@@ -46,7 +46,7 @@ static partial class Scenes
         var timer = new GameObject("Timer").AddComponent<Time_SimpleEvent>();
         timer.transform.position = new(-6, 0, -5);
         timer.time = 2;
-        StandInPlayerLoop.AddPersistentCall(timer._event, Marker("TimerMarker", new(-6, 3, -5)), nameof(GameObject.SetActive), PersistentListenerMode.Bool, true);
+        Show(timer._event, Marker("TimerMarker", new(-6, 3, -5)), true);
         Switch("TimerSwitch", new(-4, 0, -5), timer, nameof(Time_SimpleEvent.StartTime));
     }
 

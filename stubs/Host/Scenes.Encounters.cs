@@ -60,7 +60,7 @@ static partial class Scenes
         shown.SetActive(false);
         var played = release.gameObject.AddComponent<ObjectAnimationPlayer>();
         played.animationStart = letting;
-        StandInPlayerLoop.AddPersistentCall(played.eventFinish, shown, nameof(GameObject.SetActive), PersistentListenerMode.Bool, true);
+        Show(played.eventFinish, shown, true);
         StandInPlayerLoop.AddPersistentCall(Zone("GrabZone", new(13, 0, -3), new(2, 2, 2), player).eventEnter, grab, nameof(Location8_MitaBrokeLife.MolestStart));
         Switch("GrabRelease", new(13, 0, -4.5f), grab, nameof(Location8_MitaBrokeLife.MolestPlayerDrop));
 

@@ -47,8 +47,6 @@ static partial class Scenes
         Switch("CutsceneSwitch", new(14, 0, 0), animation, nameof(Playable_Animation.Play));
     }
 
-    static void Show(UnityEvent e, GameObject marker, bool on) => StandInPlayerLoop.AddPersistentCall(e, marker, nameof(GameObject.SetActive), PersistentListenerMode.Bool, on);
-
     static Location14_Dialogue.Line Line(GameObject marker)
     {
         var line = new Location14_Dialogue.Line();

@@ -126,6 +126,9 @@ static partial class Scenes
         return marker;
     }
 
+    // A scene-data call in the event that switches the marker on or off.
+    static void Show(UnityEvent e, GameObject marker, bool on) => StandInPlayerLoop.AddPersistentCall(e, marker, nameof(GameObject.SetActive), PersistentListenerMode.Bool, on);
+
     static Trigger_Event Zone(string name, Vector3 at, Vector3 size, GameObject player)
     {
         var zone = new GameObject(name);
