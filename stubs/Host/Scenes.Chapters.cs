@@ -56,6 +56,6 @@ static partial class Scenes
         var button = new GameObject("ButtonPlay").AddComponent<ButtonMouseMenu>();
         button.text = "New game";
         button.place = new(40, 900, 240, 60);
-        StandInPlayerLoop.AddPersistentCall(button.eventClick, Object.FindObjectOfType<BlackScreen>(), nameof(BlackScreen.NextLevel), PersistentListenerMode.String, First);
+        StandInPlayerLoop.AddPersistentCall(button.eventClick, Object.FindObjectOfType<BlackScreen>()!, nameof(BlackScreen.NextLevel), PersistentListenerMode.String, First);
     }
 }

@@ -36,7 +36,7 @@ static partial class Scenes
         var block = root.AddComponent<Location34_Communication>();
         block.mita = mita;
         block.playerT = player.transform;
-        block.cameraT = player.GetComponentInChildren<Camera>().transform;
+        block.cameraT = player.GetComponentInChildren<Camera>()!.transform;
         var zone = Zone("MitaZone", new(10, 0, 3), new(2, 2, 2), player);
         StandInPlayerLoop.AddPersistentCall(zone.eventEnter, block, nameof(Location34_Communication.MitaBlockPlayer));
         StandInPlayerLoop.AddPersistentCall(zone.eventExit, block, nameof(Location34_Communication.CancelBlockPlayer));
