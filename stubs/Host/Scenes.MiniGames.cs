@@ -8,7 +8,8 @@ namespace StandInHost;
 
 static partial class Scenes
 {
-    // Switches stand 2.5 m apart along z = 0 (novella, hammer, hammer key, lamp left, lamp right) and on the board's 3 x 3 grid behind them.
+    // Switches stand 2.5 m apart along z = 0 (novella, hammer, hammer key, lamp left, lamp right), on the board's 3 x 3 grid behind them
+    // and at the novella's button in front of them.
     static void BuildMiniGames()
     {
         // The novella: two lines whose start, print and the dialogue's stop switch markers on.
@@ -17,6 +18,12 @@ static partial class Scenes
         dialogue.dialogues = new Il2CppReferenceArray<Location18_Dialogue.DialogueBlock>([new() { indexStrings = new([Line(1, "Let's play a game."), Line(2, "You start.")]) }]);
         Show(dialogue.eventStop, "NovellaEnd");
         Switch("NovellaSwitch", new(8, 0, 0), dialogue, nameof(Location18_Dialogue.PlayDialogue));
+        // The novella's button is UI (a Canvas): pressed where it is shown, as a pointer press is, and not as a shared interaction.
+        var press = Switch("NovellaButton", new(8, 0, -3), null, "");
+        press.gameObject.AddComponent<Canvas>();
+        var pointer = press.gameObject.AddComponent<Location18_ButtonPointer>();
+        Show(pointer.eventDown, "NovellaButtonDown");
+        StandInPlayerLoop.AddPersistentCall(press.eventClick, pointer, nameof(Location18_ButtonPointer.OnPointerDown), PersistentListenerMode.Object);
 
         // The board: each cell is a switch whose click is the cell's pointer press; its children show the player's and Mita's mark.
         var board = new GameObject("Board").AddComponent<Location18_TicTacToe>();

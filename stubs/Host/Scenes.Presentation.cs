@@ -1,4 +1,4 @@
-// Stands in for the scene data of Chapter4's story presentation: the phone quest dialogue, a dialogue line in the world and a cutscene, each started by a switch.
+// Stands in for the scene data of Chapter4's story presentation: the phone quest dialogue with its side buttons, a dialogue line in the world and a cutscene, each started by a switch.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using UnityEngine.Events;
@@ -19,9 +19,16 @@ static partial class Scenes
         quest.frameDialogue.SetActive(false);
         var dialogue = Child(phone.transform, "PhoneDialogue").gameObject.AddComponent<Location14_Dialogue>();
         dialogue.main = quest;
-        dialogue.dialogue = new([new() { text = new([Line(Marker("PhoneLine1", new(8, 2, 0))), Line(Marker("PhoneLine2", new(8, 2.5f, 0)))]) }]);
+        // The left speaker's two lines, and one for the right speaker that the side buttons switch to.
+        dialogue.dialogue = new([new() { text = new([Line(Marker("PhoneLine1", new(8, 2, 0))), Line(Marker("PhoneLine2", new(8, 2.5f, 0)))]) }, new() { text = new([new()]) }]);
         Show(dialogue.eventFinish, Marker("PhoneEnd", new(8, 3, 0)), true);
         Switch("PhoneSwitch", new(8, 0, 0), quest, nameof(Location14_GameQuestPlayer.DialoguePlay), PersistentListenerMode.Object, dialogue);
+        // The phone's side buttons are UI (a Canvas), pressed where they are shown; PhoneSideRight shows while the right side is on.
+        quest.changeDialogueLeft = SideButton("PhoneLeft", new(8, 0, -3), quest, false);
+        quest.changeDialogueRight = SideButton("PhoneRight", new(8, 0, 3), quest, true);
+        var right = Marker("PhoneSideRight", new(8.5f, 2, 0));
+        Show(dialogue.eventRight, right, true);
+        Show(dialogue.eventLeft, right, false);
 
         // Two lines, each finished by its time (8 s) or by a skip (Space): its print and its end light a marker each.
         for (var n = 1; n <= 2; n++)
@@ -45,6 +52,17 @@ static partial class Scenes
         Show(animation.eventStart, playing, true);
         Show(animation.eventStop, playing, false);
         Switch("CutsceneSwitch", new(14, 0, 0), animation, nameof(Playable_Animation.Play));
+    }
+
+    static Location14_ButtonChangeDialogue SideButton(string name, Vector3 at, Location14_GameQuestPlayer quest, bool right)
+    {
+        var press = Switch(name, at, null, "");
+        press.gameObject.AddComponent<Canvas>();
+        var button = press.gameObject.AddComponent<Location14_ButtonChangeDialogue>();
+        button.main = quest;
+        button.sideChange = right;
+        StandInPlayerLoop.AddPersistentCall(press.eventClick, button, nameof(Location14_ButtonChangeDialogue.OnPointerDown), PersistentListenerMode.Object);
+        return button;
     }
 
     static Location14_Dialogue.Line Line(GameObject marker)
