@@ -132,12 +132,13 @@ public sealed class HostTests
         await host.Until("screen", o => o.Contains("Bob    Reconnecting"));
     }
 
-    // Forwards TCP to the server; Drop cuts every connection, as a network drop does.
-    sealed class Relay : IDisposable
+    // Forwards TCP to the server; Drop cuts every connection, as a network drop does, and Held keeps what the guest sends until it is released.
+    internal sealed class Relay : IDisposable
     {
         readonly TcpListener listener = new(IPAddress.Loopback, 0);
         readonly ConcurrentBag<TcpClient> open = [];
         public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+        public volatile bool Held;
         public Relay(int target) { listener.Start(); _ = Accept(target); }
         async Task Accept(int target)
         {
@@ -147,12 +148,18 @@ public sealed class HostTests
                 try { a = await listener.AcceptTcpClientAsync(); await b.ConnectAsync(IPAddress.Loopback, target); }
                 catch (Exception e) when (e is SocketException or ObjectDisposedException) { return; }
                 open.Add(a); open.Add(b);
-                _ = Pipe(a, b); _ = Pipe(b, a);
+                _ = Pipe(a, b, () => Held); _ = Pipe(b, a, () => false);
             }
         }
-        static async Task Pipe(TcpClient from, TcpClient to)
+        static async Task Pipe(TcpClient from, TcpClient to, Func<bool> held)
         {
-            try { await from.GetStream().CopyToAsync(to.GetStream()); } catch (Exception e) when (e is IOException or ObjectDisposedException or InvalidOperationException) { }
+            var buffer = new byte[65536];
+            try
+            {
+                for (int n; (n = await from.GetStream().ReadAsync(buffer)) > 0; await to.GetStream().WriteAsync(buffer.AsMemory(0, n)))
+                    while (held()) await Task.Delay(20);
+            }
+            catch (Exception e) when (e is IOException or ObjectDisposedException or InvalidOperationException) { }
             from.Close(); to.Close();
         }
         // Reset, not a quiet close, so that the guest sees its connection end at once.

@@ -20,7 +20,45 @@ public sealed partial class StoryTests
             await guest.Until("find " + marker, o => Active(o, marker));
         }
         await guest.Status(s => s.GetProperty("PendingEvents").GetInt32() == 0 && s.GetProperty("StoryEventStatus").GetString()!.EndsWith("All story actions accepted"));
-        await host.Status(s => s.GetProperty("AdapterStatus").GetString()!.Contains("Novella: 2 controls, 1 dialogues; 0 guard failures, 0 errors"));
+        await host.Status(s => s.GetProperty("AdapterStatus").GetString()!.Contains("Novella: 3 controls, 1 dialogues; 0 guard failures, 0 errors"));
+    }
+
+    [Fact]
+    public async Task The_novella_button_pressed_on_either_side_shows_on_both_but_not_when_the_guests_line_has_gone_by()
+    {
+        using var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort() });
+        using var guest = Game.Start(Game.NewFolder());
+        HostTests.Relay? relay = null;
+        await InScene(host, guest, "Chapter3", "NovellaButton", port => (relay = new(int.Parse(port))).Port.ToString());
+        using var _ = relay;
+        host.Send("move 8 0 -3", "key E");
+        await guest.Until("find NovellaButtonDown", o => Active(o, "NovellaButtonDown"));
+
+        // Afresh, with the novella's first line printing: the guest's press, held on its way, reaches the host once the host has printed the line.
+        foreach (var game in new[] { guest, host })
+        {
+            game.Send("scene Chapter3");
+            await game.Until("find NovellaButtonDown", o => o.Contains("NovellaButtonDown at") && !Active(o, "NovellaButtonDown"));
+        }
+        host.Send("move 8 0 0", "key E");
+        await guest.Until("find NovellaShown1", o => Active(o, "NovellaShown1"));
+        relay!.Held = true;
+        guest.Send("move 8 0 -3", "key E");
+        await guest.Status(s => s.GetProperty("StoryEventStatus").GetString()!.EndsWith("waiting for authoritative acceptance"));
+        host.Send("key Space");
+        await guest.Until("find NovellaPrinted1", o => Active(o, "NovellaPrinted1"));
+        relay.Held = false;
+        await guest.Status(s => s.GetProperty("StoryEventStatus").GetString()!.EndsWith("All story actions accepted"));
+        Assert.False(Active(await host.Until("find NovellaButtonDown", o => o.Contains("NovellaButtonDown at")), "NovellaButtonDown"));
+        Assert.False(Active(await guest.Until("find NovellaButtonDown", o => o.Contains("NovellaButtonDown at")), "NovellaButtonDown"));
+
+        // Pressed again while the line it belongs to shows, it is asked of the host and shows on both.
+        guest.Send("key E");
+        await host.Until("find NovellaButtonDown", o => Active(o, "NovellaButtonDown"));
+        await guest.Until("find NovellaButtonDown", o => Active(o, "NovellaButtonDown"));
+        foreach (var game in new[] { host, guest })
+            await game.Status(s => s.GetProperty("AdapterStatus").GetString()!.Contains("Novella: 3 controls, 1 dialogues; 0 guard failures, 0 errors"));
+        Assert.DoesNotContain("Skipped story event", host.Output + guest.Output);
     }
 
     [Fact]

@@ -27,6 +27,31 @@ public sealed partial class StoryTests
     }
 
     [Fact]
+    public async Task The_phones_side_buttons_pressed_on_either_side_switch_the_side_on_both_while_its_dialogue_shows()
+    {
+        using var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort() });
+        using var guest = Game.Start(Game.NewFolder());
+        await InScene(host, guest, "Chapter4", "PhoneSwitch");
+        host.Send("move 8 0 1", "key E");
+        await guest.Until("find PhoneFrame", o => Active(o, "PhoneFrame"));
+        host.Send("move 8 0 3", "key E");
+        await guest.Until("find PhoneSideRight", o => Active(o, "PhoneSideRight"));
+        // The guest's press is asked of the host.
+        guest.Send("move 8 0 -3", "key E");
+        await host.Until("find PhoneSideRight", o => o.Contains("PhoneSideRight at") && !Active(o, "PhoneSideRight"));
+        await guest.Until("find PhoneSideRight", o => o.Contains("PhoneSideRight at") && !Active(o, "PhoneSideRight"));
+        // The left side's two lines, each printed and gone on from, end the dialogue; a press then changes nothing.
+        host.Send("key Space", "key Space", "key Space", "key Space");
+        await guest.Until("find Phone", o => Active(o, "PhoneEnd") && !Active(o, "PhoneFrame"));
+        guest.Send("move 8 0 3", "key E", "wait 1");
+        Assert.False(Active(await guest.Until("find PhoneSideRight", o => o.Contains("PhoneSideRight at")), "PhoneSideRight"));
+        Assert.False(Active(await host.Until("find PhoneSideRight", o => o.Contains("PhoneSideRight at")), "PhoneSideRight"));
+        foreach (var game in new[] { host, guest })
+            await game.Status(s => s.GetProperty("AdapterStatus").GetString()!.Contains("Mobile quest dialogue: 1 players, 1 authored dialogues; 0 guard failures"));
+        Assert.DoesNotContain("Skipped story event", host.Output + guest.Output);
+    }
+
+    [Fact]
     public async Task A_dialogue_line_in_the_world_ends_on_both_by_its_time_and_by_the_hosts_skip_but_not_by_the_guests()
     {
         using var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort() });

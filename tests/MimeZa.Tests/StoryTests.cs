@@ -61,17 +61,17 @@ public sealed partial class StoryTests
     // Whether the object of that name is active, as find shows it.
     static bool Active(string found, string name) => Regex.IsMatch(found, "^" + name + @" at .* active\b", RegexOptions.Multiline);
 
-    static async Task Join(Game host, Game guest)
+    static async Task Join(Game host, Game guest, Func<string, string>? port = null)
     {
         host.Send("click Host Game");
         await host.Until("screen", o => o.Contains("Hosting • TLS connected"));
-        await Admit(host, guest);
+        await Admit(host, guest, port);
     }
 
     // Joined, the co-op overlay closed (so E and Space reach the game) and both in the scene, the guest first.
-    static async Task InScene(Game host, Game guest, string scene, string probe)
+    static async Task InScene(Game host, Game guest, string scene, string probe, Func<string, string>? port = null)
     {
-        await Join(host, guest);
+        await Join(host, guest, port);
         foreach (var game in new[] { guest, host })
         {
             game.Send("key F8", "scene " + scene);
@@ -87,13 +87,13 @@ public sealed partial class StoryTests
         return host.Until("find PrinoTia_Remote", o => o.Contains(at));
     }
 
-    // The guest joins with the details the hosting host copies.
-    static async Task Admit(Game host, Game guest)
+    // The guest joins with the details the hosting host copies; port, if given, names the port it connects to instead.
+    static async Task Admit(Game host, Game guest, Func<string, string>? port = null)
     {
         host.Send("click Copy private join details");
         var details = await host.Screen();
         guest.Send("click Join");
-        await guest.Field("Port", Game.Value(details, "Port"));
+        await guest.Field("Port", (port ?? (p => p))(Game.Value(details, "Port")));
         await guest.Field("Server SHA-256 fingerprint", Game.Value(details, "Fingerprint"));
         await guest.Field("Session password", Game.Value(details, "Password"));
         guest.Send("click Join Game");
