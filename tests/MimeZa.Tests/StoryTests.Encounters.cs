@@ -89,7 +89,8 @@ public sealed partial class StoryTests
     static Task Held(Game game, bool held)
     {
         var file = Path.Combine(game.Config, "inspection", "Chapter5.json");
-        File.Delete(file);
+        // The first inspection, and its folder, come a few seconds after the scene loads.
+        if (File.Exists(file)) File.Delete(file);
         return Game.Until(() =>
         {
             game.Send("key F9");

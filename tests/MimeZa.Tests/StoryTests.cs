@@ -36,7 +36,8 @@ public sealed partial class StoryTests
         host.Send("move 6 0 0");
         guest.Send("move 0 0 -20");
         await guest.Until("find MitaRig", o => o.Contains("playing Base Layer.Walk"));
-        await guest.Until("find MitaRig", o => o.Contains("MitaRig at (4.54, 0.00, 0.34) rotation (0.00, 103.24, 0.00) active playing Base Layer.Idle"));
+        // Where she stops turns with the frames she walked in: the turn is checked within a degree.
+        await guest.Until("find MitaRig", o => o.Contains("MitaRig at (4.54, 0.00, 0.34) rotation") && o.Contains("active playing Base Layer.Idle") && Game.Yaw(o, "MitaRig", 103.2f));
     }
 
     [Fact]
