@@ -219,6 +219,7 @@ public class Location17_MitaWalk : MonoBehaviour
     public bool checkBack { get => GetField<bool>(); set => SetField(value); }
 }
 
+// Mita's appearance: once enabled, timeAppear counts down and AppearMita switches her body (mita) on and raises eventAppear.
 public class Location18_Mita : MonoBehaviour
 {
     public Location18_Mita(IntPtr pointer) : base(pointer) { }
@@ -227,6 +228,17 @@ public class Location18_Mita : MonoBehaviour
     public float timeAppear { get => GetField<float>(); set => SetField(value); }
     public float timeDatamosh { get => GetField<float>(); set => SetField(value); }
     public UnityEvent eventAppear { get => GetField<UnityEvent>() ?? (eventAppear = new()); set => SetField(value); }
+    [MethodImpl(NoInlining)] public void Update()
+    {
+        if (timeAppear <= 0) return;
+        timeAppear -= Time.deltaTime;
+        if (timeAppear <= 0) AppearMita();
+    }
+    [MethodImpl(NoInlining)] public void AppearMita()
+    {
+        if (mita) mita.SetActive(true);
+        eventAppear.Invoke();
+    }
 }
 
 // MitaBlockPlayer stops the player in front of her; CancelBlockPlayer lets them go.

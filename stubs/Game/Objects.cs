@@ -112,9 +112,12 @@ public class ObjectAnimationPlayer : MonoBehaviour
     }
 }
 
+// Raises eventVisibleEnter when the main camera comes to see it and eventVisibleExit when it no longer does, once timeStartActive has run out:
+// a one-time source each only once (enterUse, exitUse), a destroy-on-enter source is destroyed after its enter; timeVisible counts the time in view.
 public class Mesh_VisibleEvents : MonoBehaviour
 {
     public Mesh_VisibleEvents(IntPtr pointer) : base(pointer) { }
+    bool visible { get => GetField<bool>(); set => SetField(value); }
     public bool oneTime { get => GetField<bool>(); set => SetField(value); }
     public bool destroyEnter { get => GetField<bool>(); set => SetField(value); }
     public bool enterUse { get => GetField<bool>(); set => SetField(value); }
@@ -123,7 +126,27 @@ public class Mesh_VisibleEvents : MonoBehaviour
     public float timeStartActive { get => GetField<float>(); set => SetField(value); }
     public UnityEvent eventVisibleEnter { get => GetField<UnityEvent>() ?? (eventVisibleEnter = new()); set => SetField(value); }
     public UnityEvent eventVisibleExit { get => GetField<UnityEvent>() ?? (eventVisibleExit = new()); set => SetField(value); }
-    [MethodImpl(NoInlining)] public void Update() { }
+    [MethodImpl(NoInlining)] public void Update()
+    {
+        if (timeStartActive > 0) { timeStartActive = Math.Max(0, timeStartActive - Time.deltaTime); return; }
+        var eye = Camera.main;
+        var at = eye ? eye!.WorldToScreenPoint(transform.position) : default;
+        var seen = eye && at.z > 0 && at.x >= 0 && at.x <= Screen.width && at.y >= 0 && at.y <= Screen.height;
+        if (seen) timeVisible += Time.deltaTime;
+        if (seen == visible) return;
+        visible = seen;
+        if (seen && !(oneTime && enterUse))
+        {
+            enterUse = oneTime; timeVisible = 0;
+            eventVisibleEnter.Invoke();
+            if (destroyEnter) Destroy(gameObject);
+        }
+        else if (!seen && !(oneTime && exitUse))
+        {
+            exitUse = oneTime;
+            eventVisibleExit.Invoke();
+        }
+    }
 }
 
 public class Events_Data : MonoBehaviour

@@ -20,7 +20,7 @@ static partial class Scenes
         mita.nma = root.AddComponent<NavMeshAgent>();
         var rig = Child(root.transform, "EncounterMitaRig").gameObject;
         mita.animMita = rig.AddComponent<Animator>();
-        mita.animMita.runtimeAnimatorController = encounterMita ??= EncounterController();
+        mita.animMita.runtimeAnimatorController = encounterMita ??= MitaController("Grab", "Release");
         var clips = rig.AddComponent<Animator_FunctionsOverride>();
         clips.anim = mita.animMita;
 
@@ -87,19 +87,6 @@ static partial class Scenes
     }
 
     static AnimationClip Clip(string name, float length) => new() { name = name, length = length };
-
-    // The verified Mita layout (its name, layers and parameters), with her grab clips as states.
-    static RuntimeAnimatorController EncounterController()
-    {
-        var c = new RuntimeAnimatorController("MitaStandIn");
-        c.AddLayer("Base Layer", 2, "Idle", "Walk", "Grab", "Release");
-        c.AddLayer("Face", 1, "Neutral", "Smile");
-        c.AddParameter("Speed", AnimatorControllerParameterType.Float);
-        c.AddParameter("Emotion", AnimatorControllerParameterType.Int);
-        c.AddParameter("Walk", AnimatorControllerParameterType.Bool);
-        c.AddParameter("Wave", AnimatorControllerParameterType.Trigger);
-        return c;
-    }
 
     static RuntimeAnimatorController ManekenController()
     {

@@ -29,6 +29,7 @@ static partial class Scenes
         if (scene == "Chapter3") BuildMiniGames();
         if (scene == "Chapter4") BuildPresentation();
         if (scene == "Chapter5") BuildEncounters();
+        if (scene == "Chapter2") BuildEvents();
     }
 
     static void Transition()
@@ -155,11 +156,12 @@ static partial class Scenes
         return c;
     }
 
-    // The controller that NativeAnimatorDescriptors verified: its name, two layers, four parameters and the "Base Layer.Idle" probe.
-    static RuntimeAnimatorController MitaController()
+    // The controller that NativeAnimatorDescriptors verified: its name, two layers, four parameters and the "Base Layer.Idle" probe;
+    // a Mita with clips of her own has them as further states.
+    static RuntimeAnimatorController MitaController(params string[] clips)
     {
         var c = new RuntimeAnimatorController("MitaStandIn");
-        c.AddLayer("Base Layer", 2, "Idle", "Walk");
+        c.AddLayer("Base Layer", 2, ["Idle", "Walk", .. clips]);
         c.AddLayer("Face", 1, "Neutral", "Smile");
         c.AddParameter("Speed", AnimatorControllerParameterType.Float);
         c.AddParameter("Emotion", AnimatorControllerParameterType.Int);
