@@ -40,7 +40,8 @@ public sealed class CoopRuntime : MonoBehaviour
     public double Ping => client?.PingMilliseconds ?? 0;
     public string PlayerStatus => scene == "Scene 18 - 2D" ? "Visual novel • shared controls" : player.Status;
     public string AvatarStatus => avatars.Status;
-    public string AdapterStatus => story?.Status ?? replication?.Status ?? "Disconnected";
+    // In a session both report: the story adapters, and the door and Mita mirrors of the enabled scenes.
+    public string AdapterStatus => story is not null && replication is not null ? story.Status + "; " + replication.Status : story?.Status ?? replication?.Status ?? "Disconnected";
     public string MitaStatus => story?.MitaStatus ?? "Mita authority inactive";
     public string StoryEventStatus => story?.EventStatus ?? "Story events inactive";
     private string scene = "", resume = "", hostKey = "", password = "", lastWorld = "";
@@ -202,7 +203,7 @@ public sealed class CoopRuntime : MonoBehaviour
         replication?.Dispose(); replication = null;
         // Door replication exists only while connected; authority follows the host role.
         if (!Connected) return;
-        replication = new(Settings.EnabledDoorScenes); replication.Scan(scene); replication.SetAuthority(IsHost);
+        replication = new(Settings.EnabledDoorScenes, Settings.EnabledMitaScenes); replication.Scan(scene); replication.SetAuthority(IsHost);
     }
     public void HostLocal()
     {
