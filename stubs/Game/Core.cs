@@ -172,8 +172,14 @@ public class SceneLoading : MonoBehaviour
     public SceneLoading(IntPtr pointer) : base(pointer) { }
 }
 
+// A loading screen shown as its scene comes in: timeDelete counts down, then it removes itself.
 public class SceneLoading_Preloading : MonoBehaviour
 {
     public SceneLoading_Preloading(IntPtr pointer) : base(pointer) { }
     public float timeDelete { get => GetField<float>(); set => SetField(value); }
+    [MethodImpl(NoInlining)] public void Update()
+    {
+        timeDelete = Math.Max(0, timeDelete - Time.deltaTime);
+        if (timeDelete == 0) Destroy(gameObject);
+    }
 }

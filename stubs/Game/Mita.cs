@@ -322,9 +322,14 @@ public class Mob_Maneken : MonoBehaviour
 }
 
 // The creepy-Mita hunt in the bedroom chapter: the members the encounter guards wrap and the fields they replicate.
+// ResetHunter starts the hunt: her body (creepyMitaT) walks after playerT; within reach it stays and attacks (CreepyMitaStayAttack)
+// and its attack catches that player (CreepyMitaAttack); StopHunter ends the hunt.
 public class Location12 : MonoBehaviour
 {
+    const float Speed = 1.5f, Reach = 1.5f;
     public Location12(IntPtr pointer) : base(pointer) { }
+    bool hunting { get => GetField<bool>(); set => SetField(value); }
+    Animator Body => creepyMitaT ? creepyMitaT.GetComponentInChildren<Animator>(true) : null;
     public Transform creepyMitaT { get => GetField<Transform>(); set => SetField(value); }
     public MitaPerson scrMitaCreepy { get => GetField<MitaPerson>(); set => SetField(value); }
     public Transform playerT { get => GetField<Transform>(); set => SetField(value); }
@@ -333,13 +338,27 @@ public class Location12 : MonoBehaviour
     public bool moveShaderNotTexture { get => GetField<bool>(); set => SetField(value); }
     public int glitchIntTimeTp { get => GetField<int>(); set => SetField(value); }
     [MethodImpl(NoInlining)] public void Start() { }
-    [MethodImpl(NoInlining)] public void Update() { }
+    [MethodImpl(NoInlining)] public void Update()
+    {
+        if (!hunting || !creepyMitaT || !playerT) return;
+        var to = playerT.position - creepyMitaT.position; to.y = 0;
+        creepyMitaT.rotation = Quaternion.Euler(0, MathF.Atan2(to.x, to.z) * Mathf.Rad2Deg, 0);
+        if (to.magnitude > Reach)
+        {
+            creepyMitaT.position += to.normalized * MathF.Min(Speed * Time.deltaTime, to.magnitude - Reach);
+            if (Body is { } walking && walking) walking.CrossFade("Walk", .2f, 0);
+            return;
+        }
+        CreepyMitaStayAttack();
+        CreepyMitaAttack();
+        StopHunter();
+    }
     [MethodImpl(NoInlining)] public void FixedUpdate() { }
     [MethodImpl(NoInlining)] public void FreakTP() { }
-    [MethodImpl(NoInlining)] public void CreepyMitaStayAttack() { }
-    [MethodImpl(NoInlining)] public void CreepyMitaAttack() { }
-    [MethodImpl(NoInlining)] public void ResetHunter() { }
-    [MethodImpl(NoInlining)] public void StopHunter() { }
+    [MethodImpl(NoInlining)] public void CreepyMitaStayAttack() { if (Body is { } body && body) body.Play("Attack", 0, 0); }
+    [MethodImpl(NoInlining)] public void CreepyMitaAttack() { if (playerT && playerT.GetComponent<PlayerMove>() is { } caught && caught) caught.dontMove = true; }
+    [MethodImpl(NoInlining)] public void ResetHunter() => hunting = true;
+    [MethodImpl(NoInlining)] public void StopHunter() => hunting = false;
     [MethodImpl(NoInlining)] public void TeleportGlitch() { }
     [MethodImpl(NoInlining)] public void TeleportGlitchPosition() { }
     [MethodImpl(NoInlining)] public void TeleportGlitchStop() { }

@@ -1,5 +1,5 @@
 // Stands in for the scene data of the ways through the story: each story scene's exit and save point, Chapter2's
-// background load, Chapter1's trigger zone and timed event, and the menu scene's button.
+// background load, Chapter5's loading screen, Chapter1's trigger zone and timed event, and the menu scene's button.
 using UnityEngine;
 using UnityEngine.Events;
 using Object = UnityEngine.Object;
@@ -17,6 +17,8 @@ static partial class Scenes
         StandInPlayerLoop.AddPersistentCall(save.eventClick, save.gameObject.AddComponent<Scene_Load>(), nameof(Scene_Load.SaveGame), PersistentListenerMode.String, scene + "Lamp");
         if (scene == "Chapter1") { Zone(); Timer(); }
         if (scene == "Chapter2") Preload();
+        // Chapter5 comes in behind a loading screen that removes itself after 3 s.
+        if (scene == "Chapter5") new GameObject("LoadingScreen").AddComponent<SceneLoading_Preloading>().timeDelete = 3;
     }
 
     // Chapter1 loads in the background from one switch (at -4, 0, 4), held by its pause, and goes from another (at -4, 0, 7).

@@ -1,4 +1,4 @@
-// Stands in for Chapter5's scene data: one of each of Mita's encounters (kill, block, grab) on a second Mita, and the mannequin.
+// Stands in for Chapter5's scene data: one of each of Mita's encounters (kill, block, grab) on a second Mita, the mannequin and the creepy hunt.
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 using UnityEngine.AI;
@@ -9,7 +9,7 @@ namespace StandInHost;
 
 static partial class Scenes
 {
-    static RuntimeAnimatorController? encounterMita, maneken;
+    static RuntimeAnimatorController? encounterMita, maneken, creepyMita;
 
     static void BuildEncounters()
     {
@@ -69,11 +69,23 @@ static partial class Scenes
         body.transform.position = new(12, 0, 10);
         var mob = body.AddComponent<Mob_Maneken>();
         mob.anim = body.AddComponent<Animator>();
-        mob.anim.runtimeAnimatorController = maneken ??= ManekenController();
+        mob.anim.runtimeAnimatorController = maneken ??= Controller("ManekenStandIn", "Idle", "Kill");
         mob.rend = body.AddComponent<MeshRenderer>();
         mob.player = mob.playerT = player.transform;
         Switch("ManekenSwitch", new(14, 0, 7), mob, nameof(Mob_Maneken.Activation));
         StandInPlayerLoop.AddPersistentCall(Zone("ManekenReach", new(12, 0, 10), new(3, 2, 3), player).eventEnter, mob, nameof(Mob_Maneken.StartKillPlayer));
+
+        // The creepy hunt: a switch starts it; her body, apart from Mita's own, walks after its player and attacks within reach.
+        var creepy = new GameObject("CreepyMita");
+        creepy.transform.position = new(20, 0, 8);
+        creepy.AddComponent<NavMeshAgent>();
+        var creepyRig = Child(creepy.transform, "CreepyMitaRig").gameObject.AddComponent<Animator>();
+        creepyRig.runtimeAnimatorController = creepyMita ??= Controller("CreepyStandIn", "Idle", "Walk", "Attack");
+        var hunt = new GameObject("CreepyHunt").AddComponent<Location12>();
+        hunt.creepyMitaT = creepy.transform;
+        hunt.scrMitaCreepy = mita;
+        hunt.playerT = player.transform;
+        Switch("HuntSwitch", new(18, 0, 0), hunt, nameof(Location12.ResetHunter));
     }
 
     // A timeline of one step: wait, then call method on target (with clip as its argument, if any).
@@ -88,10 +100,4 @@ static partial class Scenes
 
     static AnimationClip Clip(string name, float length) => new() { name = name, length = length };
 
-    static RuntimeAnimatorController ManekenController()
-    {
-        var c = new RuntimeAnimatorController("ManekenStandIn");
-        c.AddLayer("Base Layer", 1, "Idle", "Kill");
-        return c;
-    }
 }

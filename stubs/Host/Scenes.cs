@@ -105,7 +105,7 @@ static partial class Scenes
         body.rootBone = hips;
         move.animPerson = skeleton.gameObject.AddComponent<Animator>();
         move.animPerson.avatar = new Avatar { name = "PlayerAvatar" };
-        move.animPerson.runtimeAnimatorController = rig ??= RigController();
+        move.animPerson.runtimeAnimatorController = rig ??= Controller("PlayerRig", "Idle", "Walk");
         return move;
     }
 
@@ -149,10 +149,11 @@ static partial class Scenes
         return child;
     }
 
-    static RuntimeAnimatorController RigController()
+    // A controller of one layer with these states.
+    static RuntimeAnimatorController Controller(string name, params string[] states)
     {
-        var c = new RuntimeAnimatorController("PlayerRig");
-        c.AddLayer("Base Layer", 1, "Idle", "Walk");
+        var c = new RuntimeAnimatorController(name);
+        c.AddLayer("Base Layer", 1, states);
         return c;
     }
 
