@@ -26,6 +26,33 @@ public sealed partial class StoryTests
     }
 
     [Fact]
+    public async Task Chapter5s_loading_screen_holds_the_guests_checkpoint_load_and_the_hosts_next_transition_until_it_is_gone()
+    {
+        using var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort() });
+        using var guest = Game.Start(Game.NewFolder());
+        await Join(host, guest);
+        // The host's shared checkpoint reaches the guest while its screen is up: the load waits, then runs.
+        guest.Send("click Players", "scene Chapter5");
+        await guest.Until("find LoadingScreen", o => o.Contains("LoadingScreen at"));
+        host.Send("click Players", "click Save shared checkpoint");
+        await guest.Until("screen", o => o.Contains("Loading shared checkpoint: Waiting for the native loading screen ("));
+        await guest.Status(s => s.GetProperty("Scene").GetString() == "Chapter1" && !s.GetProperty("AdapterStatus").GetString()!.StartsWith("Loading"));
+
+        // The host goes into Chapter5 and straight on to Chapter1; the guest takes that on once its own screen is gone.
+        foreach (var game in new[] { guest, host })
+        {
+            game.Send("scene Chapter4");
+            await game.Until("find Phone", o => o.Contains("Phone at"));
+        }
+        host.Send("key F8", "move -4 0 -2", "key E");
+        await host.Until("find LoadingScreen", o => o.Contains("LoadingScreen at"));
+        host.Send("move -4 0 -2", "key E");
+        await guest.Until("find LoadingScreen", o => o.Contains("LoadingScreen at"));
+        await guest.Status(s => s.GetProperty("Scene").GetString() == "Chapter1" && s.GetProperty("PendingEvents").GetInt32() == 0);
+        Assert.DoesNotContain("Skipped story event", host.Output + guest.Output);
+    }
+
+    [Fact]
     public async Task The_games_own_save_in_a_session_stays_in_its_folder_and_a_later_guest_loads_its_checkpoint()
     {
         using var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort() });

@@ -74,6 +74,40 @@ public sealed partial class StoryTests
         await Clean(host, guest);
     }
 
+    [Fact]
+    public async Task The_creepy_hunt_moves_alike_on_both_and_its_attack_catches_the_guest_it_is_aimed_at()
+    {
+        using var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort() });
+        using var guest = Game.Start(Game.NewFolder());
+        await InChapter5(host, guest);
+        host.Send("move -2 0 0");
+        await Reach(host, guest, 18, -1);
+        guest.Send("key F8", "key E");
+        await guest.Until("find CreepyMitaRig", o => o.Contains("playing Base Layer.Walk") && !o.Contains("at (20.00, 0.00, 8.00)"));
+        // Within reach of the guest it stays and attacks, in the same place on both, and the guest alone is caught.
+        var attack = await guest.Until("find CreepyMitaRig", o => o.Contains("playing Base Layer.Attack"));
+        Assert.Equal(attack, await host.Until("find CreepyMitaRig", o => o.Contains("playing Base Layer.Attack")));
+        await Held(guest, true);
+        await Held(host, false);
+        await Clean(host, guest);
+    }
+
+    [Fact]
+    public async Task Mita_mirrors_set_for_Chapter5_are_counted_and_Mita_walks_and_stands_alike_on_both()
+    {
+        using var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort(), EnabledMitaScenes = "Chapter5" });
+        using var guest = Game.Start(Game.NewFolder(), new { EnabledMitaScenes = "Chapter5" });
+        await InChapter5(host, guest);
+        foreach (var game in new[] { host, guest })
+            await game.Status(s => s.GetProperty("AdapterStatus").GetString()!.Contains("Chapter5: 0 experimental doors, 2 experimental Mita mirrors"));
+        host.Send("move 6 0 0");
+        guest.Send("move 0 0 -20");
+        await guest.Until("find MitaRig", o => o.Contains("playing Base Layer.Walk"));
+        // Where she stops beside the host, she stands on both.
+        var stood = Regex.Match(await guest.Until("find MitaRig", o => o.Contains("playing Base Layer.Idle")), @"^MitaRig at \([^)]*\)", RegexOptions.Multiline).Value;
+        await host.Until("find MitaRig", o => o.Contains(stood) && o.Contains("playing Base Layer.Idle"));
+    }
+
     static string Mita(JsonElement status) => status.GetProperty("MitaStatus").GetString()!;
 
     static async Task InChapter5(Game host, Game guest)
@@ -83,6 +117,9 @@ public sealed partial class StoryTests
         guest.Send("scene Chapter5");
         await host.Status(s => Mita(s).StartsWith("Mita authority: 2 actors"));
         await guest.Status(s => Mita(s).StartsWith("Mita authority: 2 actors"));
+        // Chapter5 comes in behind its loading screen; until it is gone the host publishes no world and the guest replays nothing.
+        foreach (var game in new[] { host, guest })
+            await game.Until("find LoadingScreen", o => o.Contains("not found"));
     }
 
     // The player's dontMove, as the F9 inspection writes it.
@@ -102,6 +139,7 @@ public sealed partial class StoryTests
     static async Task Clean(Game host, Game guest)
     {
         foreach (var game in new[] { host, guest })
-            await game.Status(s => Regex.IsMatch(Mita(s), @"0 patch failures, 0 discovery failures, \d+ paused coroutine ticks, 0 errors; Additional encounters: 1 controllers, \d remote gaze holds; 0 guard failures, 0 errors$"));
+            await game.Status(s => Regex.IsMatch(Mita(s), @"0 patch failures, 0 discovery failures, \d+ paused coroutine ticks, 0 errors; Additional encounters: 2 controllers, \d remote gaze holds; 0 guard failures, 0 errors$")
+                && s.GetProperty("AdapterStatus").GetString()!.Contains("Chapter5: 0 experimental doors, 0 experimental Mita mirrors"));
     }
 }
