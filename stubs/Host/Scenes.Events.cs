@@ -10,13 +10,13 @@ static partial class Scenes
 {
     static RuntimeAnimatorController? appearing;
 
-    // Switches at z = -3 (the appearance at x = 8, the scripted scene at x = 11); the sources stand at eye height along z = 3,
-    // 4 m apart so that a player looking along +z from 3 m in front of one sees that one alone.
+    // The sources stand at eye height along z = 3, 4 m apart so that a player looking along +z from 3 m in front of one sees that one alone;
+    // the switches stand behind them at z = 8 (the appearance at x = 8, the scripted scene at x = 11), where no source is in view.
     static void BuildEvents()
     {
         // Mita's appearance: enabling its script starts a 2 s count, then her body shows and plays Appear.
         var body = new GameObject("AppearMita");
-        body.transform.position = new(10, 0, -6);
+        body.transform.position = new(10, 0, 11);
         var person = body.AddComponent<MitaPerson>();
         person.nma = body.AddComponent<NavMeshAgent>();
         var rig = Child(body.transform, "AppearMitaRig").gameObject;
@@ -30,7 +30,7 @@ static partial class Scenes
         appear.timeAppear = 2;
         StandInPlayerLoop.AddPersistentCall(appear.eventAppear, clips, nameof(Animator_FunctionsOverride.AnimationClipSimple), PersistentListenerMode.Object, Clip("Appear", 1));
         appear.gameObject.SetActive(false);
-        Switch("AppearSwitch", new(8, 0, -3), appear.gameObject, nameof(GameObject.SetActive), PersistentListenerMode.Bool, true);
+        Switch("AppearSwitch", new(8, 0, 8), appear.gameObject, nameof(GameObject.SetActive), PersistentListenerMode.Bool, true);
 
         // Mita's scripted scene on the scene's Mita: three steps 1.5 s apart, each lighting its marker.
         var scripted = Object.FindObjectOfType<MitaPerson>()!.gameObject.AddComponent<MitaEvent>();
@@ -39,10 +39,10 @@ static partial class Scenes
         for (var n = 1; n <= 3; n++)
         {
             var step = new TimeEvent { time = 1.5f };
-            Show(step._event, Marker("MitaSceneStep" + n, new(11 + n, 3, -3)), true);
+            Show(step._event, Marker("MitaSceneStep" + n, new(11 + n, 3, 8)), true);
             scripted.timePoints.Add(step);
         }
-        Switch("MitaSceneSwitch", new(11, 0, -3), scripted, nameof(MitaEvent.Play));
+        Switch("MitaSceneSwitch", new(11, 0, 8), scripted, nameof(MitaEvent.Play));
 
         // Seen and unseen: a plain source, a one-time one and a destroy-on-enter one show markers; the last one only turns its render-texture camera on and off.
         Sight("SeenSign", 10, false, false);

@@ -11,9 +11,9 @@ public sealed partial class StoryTests
         using var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort() });
         using var guest = Game.Start(Game.NewFolder());
         await InScene(host, guest, "Chapter2", "AppearSwitch");
-        host.Send("move 8 0 -2", "key E");
+        host.Send("move 8 0 7", "key E");
         foreach (var game in new[] { host, guest })
-            await game.Until("find AppearMita", o => Active(o, "AppearMita") && o.Contains("AppearMitaRig at (10.00, 0.00, -6.00) rotation (0.00, 0.00, 0.00) active playing Base Layer.Appear"));
+            await game.Until("find AppearMita", o => Active(o, "AppearMita") && o.Contains("AppearMitaRig at (10.00, 0.00, 11.00) rotation (0.00, 0.00, 0.00) active playing Base Layer.Appear"));
         await NoFaults(host, guest);
     }
 
@@ -55,7 +55,7 @@ public sealed partial class StoryTests
         using var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort() });
         using var guest = Game.Start(Game.NewFolder());
         await InScene(host, guest, "Chapter2", "MitaSceneSwitch");
-        host.Send("move 11 0 -2", "key E");
+        host.Send("move 11 0 7", "key E");
         for (var n = 1; n <= 3; n++)
         {
             var step = n;
