@@ -132,7 +132,7 @@ public sealed class HostTests
         await host.Until("screen", o => o.Contains("Bob    Reconnecting"));
     }
 
-    // Forwards TCP to the server; Drop cuts every connection, as a network drop does, and Held keeps what the guest sends until it is released.
+    // Forwards TCP to the server; Drop cuts every connection, as a network drop does, and Held keeps what either side sends until it is released.
     internal sealed class Relay : IDisposable
     {
         readonly TcpListener listener = new(IPAddress.Loopback, 0);
@@ -148,16 +148,16 @@ public sealed class HostTests
                 try { a = await listener.AcceptTcpClientAsync(); await b.ConnectAsync(IPAddress.Loopback, target); }
                 catch (Exception e) when (e is SocketException or ObjectDisposedException) { return; }
                 open.Add(a); open.Add(b);
-                _ = Pipe(a, b, () => Held); _ = Pipe(b, a, () => false);
+                _ = Pipe(a, b); _ = Pipe(b, a);
             }
         }
-        static async Task Pipe(TcpClient from, TcpClient to, Func<bool> held)
+        async Task Pipe(TcpClient from, TcpClient to)
         {
             var buffer = new byte[65536];
             try
             {
                 for (int n; (n = await from.GetStream().ReadAsync(buffer)) > 0; await to.GetStream().WriteAsync(buffer.AsMemory(0, n)))
-                    while (held()) await Task.Delay(20);
+                    while (Held) await Task.Delay(20);
             }
             catch (Exception e) when (e is IOException or ObjectDisposedException or InvalidOperationException) { }
             from.Close(); to.Close();

@@ -30,13 +30,18 @@ public sealed partial class StoryTests
     {
         using var host = Game.Start(Game.NewFolder(), new { Port = Game.FreePort() });
         using var guest = Game.Start(Game.NewFolder());
-        await Join(host, guest);
-        // The host's shared checkpoint reaches the guest while its screen is up: the load waits, then runs.
+        HostTests.Relay? relay = null;
+        await Join(host, guest, port => (relay = new(int.Parse(port))).Port.ToString());
+        using var _ = relay;
+        // The host's shared checkpoint, held on its way, reaches the guest while its screen is up: the load waits, then runs.
+        relay!.Held = true;
+        host.Send("click Players", "click Save shared checkpoint");
+        await Game.Until(() => File.Exists(Path.Combine(host.Config, "server", "saves", "MimeZa", "multiplayer", "default.json")));
         guest.Send("click Players", "scene Chapter5");
         await guest.Until("find LoadingScreen", o => o.Contains("LoadingScreen at"));
-        host.Send("click Players", "click Save shared checkpoint");
+        relay.Held = false;
         await guest.Until("screen", o => o.Contains("Loading shared checkpoint: Waiting for the native loading screen ("));
-        await guest.Status(s => s.GetProperty("Scene").GetString() == "Chapter1" && !s.GetProperty("AdapterStatus").GetString()!.StartsWith("Loading"));
+        await guest.Until("screen", o => o.Contains("Chapter1  •  PlayerMove bound") && !o.Contains("Loading shared checkpoint"));
 
         // The host goes into Chapter5 and straight on to Chapter1; the guest takes that on once its own screen is gone.
         foreach (var game in new[] { guest, host })
@@ -48,7 +53,8 @@ public sealed partial class StoryTests
         await host.Until("find LoadingScreen", o => o.Contains("LoadingScreen at"));
         host.Send("move -4 0 -2", "key E");
         await guest.Until("find LoadingScreen", o => o.Contains("LoadingScreen at"));
-        await guest.Status(s => s.GetProperty("Scene").GetString() == "Chapter1" && s.GetProperty("PendingEvents").GetInt32() == 0);
+        var since = DateTime.UtcNow;
+        await guest.Status(s => s.GetProperty("UpdatedUtc").GetDateTime() > since && s.GetProperty("Scene").GetString() == "Chapter1" && s.GetProperty("PendingEvents").GetInt32() == 0);
         Assert.DoesNotContain("Skipped story event", host.Output + guest.Output);
     }
 

@@ -34,7 +34,7 @@ public sealed partial class StoryTests
         host.Send("move 8 0 -3", "key E");
         await guest.Until("find NovellaButtonDown", o => Active(o, "NovellaButtonDown"));
 
-        // Afresh, with the novella's first line printing: the guest's press, held on its way, reaches the host once the host has printed the line.
+        // Afresh, with the novella's first line printing: the guest's press, held on its way, reaches the host once it has printed the line.
         foreach (var game in new[] { guest, host })
         {
             game.Send("scene Chapter3");
@@ -46,7 +46,7 @@ public sealed partial class StoryTests
         guest.Send("move 8 0 -3", "key E");
         await guest.Status(s => s.GetProperty("StoryEventStatus").GetString()!.EndsWith("waiting for authoritative acceptance"));
         host.Send("key Space");
-        await guest.Until("find NovellaPrinted1", o => Active(o, "NovellaPrinted1"));
+        await host.Until("find NovellaPrinted1", o => Active(o, "NovellaPrinted1"));
         relay.Held = false;
         await guest.Status(s => s.GetProperty("StoryEventStatus").GetString()!.EndsWith("All story actions accepted"));
         Assert.False(Active(await host.Until("find NovellaButtonDown", o => o.Contains("NovellaButtonDown at")), "NovellaButtonDown"));
