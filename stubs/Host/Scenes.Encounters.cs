@@ -14,15 +14,8 @@ static partial class Scenes
     static void BuildEncounters()
     {
         var player = GlobalTag.player;
-        var root = new GameObject("EncounterMita");
-        root.transform.position = new(10, 0, 0);
-        var mita = root.AddComponent<MitaPerson>();
-        mita.nma = root.AddComponent<NavMeshAgent>();
-        var rig = Child(root.transform, "EncounterMitaRig").gameObject;
-        mita.animMita = rig.AddComponent<Animator>();
-        mita.animMita.runtimeAnimatorController = encounterMita ??= MitaController("Grab", "Release");
-        var clips = rig.AddComponent<Animator_FunctionsOverride>();
-        clips.anim = mita.animMita;
+        var (mita, clips) = MitaBody("EncounterMita", new(10, 0, 0), encounterMita ??= MitaController("Grab", "Release"));
+        var root = mita.gameObject;
 
         // Kill: the switch calls Kill; its clip plays 4 s before everyone restarts.
         var killer = root.AddComponent<Location6_MitaKiller>();

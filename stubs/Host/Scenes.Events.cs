@@ -1,6 +1,5 @@
 // Stands in for Chapter2's scene data of native events: Mita's appearance, sources seen and unseen by the player's camera, and Mita's scripted scene.
 using UnityEngine;
-using UnityEngine.AI;
 using UnityEngine.Events;
 using Object = UnityEngine.Object;
 
@@ -15,15 +14,8 @@ static partial class Scenes
     static void BuildEvents()
     {
         // Mita's appearance: enabling its script starts a 2 s count, then her body shows and plays Appear.
-        var body = new GameObject("AppearMita");
-        body.transform.position = new(10, 0, 11);
-        var person = body.AddComponent<MitaPerson>();
-        person.nma = body.AddComponent<NavMeshAgent>();
-        var rig = Child(body.transform, "AppearMitaRig").gameObject;
-        person.animMita = rig.AddComponent<Animator>();
-        person.animMita.runtimeAnimatorController = appearing ??= MitaController("Appear");
-        var clips = rig.AddComponent<Animator_FunctionsOverride>();
-        clips.anim = person.animMita;
+        var (person, clips) = MitaBody("AppearMita", new(10, 0, 11), appearing ??= MitaController("Appear"));
+        var body = person.gameObject;
         body.SetActive(false);
         var appear = new GameObject("MitaAppear").AddComponent<Location18_Mita>();
         appear.mita = body;

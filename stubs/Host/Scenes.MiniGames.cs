@@ -18,12 +18,8 @@ static partial class Scenes
         dialogue.dialogues = new Il2CppReferenceArray<Location18_Dialogue.DialogueBlock>([new() { indexStrings = new([Line(1, "Let's play a game."), Line(2, "You start.")]) }]);
         Show(dialogue.eventStop, "NovellaEnd");
         Switch("NovellaSwitch", new(8, 0, 0), dialogue, nameof(Location18_Dialogue.PlayDialogue));
-        // The novella's button is UI (a Canvas): pressed where it is shown, as a pointer press is, and not as a shared interaction.
-        var press = Switch("NovellaButton", new(8, 0, -3), null, "");
-        press.gameObject.AddComponent<Canvas>();
-        var pointer = press.gameObject.AddComponent<Location18_ButtonPointer>();
-        Show(pointer.eventDown, "NovellaButtonDown");
-        StandInPlayerLoop.AddPersistentCall(press.eventClick, pointer, nameof(Location18_ButtonPointer.OnPointerDown), PersistentListenerMode.Object);
+        // The novella's button is UI.
+        Show(UiPress<Location18_ButtonPointer>("NovellaButton", new(8, 0, -3), nameof(Location18_ButtonPointer.OnPointerDown)).eventDown, "NovellaButtonDown");
 
         // The board: each cell is a switch whose click is the cell's pointer press; its children show the player's and Mita's mark.
         var board = new GameObject("Board").AddComponent<Location18_TicTacToe>();

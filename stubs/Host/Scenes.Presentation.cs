@@ -23,7 +23,7 @@ static partial class Scenes
         dialogue.dialogue = new([new() { text = new([Line(Marker("PhoneLine1", new(8, 2, 0))), Line(Marker("PhoneLine2", new(8, 2.5f, 0)))]) }, new() { text = new([new()]) }]);
         Show(dialogue.eventFinish, Marker("PhoneEnd", new(8, 3, 0)), true);
         Switch("PhoneSwitch", new(8, 0, 0), quest, nameof(Location14_GameQuestPlayer.DialoguePlay), PersistentListenerMode.Object, dialogue);
-        // The phone's side buttons are UI (a Canvas), pressed where they are shown; PhoneSideRight shows while the right side is on.
+        // The phone's side buttons are UI; PhoneSideRight shows while the right side is on.
         quest.changeDialogueLeft = SideButton("PhoneLeft", new(8, 0, -3), quest, false);
         quest.changeDialogueRight = SideButton("PhoneRight", new(8, 0, 3), quest, true);
         var right = Marker("PhoneSideRight", new(8.5f, 2, 0));
@@ -56,12 +56,9 @@ static partial class Scenes
 
     static Location14_ButtonChangeDialogue SideButton(string name, Vector3 at, Location14_GameQuestPlayer quest, bool right)
     {
-        var press = Switch(name, at, null, "");
-        press.gameObject.AddComponent<Canvas>();
-        var button = press.gameObject.AddComponent<Location14_ButtonChangeDialogue>();
+        var button = UiPress<Location14_ButtonChangeDialogue>(name, at, nameof(Location14_ButtonChangeDialogue.OnPointerDown));
         button.main = quest;
         button.sideChange = right;
-        StandInPlayerLoop.AddPersistentCall(press.eventClick, button, nameof(Location14_ButtonChangeDialogue.OnPointerDown), PersistentListenerMode.Object);
         return button;
     }
 

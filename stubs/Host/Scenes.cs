@@ -118,6 +118,31 @@ static partial class Scenes
         return click;
     }
 
+    // A UI button (on a Canvas) pressed through its switch, as a pointer press is: it runs where it is made, not as a shared interaction.
+    static T UiPress<T>(string name, Vector3 at, string method) where T : Component
+    {
+        var press = Switch(name, at, null, "");
+        press.gameObject.AddComponent<Canvas>();
+        var button = press.gameObject.AddComponent<T>();
+        StandInPlayerLoop.AddPersistentCall(press.eventClick, button, method, PersistentListenerMode.Object);
+        return button;
+    }
+
+    // A Mita body of her own: her person and agent on the root, her animator and its clip player on the rig.
+    static (MitaPerson Person, Animator_FunctionsOverride Clips) MitaBody(string name, Vector3 at, RuntimeAnimatorController controller)
+    {
+        var root = new GameObject(name);
+        root.transform.position = at;
+        var person = root.AddComponent<MitaPerson>();
+        person.nma = root.AddComponent<NavMeshAgent>();
+        var rig = Child(root.transform, name + "Rig").gameObject;
+        person.animMita = rig.AddComponent<Animator>();
+        person.animMita.runtimeAnimatorController = controller;
+        var clips = rig.AddComponent<Animator_FunctionsOverride>();
+        clips.anim = person.animMita;
+        return (person, clips);
+    }
+
     static GameObject Marker(string name, Vector3 at)
     {
         var marker = new GameObject(name);
