@@ -259,15 +259,16 @@ public sealed class AuthoritativeMitaController : IDisposable
     /// <summary>
     /// Switching to host restores native control to every replica. A pending fatal outcome is
     /// announced again, because the previous host may not have finished it. A grab whose victim was
-    /// this player is dropped, since this player no longer replays it as a guest. A release that
-    /// was already pending is restarted from its native stop timeline, with a fresh deadline.
+    /// this player is dropped, since this player no longer replays it as a guest, and the player's
+    /// saved movement locks are put back. A release that was already pending is restarted from its
+    /// native stop timeline, with a fresh deadline.
     /// </summary>
     public void SetHost(bool host)
     {
         AssertMainThread();
         if (disposed || this.host == host) return;
         this.host = host;
-        if (host) { foreach (var actor in actors.Values) { try { actor.Replica.Restore(); } catch (Exception error) { Report("restore-authority " + actor.Id, error); } } foreach (var c in controllers.Values) if (c.Lease.Phase == "fatal" && c.Lease.Victim is not null && c.Component is Location6_MitaKiller k) FatalOutcomeScheduled?.Invoke(c.Id, c.Lease.Victim, FatalDuration(k)); foreach (var c in controllers.Values) if (c.Component is Location8_MitaBrokeLife b) { if (c.Lease.Victim == localPeerId) { c.Lease.Reset(); c.GuestGrabApplied = false; c.GuestPlayer = null; c.PendingGuestLifecycle = null; } else if (c.ReleasePending && c.Lease.Phase == "grab") { try { var stop = ResolveStop(b); c.StopAnimation = stop.Animation; c.ReleaseDeadline = Time.time + stop.Duration + 3f; stop.Start.YieldRestart(); } catch (Exception error) { Report("resume-release " + c.Id, error); } } } }
+        if (host) { foreach (var actor in actors.Values) { try { actor.Replica.Restore(); } catch (Exception error) { Report("restore-authority " + actor.Id, error); } } foreach (var c in controllers.Values) if (c.Lease.Phase == "fatal" && c.Lease.Victim is not null && c.Component is Location6_MitaKiller k) FatalOutcomeScheduled?.Invoke(c.Id, c.Lease.Victim, FatalDuration(k)); foreach (var c in controllers.Values) if (c.Component is Location8_MitaBrokeLife b) { if (c.Lease.Victim == localPeerId) { if (c.GuestPlayer) { c.GuestPlayer.dontMove = c.GuestDontMove; c.GuestPlayer.stopMouseMove = c.GuestStopMouse; c.GuestPlayer.blockInteractive = c.GuestInteractionBlock; } c.Lease.Reset(); c.GuestGrabApplied = false; c.GuestPlayer = null; c.PendingGuestLifecycle = null; } else if (c.ReleasePending && c.Lease.Phase == "grab") { try { var stop = ResolveStop(b); c.StopAnimation = stop.Animation; c.ReleaseDeadline = Time.time + stop.Duration + 3f; stop.Start.YieldRestart(); } catch (Exception error) { Report("resume-release " + c.Id, error); } } } }
         else Suppress();
     }
 
