@@ -198,6 +198,15 @@ public class GameIntegrationRulesTests {
     }
 
     [Fact]
+    public void ANovellaInputLeaseDisposedInACallbackLeavesInputOn() {
+        bool input = true;
+        var lease = new NovellaInputLease(() => input, x => input = x);
+        var callback = lease.BeforeCallback();
+        lease.Dispose(); callback.Dispose();
+        Assert.True(input);
+    }
+
+    [Fact]
     public void AHammerFrameRoundTripsWithItsDestroyLast() {
         var state = new HammerGameState(4, 2, 3, true, .25f, 1, -.05f, false, false, 1.5f, 0, 0, 0, 1, false, .5f, 5, 1, 0, "FF0000FF", "", false, true);
         var s = state.Encode();

@@ -68,10 +68,11 @@ public sealed class NovellaInputLease : IDisposable
             // Disposing a second time does nothing and leaves the depth unchanged.
             if (owner is not { } value) return;
             owner = null;
-            if (--value.depth == 0)
+            if (--value.depth == 0 && !value.disposed)
             {
                 // Re-reads the state when the last callback ends, so a change made during the
-                // callback is what Dispose restores later.
+                // callback is what Dispose restores later. A lease disposed during the callback has
+                // already restored input, so it is not turned off again.
                 value.desired = value.read();
                 value.write(false);
             }
