@@ -73,6 +73,28 @@ public sealed class ClientRulesTests : IDisposable
         Assert.Contains("Install the compiled server folder", error.Message);
     }
 
+    [Fact]
+    public void An_avatar_that_failed_to_build_is_built_once_its_player_has_left_and_come_back()
+    {
+        var source = new GameObject("Player").AddComponent<PlayerMove>();
+        var rig = new GameObject("Rig");
+        rig.transform.SetParent(source.transform, false);
+        source.animPerson = rig.AddComponent<Animator>();
+        source.animPerson.runtimeAnimatorController = new RuntimeAnimatorController("PlayerRig");
+        static SessionSnapshot Seen(bool there) => new("s", 0, ServerTests.Door, there ? [new("g", "Guest", false, true, new("S", 0, 0, 0, 0))] : []);
+        using var avatars = new AvatarManager();
+        // The rig has no skinned mesh yet, so the guest's avatar fails.
+        avatars.Accept(Seen(true), "h", "S", source);
+        var body = rig.AddComponent<SkinnedMeshRenderer>();
+        body.sharedMesh = new Mesh { name = "Body" };
+        body.bones = new([rig.transform]);
+        avatars.Accept(Seen(true), "h", "S", source);
+        Assert.Equal(0, avatars.Count);
+        avatars.Accept(Seen(false), "h", "S", source);
+        avatars.Accept(Seen(true), "h", "S", source);
+        Assert.Equal(1, avatars.Count);
+    }
+
     [Theory]
     [InlineData(new[] { 2.375f }, "1:0.375")]
     [InlineData(new[] { float.NaN, -1f, 0.5f }, "3:0.500")]
