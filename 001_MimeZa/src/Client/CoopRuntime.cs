@@ -300,8 +300,9 @@ public sealed class CoopRuntime : MonoBehaviour
             main.Enqueue(() => lastWorld = "");
         };
         // The Disconnected and InteractionRequested handlers run off the main thread, so they only
-        // enqueue work, with the same 64-item cap as QueueError.
-        c.Disconnected += reason => { if (main.Count < 64) main.Enqueue(() => ConnectionLost(c, epoch, reason)); };
+        // enqueue work. Interactions have the same 64-item cap as QueueError; the loss, raised once
+        // per client, always gets through.
+        c.Disconnected += reason => main.Enqueue(() => ConnectionLost(c, epoch, reason));
         c.InteractionRequested += request => { if (main.Count < 64) main.Enqueue(() => HandleInteraction(c, request)); };
         Plugin.Logger.LogInfo($"TLS connected as {(c.IsHost ? "host" : "guest")}; session {c.LatestSnapshot.SessionId}.");
         // The connection may already have closed before the handlers were attached; the loss is

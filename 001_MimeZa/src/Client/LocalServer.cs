@@ -55,6 +55,7 @@ public sealed class LocalServer : IDisposable {
                     } catch (ArgumentException) {
                     } catch (System.Text.Json.JsonException) {
                     } catch (InvalidOperationException) {
+                    } catch (IOException) {
                     }
                 }
                 var exe = string.IsNullOrWhiteSpace(settings.ServerExecutable)

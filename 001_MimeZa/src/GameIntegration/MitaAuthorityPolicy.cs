@@ -113,7 +113,7 @@ public sealed class MitaEncounterLease {
 	}
 	public bool BeginGrab(string victim,float now,float finishSeconds=2f) {
 		if(!Valid(victim,now)||ActiveGrab(now)||!float.IsFinite(finishSeconds)||finishSeconds<0||finishSeconds>120)return false;
-		Victim=victim;Phase="grab";StartedAt=now;ExpiresAt=now+120f;nextRequest=now+2f;
+		Victim=victim;Phase="grab";StartedAt=now;ExpiresAt=now+120f;nextRequest=now;
 		// Finish is allowed no sooner than 0.1 s after the start, even for a requested duration of
 		// 0.
 		finishAfter=now+Math.Max(.1f,finishSeconds);
