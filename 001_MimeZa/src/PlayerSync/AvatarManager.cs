@@ -23,8 +23,8 @@ public sealed class AvatarManager : IDisposable {
         var live=new HashSet<string>(active.Select(p=>p.PlayerId));
         // Removals run before the source check, so departed players disappear even while no local
         // character is bound.
-        foreach(string id in _avatars.Keys.Where(id=>!live.Contains(id)).ToArray()) { _avatars[id].Dispose(); _avatars.Remove(id); _failed.Remove(id); }
-        // A failed id has no avatar, so it is cleared here, and retried once its player is back.
+        foreach(string id in _avatars.Keys.Where(id=>!live.Contains(id)).ToArray()) { _avatars[id].Dispose(); _avatars.Remove(id); }
+        // A failed id has no avatar, so it is cleared apart from them, and retried once its player is back.
         _failed.RemoveWhere(id=>!live.Contains(id));
         if(_avatars.Count==0&&active.Length==0)Status="Waiting for other players";
         // New avatars are built from the local PlayerMove and its animator, so nothing is created
