@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Events;
 using UnityEngine.Playables;
-using MimeZa.Networking;
 
 namespace MimeZa.GameIntegration;
 
@@ -187,9 +186,9 @@ public sealed class AuthoritativeMitaController : IDisposable
         // The original player and camera references are captured before any retargeting, so
         // RestoreTargets can put them back when no player is selected or the scene is cleared. The
         // `if (script)` checks make both delegates do nothing once the native object is destroyed.
-        foreach (var script in Find<Location15_MitaKind_Follow>()) WithMita(script.mita, actor => { var c = Attach(script, actor, "follow", "checkBack"); var b = script.playerT; var e = script.cameraPlayer; c.RestoreTargets.Add(() => { if (script) { script.playerT = b; script.cameraPlayer = e; } }); actor.Targets.Add((p, t) => { if (script) { script.playerT = p; script.cameraPlayer = t; } }); });
-        foreach (var script in Find<Location17_MitaWalk>()) WithMita(script.mita, actor => { var c = Attach(script, actor, "mitaCanWalk", "checkBack"); var b = script.playerT; var e = script.cameraPlayer; c.RestoreTargets.Add(() => { if (script) { script.playerT = b; script.cameraPlayer = e; } }); actor.Targets.Add((p, t) => { if (script) { script.playerT = p; script.cameraPlayer = t; } }); });
-        foreach (var script in Find<Location34_Communication>()) WithMita(script.mita, actor => { var c = Attach(script, actor, "mitaCanWalk", "play", "interactiveNow", "mitaNeedToPoint", "mitaForwardBlock"); var b = script.playerT; var e = script.cameraT; c.RestoreTargets.Add(() => { if (script) { script.playerT = b; script.cameraT = e; } }); actor.Targets.Add((p, t) => { if (script) { script.playerT = p; script.cameraT = t; } }); });
+        foreach (var script in Find<Location15_MitaKind_Follow>()) WithMita(script.mita, actor => { var c = Attach(script, actor, "follow", "checkBack"); var originalPlayer = script.playerT; var originalCamera = script.cameraPlayer; c.RestoreTargets.Add(() => { if (script) { script.playerT = originalPlayer; script.cameraPlayer = originalCamera; } }); actor.Targets.Add((p, t) => { if (script) { script.playerT = p; script.cameraPlayer = t; } }); });
+        foreach (var script in Find<Location17_MitaWalk>()) WithMita(script.mita, actor => { var c = Attach(script, actor, "mitaCanWalk", "checkBack"); var originalPlayer = script.playerT; var originalCamera = script.cameraPlayer; c.RestoreTargets.Add(() => { if (script) { script.playerT = originalPlayer; script.cameraPlayer = originalCamera; } }); actor.Targets.Add((p, t) => { if (script) { script.playerT = p; script.cameraPlayer = t; } }); });
+        foreach (var script in Find<Location34_Communication>()) WithMita(script.mita, actor => { var c = Attach(script, actor, "mitaCanWalk", "play", "interactiveNow", "mitaNeedToPoint", "mitaForwardBlock"); var originalPlayer = script.playerT; var originalCamera = script.cameraT; c.RestoreTargets.Add(() => { if (script) { script.playerT = originalPlayer; script.cameraT = originalCamera; } }); actor.Targets.Add((p, t) => { if (script) { script.playerT = p; script.cameraT = t; } }); });
         foreach (var script in Find<Location5_MitaFollowPlayer>())
         {
             // Reuses the actor that owns the same animator when there is one. Otherwise the script
@@ -213,7 +212,7 @@ public sealed class AuthoritativeMitaController : IDisposable
         foreach (var script in Find<Location6_MitaKiller>())
         {
             // Falls back to the script's own transform when no character body is set.
-            var root = (script.mita != null ? script.mita : script.transform)!;
+            var root = script.mita != null ? script.mita : script.transform;
             var actor = MatchRoot(root) ?? AddIndependent(script, root, root.GetComponentInChildren<Animator>(true));
             var c = Attach(script, actor, "killNow", "playerExit", "timeLose");
             var original = script.player;
@@ -596,11 +595,11 @@ public sealed class AuthoritativeMitaController : IDisposable
                 {
                     // When the warning starts, the native lose timer is set to 1.5 s. Guests are
                     // told only once, when BeginWarning succeeds.
-                    if (controller.Lease.BeginWarning(resolvedTarget!, now, killer.timeLose))
+                    if (controller.Lease.BeginWarning(resolvedTarget, now, killer.timeLose))
                     {
                         controller.EncounterTarget = resolvedTarget;
                         killer.timeLose = 1.5f;
-                        EncounterEvent?.Invoke(resolvedTarget!, controller.Id, method);
+                        EncounterEvent?.Invoke(resolvedTarget, controller.Id, method);
                     }
                     return false;
                 }
@@ -609,13 +608,13 @@ public sealed class AuthoritativeMitaController : IDisposable
                     // The kill cutscene is stopped on the host and a fatal outcome is scheduled
                     // for the victim. The native Kill body never runs on the host for a remote
                     // victim.
-                    if (controller.Lease.BeginFatal(resolvedTarget!, now))
+                    if (controller.Lease.BeginFatal(resolvedTarget, now))
                     {
                         killer.killNow = true;
                         killer.timeLose = 0f;
                         if (killer.cutScene) killer.cutScene.Stop();
-                        EncounterEvent?.Invoke(resolvedTarget!, controller.Id, method);
-                        FatalOutcomeScheduled?.Invoke(controller.Id, resolvedTarget!, FatalDuration(killer));
+                        EncounterEvent?.Invoke(resolvedTarget, controller.Id, method);
+                        FatalOutcomeScheduled?.Invoke(controller.Id, resolvedTarget, FatalDuration(killer));
                     }
                     return false;
                 }
@@ -625,7 +624,7 @@ public sealed class AuthoritativeMitaController : IDisposable
                 // Resolved before the lease is taken. An unexpected timeline throws here, so no
                 // lease is left half-started.
                 var grab = ResolveGrabStart(broken, method == "MolestOneTime");
-                if (controller.Lease.BeginGrab(resolvedTarget!, now, GrabDuration(broken, method == "MolestOneTime")))
+                if (controller.Lease.BeginGrab(resolvedTarget, now, GrabDuration(broken, method == "MolestOneTime")))
                 {
                     // The one-time grab needs its parent object active before the NPC visual runs.
                     if (method == "MolestOneTime" && broken.transform.parent) broken.transform.parent.gameObject.SetActive(true);
@@ -641,13 +640,13 @@ public sealed class AuthoritativeMitaController : IDisposable
                     // An empty victim marks an NPC-visual event for every guest. It is sent before
                     // the victim-specific event.
                     EncounterEvent?.Invoke("", controller.Id, method == "MolestOneTime" ? "MolestVisualOneTime" : "MolestVisualStart");
-                    EncounterEvent?.Invoke(resolvedTarget!, controller.Id, method);
+                    EncounterEvent?.Invoke(resolvedTarget, controller.Id, method);
                 }
                 return false;
             }
             if (controller.Component is Location8_MitaBrokeLife && MitaAuthorityPolicy.IsLifecycleMethod(nameof(Location8_MitaBrokeLife), method)) return false;
             // Example: a method forwarded at 10.0 is sent again no earlier than 12.0.
-            if (!controller.NextEncounter.TryGetValue(method, out var next) || now >= next) { controller.NextEncounter[method] = now + 2f; EncounterEvent?.Invoke(resolvedTarget!, controller.Id, method); }
+            if (!controller.NextEncounter.TryGetValue(method, out var next) || now >= next) { controller.NextEncounter[method] = now + 2f; EncounterEvent?.Invoke(resolvedTarget, controller.Id, method); }
             return false;
         }
         return true;
@@ -845,11 +844,11 @@ public sealed class AuthoritativeMitaController : IDisposable
     {
         var start = oneTime ? broken.eventMolestStartOne : broken.eventMolestStart;
         Time_Events? resolved = null;
-        for (int active = 0; start is not null && active < start.GetPersistentEventCount(); active++)
+        for (int i = 0; start is not null && i < start.GetPersistentEventCount(); i++)
         {
-            if (start.GetPersistentListenerState(active) == UnityEventCallState.Off) continue;
-            var target = start.GetPersistentTarget(active);
-            if (target && target.GetIl2CppType().Name == "Time_Events" && start.GetPersistentMethodName(active) == "YieldRestart")
+            if (start.GetPersistentListenerState(i) == UnityEventCallState.Off) continue;
+            var target = start.GetPersistentTarget(i);
+            if (target && target.GetIl2CppType().Name == "Time_Events" && start.GetPersistentMethodName(i) == "YieldRestart")
                 resolved = new Time_Events(target.Pointer);
         }
         if (resolved is null || resolved.EventsOnTime is null || resolved.EventsOnTime.Length is < 1 or > 8 || resolved.eventStart.GetPersistentEventCount() != 0)
@@ -859,12 +858,12 @@ public sealed class AuthoritativeMitaController : IDisposable
         {
             if (entry is null || !float.IsFinite(entry.time) || entry.time < -1f || entry.time > 30f || !entry.timeAnimationClip || !float.IsFinite(entry.timeAnimationClip.length) || entry.timeAnimationClip.length > 120f)
                 throw new InvalidDataException("Invalid shared grab timing.");
-            for (int active = 0; active < entry._event.GetPersistentEventCount(); active++)
+            for (int i = 0; i < entry._event.GetPersistentEventCount(); i++)
             {
-                if (entry._event.GetPersistentListenerState(active) == UnityEventCallState.Off) continue;
-                var target = entry._event.GetPersistentTarget(active);
+                if (entry._event.GetPersistentListenerState(i) == UnityEventCallState.Off) continue;
+                var target = entry._event.GetPersistentTarget(i);
                 if (!target) continue;
-                if (!MitaAuthorityPolicy.IsNpcTimelineCallback(false, target.GetIl2CppType().Name, entry._event.GetPersistentMethodName(active)))
+                if (!MitaAuthorityPolicy.IsNpcTimelineCallback(false, target.GetIl2CppType().Name, entry._event.GetPersistentMethodName(i)))
                     throw new InvalidDataException("Unobserved shared grab callback.");
                 var functions = new Animator_FunctionsOverride(target.Pointer);
                 if (!broken.maitaPerson || !functions.anim || !broken.maitaPerson.animMita || functions.anim.GetInstanceID() != broken.maitaPerson.animMita.GetInstanceID())

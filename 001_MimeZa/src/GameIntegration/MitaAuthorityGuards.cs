@@ -31,7 +31,7 @@ internal static class MitaAuthorityGuards {
 	/// <summary>
 	/// Thread-local, so an encounter approved on one thread never leaks into calls made on another.
 	/// </summary>
-	[ThreadStatic] private static int permittedEncounter;
+	[ThreadStatic] private static int permittedComponentId;
 	[ThreadStatic] private static string? permittedMethod;
 	internal static int PatchedMethods { get; private set; }
 	internal static int PatchFailures { get; private set; }
@@ -106,7 +106,7 @@ internal static class MitaAuthorityGuards {
 	}
 	internal static IDisposable ApproveEncounter(Behaviour component,string method)=>new EncounterScope(component.GetInstanceID(),method);
 	internal static bool IsApprovedEncounter(Behaviour component,string method)=>
-		component.GetInstanceID()==permittedEncounter&&permittedMethod is not null&&MitaAuthorityPolicy.ApprovedNested(permittedMethod,method);
+		component.GetInstanceID()==permittedComponentId&&permittedMethod is not null&&MitaAuthorityPolicy.ApprovedNested(permittedMethod,method);
 	internal static void Remove(Behaviour component) {
 		if(component) {guards.Remove(component.GetInstanceID());hostModes.Remove(component.GetInstanceID());}
 	}
@@ -166,7 +166,7 @@ internal static class MitaAuthorityGuards {
 		}
 		Type stateType=__originalMethod.DeclaringType;
 		// A missing or non-int state reads as -1, which replay never treats as the first step.
-		int state=iteratorStates.TryGetValue(stateType,out PropertyInfo? statePropety)&&statePropety.GetValue(__instance) is int value?value:-1;
+		int state=iteratorStates.TryGetValue(stateType,out PropertyInfo? stateProperty)&&stateProperty.GetValue(__instance) is int value?value:-1;
 		if(!MitaAuthorityPolicy.PauseStoryCoroutine(hasHostPolicy,host,GuestReplayScope.AllowsGuestReplay,state))return true;
 		// Returning false with a true result skips the step but keeps the coroutine alive, so it
 		// resumes once the pause condition clears.
@@ -179,15 +179,15 @@ internal static class MitaAuthorityGuards {
 		/// Captures the outer approval so nested scopes restore it on dispose instead of clearing
 		/// it.
 		/// </summary>
-		private readonly int previousId=permittedEncounter;
+		private readonly int previousId=permittedComponentId;
 		private readonly string? previousMethod=permittedMethod;
 		internal EncounterScope(int componentId,string method) {
-			permittedEncounter=componentId;permittedMethod=method;
+			permittedComponentId=componentId;permittedMethod=method;
 		}
 		public void Dispose() {
 			// A second Dispose is ignored so it cannot restore a stale outer value.
 			if(disposed)return;disposed=true;
-			permittedEncounter=previousId;permittedMethod=previousMethod;
+			permittedComponentId=previousId;permittedMethod=previousMethod;
 		}
 	}
 }

@@ -15,7 +15,7 @@ public static class MitaAuthorityPolicy {
 
 	/// <summary>Prefer the pinned victim, then the selected one, then the local peer.</summary>
 	public static string ResolveEncounterTarget(string? pinned,string? selected,string local)=>
-		!string.IsNullOrEmpty(pinned)?pinned!:!string.IsNullOrEmpty(selected)?selected!:local;
+		!string.IsNullOrEmpty(pinned)?pinned:!string.IsNullOrEmpty(selected)?selected:local;
 
 	/// <summary>
 	/// Pauses only registered guest coroutines; an approved replay still lets a coroutine past its
@@ -42,9 +42,9 @@ public static class MitaAuthorityPolicy {
 		}
 		// The host forwards a consequence only when a different peer is named; an empty target
 		// runs it locally.
-		bool suppressRemote=!string.IsNullOrEmpty(targetPeerId)&&targetPeerId!=localPeerId&&
+		bool forwardRemote=!string.IsNullOrEmpty(targetPeerId)&&targetPeerId!=localPeerId&&
 			IsPlayerConsequence(controllerType,method);
-		return suppressRemote ? MitaNativeDecision.ForwardRemote
+		return forwardRemote ? MitaNativeDecision.ForwardRemote
 			: MitaNativeDecision.Run;
 	}
 

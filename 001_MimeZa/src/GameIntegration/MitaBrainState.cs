@@ -1,7 +1,5 @@
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using UnityEngine;
-using MimeZa.Networking;
 
 namespace MimeZa.GameIntegration;
 

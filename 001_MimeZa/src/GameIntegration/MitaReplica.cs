@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityEngine.AI;
-using MimeZa.Networking;
 
 namespace MimeZa.GameIntegration;
 
@@ -37,14 +36,14 @@ internal sealed class MitaReplica
         SyncReferences();
         var pos=actor.position;var rot=actor.rotation;var parts=new List<string>{StateWire.Pack(pos.x,pos.y,pos.z,rot.x,rot.y,rot.z,rot.w)};var anim=animator;
         // At most 8 layers are sent; Apply rejects more than 9 parts, the root plus 8 layers.
-        if(anim! is not null && anim && NativeAnimatorApi.IsInitialized(anim))for(int i=0;i<Math.Min(anim.layerCount,8);i++){var info=anim.GetCurrentAnimatorStateInfo(i);parts.Add(info.fullPathHash.ToString(System.Globalization.CultureInfo.InvariantCulture)+","+StateWire.Pack(info.normalizedTime%1,anim.GetLayerWeight(i)));}
+        if(anim is not null && anim && NativeAnimatorApi.IsInitialized(anim))for(int i=0;i<Math.Min(anim.layerCount,8);i++){var info=anim.GetCurrentAnimatorStateInfo(i);parts.Add(info.fullPathHash.ToString(System.Globalization.CultureInfo.InvariantCulture)+","+StateWire.Pack(info.normalizedTime%1,anim.GetLayerWeight(i)));}
         return string.Join(";",parts);
     }
     internal string CaptureParameters()
     {
         SyncReferences();
         var anim=animator;
-        if(anim! is null || !anim || !NativeAnimatorApi.IsInitialized(anim))return "";
+        if(anim is null || !anim || !NativeAnimatorApi.IsInitialized(anim))return "";
         var result=new List<string>();
         foreach(var parameter in ParameterSchema(anim))
         {
@@ -61,7 +60,7 @@ internal sealed class MitaReplica
     {
         SyncReferences();
         var anim=animator;
-        if(anim! is null || !anim || !NativeAnimatorApi.IsInitialized(anim))return;
+        if(anim is null || !anim || !NativeAnimatorApi.IsInitialized(anim))return;
         var types=new Dictionary<int,int>();
         foreach(var parameter in ParameterSchema(anim))types[parameter.Hash]=parameter.Type;
         foreach(var parameter in MitaAnimatorWire.Parse(state))
@@ -96,20 +95,20 @@ internal sealed class MitaReplica
     {
         SyncReferences();
         var anim=animator;
-        if(anim! is null || !anim || !NativeAnimatorApi.IsInitialized(anim) || !float.IsFinite(anim.speed) || Math.Abs(anim.speed)>10)return "";
+        if(anim is null || !anim || !NativeAnimatorApi.IsInitialized(anim) || !float.IsFinite(anim.speed) || Math.Abs(anim.speed)>10)return "";
         return anim.speed.ToString("R",System.Globalization.CultureInfo.InvariantCulture);
     }
     internal void ApplySpeed(string state)
     {
         SyncReferences();
         var anim=animator;
-        if(anim! is null || !anim || !NativeAnimatorApi.IsInitialized(anim) || !MitaAnimatorWire.TrySpeed(state,out float speed))
+        if(anim is null || !anim || !NativeAnimatorApi.IsInitialized(anim) || !MitaAnimatorWire.TrySpeed(state,out float speed))
             return;
         // The original speed is saved once per animator; if the animator changes, the old one is
         // restored before the new one's speed is recorded.
-        if(!speedChanged || speedAnimator! is null || !speedAnimator || speedAnimator.GetInstanceID()!=anim.GetInstanceID())
+        if(!speedChanged || speedAnimator is null || !speedAnimator || speedAnimator.GetInstanceID()!=anim.GetInstanceID())
         {
-            if(speedChanged && speedAnimator! is not null && speedAnimator)speedAnimator.speed=previousSpeed;
+            if(speedChanged && speedAnimator is not null && speedAnimator)speedAnimator.speed=previousSpeed;
             speedAnimator=anim;
             previousSpeed=anim.speed;
             speedChanged=true;
@@ -121,24 +120,24 @@ internal sealed class MitaReplica
         if(!Alive)return;SyncReferences();
         // Enabled states and root motion are snapshotted only on the first call, so repeated calls
         // keep the pre-suppression values for Restore.
-        if(!suppressed){previous.Clear();foreach(var controller in controllers)previous.Add(controller && controller.enabled);if(animator! is not null && animator)rootMotion=NativeAnimatorApi.ApplyRootMotion(animator);suppressed=true;}
+        if(!suppressed){previous.Clear();foreach(var controller in controllers)previous.Add(controller && controller.enabled);if(animator is not null && animator)rootMotion=NativeAnimatorApi.ApplyRootMotion(animator);suppressed=true;}
         // A nav agent observed in this frame is left alone until a later frame; placement arrives through state packets.
-        for(int index=0;index<controllers.Count;index++)if((object?)controllers[index]is NavMeshAgent agent && agent && Time.frameCount>observedFrames[index] && NativeAnimatorApi.IsOnNavMesh(agent))agent.enabled=false;
+        for(int index=0;index<controllers.Count;index++)if(controllers[index] is NavMeshAgent agent && agent && Time.frameCount>observedFrames[index] && NativeAnimatorApi.IsOnNavMesh(agent))agent.enabled=false;
         // Root motion is turned off so the animation does not move her away from the received
         // position.
-        if(animator! is not null && animator)animator.applyRootMotion=false;
+        if(animator is not null && animator)animator.applyRootMotion=false;
     }
     public void Apply(string state)
     {
         if(!Alive || state==null || state.Length>2048)return;var parts=state.Split(';');
         if(parts.Length>9 || !StateWire.TryRead(parts[0],7,out var root))return;
-        var rotationMagnitude=root[3]*root[3]+root[4]*root[4]+root[5]*root[5]+root[6]*root[6];
+        var rotationSquaredLength=root[3]*root[3]+root[4]*root[4]+root[5]*root[5]+root[6]*root[6];
         // Squared length must be within 0.9 to 1.1 of a unit quaternion; anything else is
         // discarded before anything is suppressed or moved.
-        if(rotationMagnitude<.9f || rotationMagnitude>1.1f)return;
+        if(rotationSquaredLength<.9f || rotationSquaredLength>1.1f)return;
         Suppress();
         actor.position=new(root[0],root[1],root[2]);actor.rotation=new Quaternion(root[3],root[4],root[5],root[6]).normalized;
-        var anim=animator;if(anim! is null || !anim || !NativeAnimatorApi.IsInitialized(anim))return;
+        var anim=animator;if(anim is null || !anim || !NativeAnimatorApi.IsInitialized(anim))return;
         for(int i=0;i<Math.Min(parts.Length-1,anim.layerCount);i++){
             // A malformed layer, a time or weight outside 0 to 1, or a state missing on this layer
             // skips only that layer.
@@ -153,11 +152,11 @@ internal sealed class MitaReplica
         }
     }
     public void Restore(){
-        if(speedChanged && speedAnimator! is not null && speedAnimator)speedAnimator.speed=previousSpeed;
+        if(speedChanged && speedAnimator is not null && speedAnimator)speedAnimator.speed=previousSpeed;
         speedChanged=false;speedAnimator=null;
-        if(!suppressed)return;if(animator! is not null && animator)animator.applyRootMotion=rootMotion;
+        if(!suppressed)return;if(animator is not null && animator)animator.applyRootMotion=rootMotion;
         // Only nav agents are re-enabled here; Suppress disables nothing else.
-        for(int index=0;index<controllers.Count;index++)if((object?)controllers[index]is NavMeshAgent agent && agent)agent.enabled=previous[index];
+        for(int index=0;index<controllers.Count;index++)if(controllers[index] is NavMeshAgent agent && agent)agent.enabled=previous[index];
         previous.Clear();suppressed=false;
     }
     private void SyncReferences()
