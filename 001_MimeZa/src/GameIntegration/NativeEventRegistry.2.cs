@@ -24,7 +24,7 @@ public sealed partial class NativeEventRegistry : IDisposable
     private readonly Dictionary<int, Behaviour> timers = new Dictionary<int, Behaviour>();
     private readonly HashSet<int> components = new HashSet<int>();
     private readonly NativeEventIdentityCache identities = new NativeEventIdentityCache();
-    private readonly Dictionary<string, int> commandInstances = new Dictionary<string, int>(StringComparer.Ordinal);
+    private readonly Dictionary<string, int> idInstances = new Dictionary<string, int>(StringComparer.Ordinal);
     private readonly int mainThread = Environment.CurrentManagedThreadId;
     private string scene = "";
     private bool disposed;
@@ -263,7 +263,7 @@ public sealed partial class NativeEventRegistry : IDisposable
     {
         AssertMainThread();
         // Only a guest replays, and only identities its own scan has discovered.
-        if (disposed || host || eventId == null || eventId.Length > 512)
+        if (disposed || host || eventId == null || eventId.Length > NativeEventRegistryPolicy.MaxIdLength)
         {
             return false;
         }
@@ -506,11 +506,11 @@ public sealed partial class NativeEventRegistry : IDisposable
         string value = NativeEventRegistryPolicy.MemberId(prefix, Identity(native), member, attempt);
         // Terminates because each attempt yields a new candidate and only finitely many ids are
         // registered.
-        while (commandInstances.TryGetValue(value, out int existing) && existing != source)
+        while (idInstances.TryGetValue(value, out int existing) && existing != source)
         {
             value = NativeEventRegistryPolicy.MemberId(prefix, Identity(native), member, ++attempt);
         }
-        commandInstances[value] = source;
+        idInstances[value] = source;
         return value;
     }
     // Observer exceptions are counted and never propagate into native code.
@@ -600,12 +600,12 @@ public sealed partial class NativeEventRegistry : IDisposable
     // are bound to her animator.
     private static bool PrepareAppearance(EventEntry entry)
     {
-        var registry = entry.Appearance!;
-        if (!registry || !registry.mita)
+        var appearance = entry.Appearance!;
+        if (!appearance || !appearance.mita)
         {
             return false;
         }
-        GameObject mita = registry.mita;
+        GameObject mita = appearance.mita;
         if (!NativeEventRegistryPolicy.PrepareAppearance(
             mita.activeSelf, mita.activeInHierarchy, () => mita.SetActive(true)))
         {
@@ -653,28 +653,28 @@ public sealed partial class NativeEventRegistry : IDisposable
             return new VisibilityCallbackBinding(persistent, runtime, "", false, 0, false);
         }
         var listener = value.m_PersistentCalls?.GetListener(0);
-        var native = value.GetPersistentTarget(0);
-        var owner = native == null ? null : native.TryCast<GameObject>();
-        if (listener == null || owner == null || !owner)
+        var persistentTarget = value.GetPersistentTarget(0);
+        var target = persistentTarget == null ? null : persistentTarget.TryCast<GameObject>();
+        if (listener == null || target == null || !target)
         {
             return new VisibilityCallbackBinding(persistent, runtime, "", false, 0, false);
         }
 
-        var camera = owner.GetComponent<Camera>();
+        var camera = target.GetComponent<Camera>();
         // A presentation-only target is a render-texture Camera in the same scene and hierarchy,
         // without colliders and with only known presentation helpers.
-        bool cameraOnly = camera && camera.targetTexture && !owner.CompareTag("MainCamera")
-            && owner.scene.handle == source.gameObject.scene.handle
-            && owner.transform.root.GetInstanceID() == source.transform.root.GetInstanceID();
+        bool cameraOnly = camera && camera.targetTexture && !target.CompareTag("MainCamera")
+            && target.scene.handle == source.gameObject.scene.handle
+            && target.transform.root.GetInstanceID() == source.transform.root.GetInstanceID();
         // The camera counts as presentation-only only while it has no colliders and every
         // MonoBehaviour below it is a known presentation helper.
         if (cameraOnly)
         {
-            if (owner.GetComponentsInChildren<Collider>(true).Length > 0)
+            if (target.GetComponentsInChildren<Collider>(true).Length > 0)
             {
                 cameraOnly = false;
             }
-            foreach (var behaviour in owner.GetComponentsInChildren<MonoBehaviour>(true))
+            foreach (var behaviour in target.GetComponentsInChildren<MonoBehaviour>(true))
             {
                 if (behaviour && !NativeEventRegistryPolicy.PresentationCameraHelper(
                     behaviour.GetIl2CppType().FullName!))
@@ -686,13 +686,13 @@ public sealed partial class NativeEventRegistry : IDisposable
         }
         return new VisibilityCallbackBinding(
             persistent, runtime, value.GetPersistentMethodName(0),
-            listener.mode == PersistentListenerMode.Bool, owner.GetInstanceID(), cameraOnly);
+            listener.mode == PersistentListenerMode.Bool, target.GetInstanceID(), cameraOnly);
     }
     private void Clear()
     {
         Hooks.Remove(this);
         events.Clear(); replay.Clear(); clicks.Clear(); triggers.Clear();
-        timers.Clear(); components.Clear(); identities.Clear(); commandInstances.Clear();
+        timers.Clear(); components.Clear(); identities.Clear(); idInstances.Clear();
     }
     private void AssertMainThread()
     {
@@ -1020,7 +1020,7 @@ public sealed partial class NativeEventRegistry : IDisposable
             return true;
         }
 
-        private static bool TriggerPrefix(Trigger_Event __instance, System.Reflection.MethodBase __originalMethod, object[] __args, out DispatchState __state)
+        private static bool TriggerPrefix(Trigger_Event __instance, MethodBase __originalMethod, object[] __args, out DispatchState __state)
         {
             __state = default;
             var owner = Owner(__instance);
@@ -1099,7 +1099,7 @@ public sealed partial class NativeEventRegistry : IDisposable
             return owner == null || !owner.timers.ContainsKey(__instance.GetInstanceID()) || owner.host || GuestReplayScope.AllowsGuestReplay;
         }
 
-        private static bool TimerCoroutinePrefix(Il2CppSystem.Object __instance, System.Reflection.MethodBase __originalMethod, ref bool __result)
+        private static bool TimerCoroutinePrefix(Il2CppSystem.Object __instance, MethodBase __originalMethod, ref bool __result)
         {
             var type = __originalMethod.DeclaringType;
             if (type == null || !iteratorOwners.TryGetValue(type, out var member)

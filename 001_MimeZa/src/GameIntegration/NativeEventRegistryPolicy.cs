@@ -5,7 +5,7 @@ using System.Text;
 namespace MimeZa.GameIntegration;
 
 public static class NativeEventRegistryPolicy {
-	private const int MaxIdLength = 512;
+	internal const int MaxIdLength = 512;
 	private const float InteractionRange = 3f;
 	private const float InteractionCooldown = 0.15f;
 
