@@ -5,11 +5,11 @@ using System.Linq;
 namespace MimeZa.GameIntegration;
 
 public sealed record HammerGameState(int Revision, int HpP, int HpM, bool Can, float Fraction, int Timer, float Reaction,
-    bool Want, bool Bad, float Start, float WinP, float WinM, int DialogueP, int DialogueM, bool Smooth, float Alpha,
+    bool Want, bool WantBed, float Start, float WinP, float WinM, int DialogueP, int DialogueM, bool Smooth, float Alpha,
     int Ui, uint BrokenP, uint BrokenM, string ColorsP, string ColorsM, bool Down, bool Key)
 {
     public string Encode() => string.Join("|", "1", Revision, HpP, HpM, Can ? 1 : 0, F(Fraction), Timer, F(Reaction),
-        Want ? 1 : 0, Bad ? 1 : 0, F(Start), F(WinP), F(WinM), DialogueP, DialogueM, Smooth ? 1 : 0, F(Alpha), Ui,
+        Want ? 1 : 0, WantBed ? 1 : 0, F(Start), F(WinP), F(WinM), DialogueP, DialogueM, Smooth ? 1 : 0, F(Alpha), Ui,
         BrokenP, BrokenM, ColorsP, ColorsM, Down ? 1 : 0, Key ? 1 : 0);
     /// <summary>
     /// Round-trip format keeps every bit of the float, so the receiver rebuilds the exact value
@@ -50,7 +50,7 @@ public sealed record HammerGameState(int Revision, int HpP, int HpM, bool Can, f
     /// Floats are reduced to thresholds so small per-frame changes do not register as a new phase;
     /// only the listed fields can change it.
     /// </summary>
-    public string Phase => string.Join(":", HpP, HpM, Can, Timer, Bad, Ui, Down, Key, Smooth, Alpha >= 1f, Start > 0f,
+    public string Phase => string.Join(":", HpP, HpM, Can, Timer, WantBed, Ui, Down, Key, Smooth, Alpha >= 1f, Start > 0f,
         WinP > 0f, WinM > 0f, Reaction > -0.1f);
 }
 public sealed record LampGameState(int Revision, bool WithMita, bool Active, float Right, float Left, bool Ready,

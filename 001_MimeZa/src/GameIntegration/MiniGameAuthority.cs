@@ -7,6 +7,7 @@ using System.Text.Json;
 using HarmonyLib;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.UI;
 
 namespace MimeZa.GameIntegration;
@@ -16,12 +17,12 @@ public sealed class MiniGameAuthority : IDisposable
     private sealed class Hammer
     {
         internal readonly string Id;
+        internal readonly Location7_HammerButton Native;
         /// <summary>
         /// The numbers are the action codes that Run replays: 20–24 are Mita's Time_Events and
         /// 30–35 are the player's ObjectAnimationPlayers. ActionPrefix finds a component's code by
         /// instance ID, so the same codes must be used in both places.
         /// </summary>
-        internal readonly Location7_HammerButton Native;
         internal readonly Dictionary<int, Component> Actions = [];
         internal readonly Sprite[] SpritesP;
         internal readonly Sprite[] SpritesM;
@@ -194,7 +195,7 @@ public sealed class MiniGameAuthority : IDisposable
 
     private static class Hooks
     {
-        static readonly global::HarmonyLib.Harmony harmony = new("dev.vamps.misidecoop.native-minigames");
+        static readonly Harmony harmony = new("dev.vamps.misidecoop.native-minigames");
         static bool installed;
         static readonly List<MiniGameAuthority> instances = [];
         static readonly Dictionary<int, MiniGameAuthority> owners = [];
@@ -214,7 +215,7 @@ public sealed class MiniGameAuthority : IDisposable
                     Patch(typeof(Location17_DoorLamp), name, nameof(LampPrefix));
                 Patch(typeof(Time_Events), nameof(Time_Events.YieldRestartFull), nameof(ActionPrefix));
                 Patch(typeof(ObjectAnimationPlayer), nameof(ObjectAnimationPlayer.AnimationPlay), nameof(ActionPrefix));
-                Patch(typeof(UnityEngine.Events.UnityEvent), nameof(UnityEngine.Events.UnityEvent.Invoke), nameof(OwnedEventPrefix));
+                Patch(typeof(UnityEvent), nameof(UnityEvent.Invoke), nameof(OwnedEventPrefix));
             }
             if (!instances.Contains(owner)) instances.Add(owner);
         }
@@ -344,7 +345,7 @@ public sealed class MiniGameAuthority : IDisposable
             var entry = scope.Hammer.Actions.FirstOrDefault(x => x.Value && x.Value.GetInstanceID() == __instance.GetInstanceID());
             if (entry.Value) __state = scope.Record(entry.Key);
         }
-        private static bool OwnedEventPrefix(global::UnityEngine.Events.UnityEvent __instance, out IDisposable __state)
+        private static bool OwnedEventPrefix(UnityEvent __instance, out IDisposable __state)
         {
             __state = null;
             if (__instance == null || GuestReplayScope.AllowsGuestReplay) return true;
@@ -461,7 +462,7 @@ public sealed class MiniGameAuthority : IDisposable
         var id = Id("doorLamp:", native); var l = new Lamp(id, native); lamps[id] = l;
         Hooks.Own(native, this); return l;
     }
-    public bool OwnsEvent(global::UnityEngine.Events.UnityEvent value)
+    public bool OwnsEvent(UnityEvent value)
     {
         return value != null && !disposed && (
             hammers.Values.Any(x => x.Native && x.Native.keyDownButton && Same(value, x.Native.keyDownButton.eventKeyDown)) ||
@@ -472,7 +473,7 @@ public sealed class MiniGameAuthority : IDisposable
     /// UnityEvent wrappers are compared by their native Pointer, because two wrappers can refer to
     /// the same native event.
     /// </summary>
-    private static bool Same(global::UnityEngine.Events.UnityEvent a, global::UnityEngine.Events.UnityEvent b) =>
+    private static bool Same(UnityEvent a, UnityEvent b) =>
         b != null && a.Pointer == b.Pointer;
     /// <summary>
     /// Only the host accepts press requests. A request is refused while the key is already down,
@@ -594,7 +595,7 @@ public sealed class MiniGameAuthority : IDisposable
         if (!h || s.HpP >= (h.heartsPlayer?.Length ?? 0) || s.HpM >= (h.heartsMita?.Length ?? 0)) return false;
         h.hpPlayer = s.HpP; h.hpMita = s.HpM; h.canButtonDown = s.Can; h.timeTimerMili = s.Fraction;
         h.timeTimer = s.Timer; h.reactionTimeMita = s.Reaction; h.playerWantButtonDown = s.Want;
-        h.playerWantButtonDownBed = s.Bad; h.timeStartPlay = s.Start; h.timePlayerWin = s.WinP;
+        h.playerWantButtonDownBed = s.WantBed; h.timeStartPlay = s.Start; h.timePlayerWin = s.WinP;
         h.timeMitaWin = s.WinM; h.playerDialogueActive = s.DialogueP; h.MitaDialogueActive = s.DialogueM;
         h.smoothDestroy = s.Smooth;
         ShowFlag(h.timer, 1, s.Ui); ShowFlag(h.imgCanButton, 2, s.Ui); ShowFlag(h.imgCantButton, 4, s.Ui);
@@ -629,15 +630,15 @@ public sealed class MiniGameAuthority : IDisposable
     /// </summary>
     static bool Run(Hammer entry, int code)
     {
-        static bool Hp(int value, int count) => value >= 0 && value < count;
+        static bool InRange(int value, int count) => value >= 0 && value < count;
         var a = entry.Native;
         if (!a) return false;
         if ((code is 5 or 6 || code == 4 && (!a.canButtonDown || a.playerWantButtonDownBed)) &&
-            !Hp(a.hpPlayer, a.heartsPlayer?.Length ?? 0)) return false;
+            !InRange(a.hpPlayer, a.heartsPlayer?.Length ?? 0)) return false;
         if ((code == 7 || code == 4 && a.canButtonDown && !a.playerWantButtonDownBed) &&
-            !Hp(a.hpMita, a.heartsMita?.Length ?? 0)) return false;
-        if (code == 8 && !Hp(a.MitaDialogueActive, a.mitaDialogueWin?.Length ?? 0) ||
-            code == 9 && !Hp(a.playerDialogueActive, a.playerDialogueWin?.Length ?? 0)) return false;
+            !InRange(a.hpMita, a.heartsMita?.Length ?? 0)) return false;
+        if (code == 8 && !InRange(a.MitaDialogueActive, a.mitaDialogueWin?.Length ?? 0) ||
+            code == 9 && !InRange(a.playerDialogueActive, a.playerDialogueWin?.Length ?? 0)) return false;
         switch (code)
         {
             case 1: a.StartTimer(); break; case 2: a.ButtonOn(); break; case 3: a.PlayGame(); break;

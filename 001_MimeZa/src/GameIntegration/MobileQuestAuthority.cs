@@ -1,8 +1,6 @@
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.RegularExpressions;
 using Il2CppInterop.Runtime;
 using UnityEngine;
 using UnityEngine.Events;
@@ -27,12 +25,12 @@ public static class MobileQuestPolicy
     /// native dispatch, and not nested inside another command, so one user action yields exactly
     /// one event.
     /// </summary>
-    public static bool Publish(bool host, bool approved, bool dispatched, int depth) => host && !approved && !dispatched && depth == 0;
+    public static bool Publish(bool host, bool replay, bool dispatched, int depth) => host && !replay && !dispatched && depth == 0;
     /// <summary>
     /// Guests can only ask for advancing or switching sides; play, stop and line-finish requests
     /// are dropped locally.
     /// </summary>
-    public static bool Request(bool host, bool approved, string method) => !host && !approved && method is "DialogueNext" or "ChangeDialogue";
+    public static bool Request(bool host, bool replay, string method) => !host && !replay && method is "DialogueNext" or "ChangeDialogue";
     /// <summary>
     /// Parses "speaker:line", for example "3:12" gives speaker 3 and line 12; both must be plain
     /// digits within 0..4096, so signs, spaces and extra colons fail.
@@ -228,7 +226,7 @@ public sealed class MobileQuestAuthority : IDisposable
     }
     private void Own(UnityEvent? value) { if (value != null) ownedEvents.Add(value.Pointer); }
     public bool OwnsEvent(UnityEvent value) => !disposed && value != null && ownedEvents.Contains(value.Pointer);
-    private string Id(string prefix, UnityEngine.Component native)
+    private string Id(string prefix, Component native)
     {
         string core = SceneReplication.StableId("mobile", native, scene), value = prefix + core;
         // Ids over 480 characters are replaced by a SHA-256 of the core, keeping action ids

@@ -18,7 +18,7 @@ namespace MimeZa.GameIntegration
         readonly Dictionary<int,Entry> nativeEntries=[];
         readonly Dictionary<string,Location18_Dialogue> dialogues=new(StringComparer.Ordinal);
         readonly HashSet<IntPtr> ownedEvents=[];
-        readonly Dictionary<string,(Entry Entry,string Kind,int Index,string Key)> requests=new(StringComparer.Ordinal);
+        readonly Dictionary<string,(Entry Entry,string Kind,int Index,string Context)> requests=new(StringComparer.Ordinal);
         /// <summary>
         /// The thread that constructs this object is taken as Unity's main thread, and every public
         /// entry point asserts it.
@@ -75,8 +75,8 @@ namespace MimeZa.GameIntegration
         string TrackDialogue(Location18_Dialogue native)
         {var id=Id("novellaDialogue:",native);dialogues[id]=native;Hooks.Own(native,this);Own(native.eventStop);
             if(native.dialogues!=null)foreach(var dialogue in native.dialogues)if(dialogue?.indexStrings!=null)foreach(var idx in dialogue.indexStrings)if(idx!=null){Own(idx.eventStart);Own(idx.eventFinishPrint);}return id;}
-        void Own(UnityEvent graph){if(graph!=null)ownedEvents.Add(graph.Pointer);}
-        public bool OwnsEvent(UnityEvent graph)=>!disposed&&graph!=null&&ownedEvents.Contains(graph.Pointer);
+        void Own(UnityEvent value){if(value!=null)ownedEvents.Add(value.Pointer);}
+        public bool OwnsEvent(UnityEvent value)=>!disposed&&value!=null&&ownedEvents.Contains(value.Pointer);
         /// <summary>
         /// Ids longer than 350 characters are replaced by the prefix plus a SHA-256 hex digest. The
         /// prefix still shows what kind of control the id names.
@@ -96,7 +96,7 @@ namespace MimeZa.GameIntegration
             // ready".
             for(int i=0;i<9;i++){var value=native.caseClick[i];if(value<0||value>2)return "";chars[i]=(char)('0'+value);}return new string(chars);}
         /// <summary>
-        /// Step 3 with that board gives "3|012000210".
+        /// For example, step 3 with board "012000210" gives "3|012000210".
         /// </summary>
         static string BoardKey(Location18_TicTacToe native)=>native.step.ToString(CultureInfo.InvariantCulture)+"|"+Board(native);
         string Context(Entry entry)=>entry.Native switch
@@ -120,7 +120,7 @@ namespace MimeZa.GameIntegration
             // When an entry's context changes, for example the line advances or a cell is taken,
             // its older request ids are dropped, so a guest can never act on a state that has
             // passed.
-            foreach(var old in requests.Where(x=>x.Value.Entry==entry&&x.Value.Key!=context).Select(x=>x.Key).ToArray())requests.Remove(old);
+            foreach(var old in requests.Where(x=>x.Value.Entry==entry&&x.Value.Context!=context).Select(x=>x.Key).ToArray())requests.Remove(old);
             // The allowlist holds at most 512 ids. Re-issuing an id that is already present never
             // fails, even when the list is full.
             if(requests.Count>=512&&!requests.ContainsKey(id))throw new InvalidOperationException("Novella input allowlist is full.");
@@ -146,7 +146,7 @@ namespace MimeZa.GameIntegration
             // A request is honoured only while the control's state still hashes to the context it
             // was issued under, the game is not paused, and at least 0.15 s of unscaled time has
             // passed since the last accepted request on the same entry.
-            if(entry.Native==null||!entry.Native.enabled||!entry.Native.gameObject.activeInHierarchy||!(Time.timeScale>0f)||Context(entry)!=item.Key||Time.unscaledTime-entry.LastRequest<.15f)return false;
+            if(entry.Native==null||!entry.Native.enabled||!entry.Native.gameObject.activeInHierarchy||!(Time.timeScale>0f)||Context(entry)!=item.Context||Time.unscaledTime-entry.LastRequest<.15f)return false;
             if(entry.Native is Location18_Novella novella&&item.Kind=="next")
             {
                 if(!novella.controllDialogue||!novella.dialogueShow||novella.timeWasObject!=0||novella.dialoguePlay==null)return false;
@@ -177,11 +177,11 @@ namespace MimeZa.GameIntegration
                 return true;
             }
             if(item.Kind!="cell"||item.Index<0||item.Index>=9||board.cases==null||board.cases.Count!=9)return false;
-            var item2=board.cases[item.Index];var crossing=item2 ? item2.GetComponent<Location18_TicTacToe_Case>() : null;
-            if(crossing==null||!NovellaPolicy.CanRequestCell(
+            var cellObject=board.cases[item.Index];var cell=cellObject ? cellObject.GetComponent<Location18_TicTacToe_Case>() : null;
+            if(cell==null||!NovellaPolicy.CanRequestCell(
                 board.gameObject.activeInHierarchy,board.enabled,board.destroyGame,
-                crossing.main!=null&&crossing.main.GetInstanceID()==board.GetInstanceID()&&crossing.index==item.Index,
-                crossing.canClick,board.caseClick[item.Index]))return false;
+                cell.main!=null&&cell.main.GetInstanceID()==board.GetInstanceID()&&cell.index==item.Index,
+                cell.canClick,board.caseClick[item.Index]))return false;
             entry.LastRequest=Time.unscaledTime;board.ClickCase(item.Index,true);
             return true;
         }
@@ -214,7 +214,7 @@ namespace MimeZa.GameIntegration
                 if(method=="CanClick"){
                     // The payload is built in BoardPrefix as "<0|1>|" + BoardKey. Substring(2)
                     // drops the flag and its bar before comparing with the local board key.
-                    if(BoardKey(board)!=payload.Substring(2,payload.Length-2))return false;
+                    if(BoardKey(board)!=payload.Substring(2))return false;
                     // waitClick is cleared before CanClick(true) so the board does not stay
                     // waiting for a click after the replay.
                     if(payload[0]=='1')board.waitClick=false;

@@ -82,7 +82,7 @@ public sealed class NovellaInputLease : IDisposable
 
 public static class NovellaPolicy
 {
-    private static bool Identity(string text) => !string.IsNullOrWhiteSpace(text) && text.Length <= 480 && !text.Any(char.IsControl);
+    private static bool ValidIdentity(string text) => !string.IsNullOrWhiteSpace(text) && text.Length <= 480 && !text.Any(char.IsControl);
     /// <summary>
     /// NumberStyles.None rejects signs, spaces and separators, so "-1", " 3" and "1,0" all fail.
     /// </summary>
@@ -138,7 +138,7 @@ public static class NovellaPolicy
         if (payload is null || payload.Length > 1024) return false;
         return method switch
         {
-            "PlayDialogue" => Identity(payload),
+            "PlayDialogue" => ValidIdentity(payload),
             "NextDialogue" or "BoardNextDialogue" or "PrintFinish" => ValidLine(payload),
             "DestroyGame" or "Button" or "Finish" => payload.Length == 0,
             "ClickCase" => TryMove(payload, out _),
