@@ -131,9 +131,9 @@ public sealed class NativeChapterLoader : IDisposable
         var scene = SceneManager.GetActiveScene().name;
         var activeStory = scenes.Contains(scene);
         if (!scenes.Contains(scene)) scene = FirstStoryScene;
-        if (!activeStory && files.TryGetValue("Continue", out var cpct))
+        if (!activeStory && files.TryGetValue("Continue", out var continueFile))
         {
-            var authored = cpct.Split('\n')[0].TrimEnd('\r');
+            var authored = continueFile.Split('\n')[0].TrimEnd('\r');
             if (scenes.Contains(authored)) scene = authored;
         }
         var checkpoint = new NativeStoryCheckpoint
@@ -366,7 +366,7 @@ public sealed class NativeChapterLoader : IDisposable
         return true;
     }
 
-    static System.Exception WorldStartFinalizer(System.Exception __exception, GuestReplayScope __state)
+    static Exception WorldStartFinalizer(Exception __exception, GuestReplayScope __state)
     {
         __state?.Dispose();
         return __exception;
@@ -461,7 +461,7 @@ public sealed class NativeChapterLoader : IDisposable
     /// outside that call. loadPause goes back to its earlier value only if the instance has no
     /// approved replay. An approved activation keeps the value that KeepPending produced.
     /// </summary>
-    static System.Exception NativeLoadUpdateFinalizer(System.Exception __exception, NativeLoadBefore __state)
+    static Exception NativeLoadUpdateFinalizer(Exception __exception, NativeLoadBefore __state)
     {
         if (__state?.GuestGuard == true && __state.Native)
         {
@@ -497,11 +497,11 @@ public sealed class NativeChapterLoader : IDisposable
     {
         try
         {
-            var m = HarmonyLib.AccessTools.DeclaredMethod(type, method);
+            var m = AccessTools.DeclaredMethod(type, method);
             if (m is null || !NativePatchSafety.IsSafe(m)) { PatchFailures++; return; }
             patches.Patch(m,
-                new HarmonyLib.HarmonyMethod(typeof(NativeChapterLoader), prefix),
-                postfix is null ? null : new HarmonyLib.HarmonyMethod(typeof(NativeChapterLoader), postfix));
+                new HarmonyMethod(typeof(NativeChapterLoader), prefix),
+                postfix is null ? null : new HarmonyMethod(typeof(NativeChapterLoader), postfix));
         }
         catch { PatchFailures++; }
     }
@@ -517,7 +517,7 @@ public sealed class NativeChapterLoader : IDisposable
         Patch(typeof(World), nameof(World.Awake), nameof(WorldAwakePrefix));
         try
         {
-            var start = HarmonyLib.AccessTools.DeclaredMethod(typeof(World), nameof(World.Start));
+            var start = AccessTools.DeclaredMethod(typeof(World), nameof(World.Start));
             if (start is null || !NativePatchSafety.IsSafe(start)) throw new MissingMethodException("Unsafe World.Start native body.");
             patches.Patch(start, new(typeof(NativeChapterLoader), nameof(WorldStartPrefix)),
                 new(typeof(NativeChapterLoader), nameof(WorldStartPostfix)), null,
@@ -530,7 +530,7 @@ public sealed class NativeChapterLoader : IDisposable
         {
             try
             {
-                var native = HarmonyLib.AccessTools.DeclaredMethod(typeof(Scene_Load), method);
+                var native = AccessTools.DeclaredMethod(typeof(Scene_Load), method);
                 if (native is null || !NativePatchSafety.IsSafe(native))
                 {
                     PatchFailures++;
@@ -544,7 +544,7 @@ public sealed class NativeChapterLoader : IDisposable
         }
         try
         {
-            var update = HarmonyLib.AccessTools.DeclaredMethod(typeof(Scene_Load), nameof(Scene_Load.Update));
+            var update = AccessTools.DeclaredMethod(typeof(Scene_Load), nameof(Scene_Load.Update));
             if (update is null || !NativePatchSafety.IsSafe(update)) throw new MissingMethodException("Unsafe Scene_Load.Update native body.");
             patches.Patch(update,
                 new(typeof(NativeChapterLoader), nameof(NativeLoadUpdatePrefix)),

@@ -18,7 +18,7 @@ public sealed class NativeSceneActivationApprovals
 }
 public static partial class NativeCheckpointPolicy
 {
-    public const int MaximumBytes=24_576;
+    public const int MaximumBytes=GameEventProtocol.MaxCheckpointBytes;
     /// <summary>
     /// When continuing, only the 0..1024 range applies; otherwise the index may not exceed count,
     /// so a count of 3 allows 0 to 3.
@@ -55,7 +55,7 @@ public static partial class NativeCheckpointPolicy
         if(lines.Length<5||lines[4].Length==0)return 0;
         var match=catalog.FirstOrDefault(c=>c.Scene==scene&&c.Marker==lines[4]);
         if(match!=null&&match.Checkpoint is>=0 and<=1024)return match.Checkpoint;
-        // Before the existing comment: reached only when the marker has no catalogue match with an
+        // Reached only when the marker has no catalogue match with an
         // index in 0..1024; a positive fallback is used, while zero or a negative fallback throws
         // instead.
         if(fallback is>0 and<=1024)return fallback; // never silently begin from the scene start

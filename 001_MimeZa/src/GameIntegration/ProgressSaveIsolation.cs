@@ -103,8 +103,7 @@ public sealed class ProgressSaveIsolation : IDisposable
         __0 = isolation.prefix + encoded;
         // Guests may read and check keys, but their writes and deletes are skipped unless host,
         // restoring or replay allows them.
-        var allowed = isolation.host || isolation.restoring || GuestReplayScope.AllowsGuestReplay || __originalMethod.Name is not ("SaveData" or "DeleteData");
-        return allowed;
+        return isolation.host || isolation.restoring || GuestReplayScope.AllowsGuestReplay || __originalMethod.Name is not ("SaveData" or "DeleteData");
     }
 
     private static void Changed(MethodBase __originalMethod, string? __state)

@@ -19,7 +19,7 @@ namespace MimeZa.GameIntegration;
 /// </remarks>
 public sealed class StoryCoopSession : IDisposable
 {
-    const string Menu = "SceneMenu";
+    const string MenuScene = "SceneMenu";
     // Released by ReleaseDeferred once the menu is active, so saves made while leaving a story scene
     // still land in the session's folder, not in single-player progress.
     static ProgressSaveIsolation? deferred;
@@ -83,7 +83,7 @@ public sealed class StoryCoopSession : IDisposable
 
     public static void ReleaseDeferred(string scene)
     {
-        if (scene == Menu && deferred is not null) { deferred.Dispose(); deferred = null; }
+        if (scene == MenuScene && deferred is not null) { deferred.Dispose(); deferred = null; }
     }
 
     // The role prefix keeps a host and a guest of one session apart when they share a data folder.
@@ -320,9 +320,9 @@ public sealed class StoryCoopSession : IDisposable
         acked = applied;
         _ = Ack(c, applied, epoch);
     }
-    async Task Ack(CoopClient c, long sequence, string at)
+    async Task Ack(CoopClient c, long sequence, string expectedEpoch)
     {
-        try { await c.AckGameEventsAsync(sequence, at).ConfigureAwait(false); }
+        try { await c.AckGameEventsAsync(sequence, expectedEpoch).ConfigureAwait(false); }
         catch (Exception error) { Report("Story acknowledgement failed: " + error.Message); }
         finally { Interlocked.Exchange(ref acking, 0); }
     }
@@ -466,7 +466,7 @@ public sealed class StoryCoopSession : IDisposable
     public void LeaveToMenu()
     {
         if (saves is not null) { deferred?.Dispose(); deferred = saves; saves = null; }
-        if (SceneManager.GetActiveScene().name != Menu) SceneManager.LoadScene(Menu);
+        if (SceneManager.GetActiveScene().name != MenuScene) SceneManager.LoadScene(MenuScene);
     }
 
     public void Dispose()

@@ -43,13 +43,13 @@ public sealed class StoryEventInbox
             var candidate = new Dictionary<string, SortedDictionary<long, GameEvent>>(epochs, StringComparer.Ordinal);
             // The outgoing current epoch is discarded outright rather than trimmed.
             if (epoch.Length != 0 && epoch != value.Epoch) candidate.Remove(epoch);
-            foreach (var retiredEpoch in candidate.Keys.Where(x => x != value.Epoch).ToArray())
+            foreach (var otherEpoch in candidate.Keys.Where(x => x != value.Epoch).ToArray())
             {
-                var remaining = new SortedDictionary<long, GameEvent>(candidate[retiredEpoch]);
+                var remaining = new SortedDictionary<long, GameEvent>(candidate[otherEpoch]);
                 // Other buffered epochs are trimmed against the new checkpoint and are removed
                 // once empty.
                 foreach (var sequence in remaining.Keys.Where(x => x <= value.CheckpointSequence).ToArray()) remaining.Remove(sequence);
-                if (remaining.Count == 0) candidate.Remove(retiredEpoch); else candidate[retiredEpoch] = remaining;
+                if (remaining.Count == 0) candidate.Remove(otherEpoch); else candidate[otherEpoch] = remaining;
             }
             candidate[value.Epoch] = next;
             // Throws before any state changes, so a rejected bootstrap keeps the previous epoch

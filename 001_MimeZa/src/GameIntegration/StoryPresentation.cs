@@ -1,12 +1,8 @@
 using System;
-using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Collections.Generic;
 using System.Linq;
-using System.Numerics;
 using System.Reflection;
-using System.Reflection.Emit;
-using System.Text.Json;
 using BepInEx.Unity.IL2CPP.Utils;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
@@ -14,7 +10,6 @@ using Il2CppInterop.Runtime.Injection;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Playables;
-using MimeZa.Networking;
 using Object = UnityEngine.Object;
 
 namespace MimeZa.GameIntegration;
@@ -511,7 +506,7 @@ public sealed class StoryPresentation : IDisposable
     {
         var native = d.Native;
         var print = native ? native.eventFinishPrint : null;
-        return completionLedger.Complete(d.Id, d.Generation, (bool)native, () =>
+        return completionLedger.Complete(d.Id, d.Generation, native, () =>
         {
             d.CompletedGeneration = d.Generation;
             d.Finished = true;
