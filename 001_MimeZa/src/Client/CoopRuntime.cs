@@ -15,7 +15,7 @@ using KeyCode = UnityEngine.KeyCode;
 public sealed class CoopRuntime : MonoBehaviour
 {
     private static CoopRuntime? active;
-    private readonly ConcurrentQueue<Action> main = new();
+    private readonly ConcurrentQueue<Action> mainThreadQueue = new();
     private readonly LocalPlayer player = new();
     private readonly AvatarManager avatars = new();
     private readonly LocalServer server = new();
@@ -26,7 +26,7 @@ public sealed class CoopRuntime : MonoBehaviour
     private StoryCoopSession? story;
     private MultiplayerMenu? menu;
     private CoopClient? client;
-    private CancellationTokenSource? connection;
+    private CancellationTokenSource? connectionCancellation;
     private SessionSnapshot? lastSnapshot;
     public ClientSettings Settings { [HideFromIl2Cpp] get; [HideFromIl2Cpp] private set; } = new();
     public string Status { get; private set; } = "Disconnected";
@@ -44,7 +44,7 @@ public sealed class CoopRuntime : MonoBehaviour
     public string AdapterStatus => story is not null && replication is not null ? story.Status + "; " + replication.Status : story?.Status ?? replication?.Status ?? "Disconnected";
     public string MitaStatus => story?.MitaStatus ?? "Mita authority inactive";
     public string StoryEventStatus => story?.EventStatus ?? "Story events inactive";
-    private string scene = "", resume = "", hostKey = "", password = "", lastWorld = "";
+    private string scene = "", resumeToken = "", hostKey = "", password = "", lastWorld = "";
     private int sceneHandle = int.MinValue;
     private float nextProbe, nextPose, nextWorld, nextStatus, nextBind;
     private int sendingPose, sendingWorld;
@@ -71,20 +71,20 @@ public sealed class CoopRuntime : MonoBehaviour
             // Drain at most 32 queued callbacks per frame so a burst from background tasks cannot
             // stall one frame; the rest run on later frames. Background tasks only enqueue work
             // here, so every state change below happens on the Unity main thread.
-            for (var count = 0; count < 32 && main.TryDequeue(out var action); count++)
+            for (var count = 0; count < 32 && mainThreadQueue.TryDequeue(out var action); count++)
                 action();
             if (Input.GetKeyDown(KeyCode.F8)) show = !show;
             menu?.UpdateInput(show);
             menuGuard.Update(show);
-            var active = SceneManager.GetActiveScene();
-            var current = active.name;
+            var activeScene = SceneManager.GetActiveScene();
+            var current = activeScene.name;
             StoryCoopSession.ReleaseDeferred(current);
             // The handle check catches a reload of the same scene name, which creates new objects
             // that adapters and avatars must rebind to.
-            if (current != scene || active.handle != sceneHandle)
+            if (current != scene || activeScene.handle != sceneHandle)
             {
                 player.ReleaseInput();
-                scene = current; sceneHandle = active.handle;
+                scene = current; sceneHandle = activeScene.handle;
                 // Clearing lastSnapshot and lastWorld forces the next snapshot to be reapplied and
                 // the next world state to be republished for the new scene.
                 avatars.Dispose(); player.Bind(); lastSnapshot = null; lastWorld = "";
@@ -95,7 +95,7 @@ public sealed class CoopRuntime : MonoBehaviour
             }
             // Retry binding every 2 seconds while no controller is found; clearing lastSnapshot
             // makes avatars re-accept the snapshot against the new controller.
-            if (!(bool)player.Controller && Time.realtimeSinceStartup > nextBind)
+            if (!player.Controller && Time.realtimeSinceStartup > nextBind)
             {
                 player.Bind(); nextBind = Time.realtimeSinceStartup + 2; lastSnapshot = null;
             }
@@ -106,8 +106,8 @@ public sealed class CoopRuntime : MonoBehaviour
             }
             // Stale epoch or revision errors are cleared once the story session reports ready,
             // because a later successful sync has superseded them.
-            if (story?.Ready == true && (Status?.StartsWith("Stale game event epoch", StringComparison.Ordinal) == true ||
-                Status?.StartsWith("Stale world revision", StringComparison.Ordinal) == true))
+            if (story?.Ready == true && (Status.StartsWith("Stale game event epoch", StringComparison.Ordinal) ||
+                Status.StartsWith("Stale world revision", StringComparison.Ordinal)))
             {
                 Status = IsHost ? "Hosting • shared story ready" : "Connected • shared story ready";
             }
@@ -145,14 +145,14 @@ public sealed class CoopRuntime : MonoBehaviour
                 // ready, only for scenes under a "/Game/" build path, and never while an earlier
                 // publish is in flight.
                 if (local.IsHost && story?.Ready == true &&
-                    SceneUtility.GetScenePathByBuildIndex(active.buildIndex).Contains("/Game/", StringComparison.Ordinal) &&
+                    SceneUtility.GetScenePathByBuildIndex(activeScene.buildIndex).Contains("/Game/", StringComparison.Ordinal) &&
                     Time.realtimeSinceStartup > nextWorld && Volatile.Read(ref sendingWorld) == 0)
                 {
                     nextWorld = Time.realtimeSinceStartup + .2f;
                     var doors = replication?.Capture() ?? new Dictionary<string, string>();
                     story?.Capture(doors);
                     var world = new WorldState(scene, scene, doors);
-                    var json = System.Text.Json.JsonSerializer.Serialize(world);
+                    var json = JsonSerializer.Serialize(world);
                     // The serialized JSON is compared with the last one sent, so an unchanged
                     // world is not resent; clearing lastWorld elsewhere forces a resend.
                     if (json != lastWorld)
@@ -189,14 +189,14 @@ public sealed class CoopRuntime : MonoBehaviour
     private async Task Publish(CoopClient c, WorldState world, long revision)
     {
         try { await c.PublishWorldAsync(world, revision).ConfigureAwait(false); }
-        catch (Exception error) { QueueError(error.Message); main.Enqueue(() => lastWorld = ""); }
+        catch (Exception error) { QueueError(error.Message); mainThreadQueue.Enqueue(() => lastWorld = ""); }
         finally { Interlocked.Exchange(ref sendingWorld, 0); }
     }
     private void QueueError(string message)
     {
         // Errors are dropped once 64 actions are pending, which bounds the queue when the
         // connection fails repeatedly.
-        if (main.Count < 64) main.Enqueue(() => Status = message);
+        if (mainThreadQueue.Count < 64) mainThreadQueue.Enqueue(() => Status = message);
     }
     private void RebuildAdapters()
     {
@@ -213,13 +213,13 @@ public sealed class CoopRuntime : MonoBehaviour
         // Each host or connect attempt bumps generation; callbacks from an older attempt see a
         // mismatched epoch and do nothing.
         var epoch = ++generation;
-        connection?.Cancel(); connection = new(); var token = connection.Token;
+        connectionCancellation?.Cancel(); connectionCancellation = new(); var token = connectionCancellation.Token;
         _ = Task.Run(async () =>
         {
             try
             {
                 var status = await server.StartAsync(Settings, menu?.Password ?? "", token).ConfigureAwait(false);
-                main.Enqueue(() =>
+                mainThreadQueue.Enqueue(() =>
                 {
                     if (epoch != generation) return;
                     Settings.Address = "127.0.0.1"; Settings.Port = status.Port; Settings.CertificatePin = status.CertificatePin;
@@ -231,7 +231,7 @@ public sealed class CoopRuntime : MonoBehaviour
                     Busy = false; menu?.SetPassword(password); Connect(password, hostKey);
                 });
             }
-            catch (Exception error) { main.Enqueue(() => { if (epoch == generation) { Busy = false; Status = "Host failed: " + error.Message; RestoreBackground(); } }); }
+            catch (Exception error) { mainThreadQueue.Enqueue(() => { if (epoch == generation) { Busy = false; Status = "Host failed: " + error.Message; RestoreBackground(); } }); }
         });
     }
     public void Join(string pass, string authorityKey = "") { hostKey = authorityKey; Connect(pass, string.IsNullOrWhiteSpace(authorityKey) ? null : authorityKey); }
@@ -240,31 +240,31 @@ public sealed class CoopRuntime : MonoBehaviour
         if (Busy || Connected) return;
         EnableBackground();
         Busy = true; password = pass; Status = "Connecting securely…"; Settings.Save();
-        var epoch = ++generation; connection?.Cancel(); connection = new();
-        var token = connection.Token;
+        var epoch = ++generation; connectionCancellation?.Cancel(); connectionCancellation = new();
+        var token = connectionCancellation.Token;
         // Settings are copied into locals before the background task so later edits do not change
         // an attempt in progress.
         var address = Settings.Address; var port = Settings.Port; var pin = Settings.CertificatePin; var name = Settings.PlayerName;
         connectedTarget = new(new(address, port, pin, !string.IsNullOrEmpty(key)), name, pass, key);
-        resume = resumeSession.For(connectedTarget.Endpoint);
-        var resumeAttempt = resume;
+        resumeToken = resumeSession.For(connectedTarget.Endpoint);
+        var resumeAttempt = resumeToken;
         _ = Task.Run(async () =>
         {
             try
             {
                 var connected = await CoopClient.ConnectAsync(address, port, pin, pass, name, key, resumeAttempt, token).ConfigureAwait(false);
-                main.Enqueue(() => Accept(connected, epoch));
+                mainThreadQueue.Enqueue(() => Accept(connected, epoch));
             }
             catch (ProtocolException error) when (!string.IsNullOrEmpty(resumeAttempt) && error.Message.Contains("Resume token expired", StringComparison.Ordinal))
             {
                 try
                 {
                     var connected = await CoopClient.ConnectAsync(address, port, pin, pass, name, key, null, token).ConfigureAwait(false);
-                    main.Enqueue(() => Accept(connected, epoch));
+                    mainThreadQueue.Enqueue(() => Accept(connected, epoch));
                 }
-                catch (Exception retry) { main.Enqueue(() => { if (epoch == generation) { Busy = false; Status = "Connection failed: " + retry.Message; RestoreBackground(); } }); }
+                catch (Exception retry) { mainThreadQueue.Enqueue(() => { if (epoch == generation) { Busy = false; Status = "Connection failed: " + retry.Message; RestoreBackground(); } }); }
             }
-            catch (Exception error) { main.Enqueue(() => { if (epoch == generation) { Busy = false; Status = "Connection failed: " + error.Message; RestoreBackground(); } }); }
+            catch (Exception error) { mainThreadQueue.Enqueue(() => { if (epoch == generation) { Busy = false; Status = "Connection failed: " + error.Message; RestoreBackground(); } }); }
         });
     }
     [HideFromIl2Cpp]
@@ -273,7 +273,7 @@ public sealed class CoopRuntime : MonoBehaviour
         // A client that finishes connecting after being superseded or during quit is disposed
         // instead of adopted.
         if (epoch != generation || quitting) { _ = c.DisposeAsync(); return; }
-        client = c; resume = c.ResumeToken; Busy = false; Status = c.IsHost ? "Hosting • TLS connected" : "Connected • TLS verified";
+        client = c; resumeToken = c.ResumeToken; Busy = false; Status = c.IsHost ? "Hosting • TLS connected" : "Connected • TLS verified";
         lastSnapshot = null; lastWorld = ""; RebuildAdapters();
         // An existing story session is kept when it can resume on the new client; otherwise it is
         // rebuilt with fresh handlers.
@@ -293,17 +293,17 @@ public sealed class CoopRuntime : MonoBehaviour
                 finally { replication.SetAuthority(true); }
             };
         }
-        if (connectedTarget is not null) resumeSession.Remember(connectedTarget.Endpoint, resume);
+        if (connectedTarget is not null) resumeSession.Remember(connectedTarget.Endpoint, resumeToken);
         c.ErrorReceived += message =>
         {
             QueueError(message);
-            main.Enqueue(() => lastWorld = "");
+            mainThreadQueue.Enqueue(() => lastWorld = "");
         };
         // The Disconnected and InteractionRequested handlers run off the main thread, so they only
         // enqueue work. Interactions have the same 64-item cap as QueueError; the loss, raised once
         // per client, always gets through.
-        c.Disconnected += reason => main.Enqueue(() => ConnectionLost(c, epoch, reason));
-        c.InteractionRequested += request => { if (main.Count < 64) main.Enqueue(() => HandleInteraction(c, request)); };
+        c.Disconnected += reason => mainThreadQueue.Enqueue(() => ConnectionLost(c, epoch, reason));
+        c.InteractionRequested += request => { if (mainThreadQueue.Count < 64) mainThreadQueue.Enqueue(() => HandleInteraction(c, request)); };
         Plugin.Logger.LogInfo($"TLS connected as {(c.IsHost ? "host" : "guest")}; session {c.LatestSnapshot.SessionId}.");
         // The connection may already have closed before the handlers were attached; the loss is
         // handled directly in that case.
@@ -329,9 +329,9 @@ public sealed class CoopRuntime : MonoBehaviour
             return;
         }
         Busy = true; Status = "Reconnecting…";
-        var token = connection!.Token;
+        var token = connectionCancellation!.Token;
         var target = connectedTarget;
-        var resumeAttempt = resume;
+        var resumeAttempt = resumeToken;
         _ = Task.Run(async () =>
         {
             // Five attempts with delays of 1, 2, 4, 8 and 8 seconds; cancellation through
@@ -354,7 +354,7 @@ public sealed class CoopRuntime : MonoBehaviour
                         connected = await CoopClient.ConnectAsync(target.Endpoint.Address, target.Endpoint.Port, target.Endpoint.Pin,
                             target.Password, target.Name, target.HostKey, null, token).ConfigureAwait(false);
                     }
-                    main.Enqueue(() => Accept(connected, epoch));
+                    mainThreadQueue.Enqueue(() => Accept(connected, epoch));
                     return;
                 }
                 catch (OperationCanceledException) { return; }
@@ -362,7 +362,7 @@ public sealed class CoopRuntime : MonoBehaviour
                 {
                     // Only the last failed attempt is reported, and only if no newer attempt has
                     // started.
-                    if (attempt == 4) main.Enqueue(() =>
+                    if (attempt == 4) mainThreadQueue.Enqueue(() =>
                     {
                         if (epoch == generation) { Busy = false; Status = "Reconnect failed: " + error.Message; story?.LeaveToMenu(); story?.Dispose(); story = null; RestoreBackground(); }
                     });
@@ -409,7 +409,7 @@ public sealed class CoopRuntime : MonoBehaviour
     {
         // Bumping generation makes every pending callback and reconnect loop from the old
         // connection a no-op.
-        generation++; connection?.Cancel(); Busy = false;
+        generation++; connectionCancellation?.Cancel(); Busy = false;
         var old = client; client = null; old?.DisposeAsync();
         // On quit, the story is not sent back to the menu; it is only disposed.
         if (!quitting) story?.LeaveToMenu();
@@ -441,14 +441,14 @@ public sealed class CoopRuntime : MonoBehaviour
         var data = new
         {
             UpdatedUtc = DateTime.UtcNow, Scene = scene, Connected, IsHost, Busy, Status, LocalPlayer = player.Controller != null,
-            Avatars, PlayerStatus, AvatarStatus = AvatarStatus, AdapterStatus, MitaStatus, StoryEventStatus, story?.AppliedSequence,
-            story?.PendingEvents, story?.MitaTargets, story?.RemoteWatchers, PatchFailures = MimeZa.GameIntegration.PlayerInputGuard.PatchFailures, Errors = errors,
+            Avatars, PlayerStatus, AvatarStatus, AdapterStatus, MitaStatus, StoryEventStatus, story?.AppliedSequence,
+            story?.PendingEvents, story?.MitaTargets, story?.RemoteWatchers, PatchFailures = PlayerInputGuard.PatchFailures, Errors = errors,
             Players = Snapshot?.Players.Select(p => new { p.Name, p.Connected, p.IsHost, p.Pose }).ToArray()
         };
         var file = Path.Combine(ClientSettings.Folder, "runtime-status.json");
         // The file is written to a temporary name and moved over the old one, so readers never see
         // a partly written file.
-        File.WriteAllText(file + ".tmp", System.Text.Json.JsonSerializer.Serialize(data, new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(file + ".tmp", JsonSerializer.Serialize(data, new JsonSerializerOptions { WriteIndented = true }));
         File.Move(file + ".tmp", file, true);
     }
     public void OnApplicationQuit() { quitting = true; Disconnect(); player.ReleaseInput(); menuGuard.Dispose(); server.Dispose(); }

@@ -1,11 +1,11 @@
 namespace MimeZa.Client;
 
-public sealed record ConnectionEndpoint(string Address, int Port, string Pin, bool Host) {
+public sealed record ConnectionEndpoint(string Address, int Port, string Pin, bool AsHost) {
     /// <summary>
     /// Pins compare without colons and ignoring case, so "AB:CD" and "abcd" count as the same
     /// server.
     /// </summary>
-    public bool SameServer(ConnectionEndpoint other) => Port == other.Port && Host == other.Host &&
+    public bool SameServer(ConnectionEndpoint other) => Port == other.Port && AsHost == other.AsHost &&
         string.Equals(Address, other.Address, StringComparison.OrdinalIgnoreCase) &&
         string.Equals(Pin.Replace(":", ""), other.Pin.Replace(":", ""), StringComparison.OrdinalIgnoreCase);
 }

@@ -32,7 +32,7 @@ internal sealed class DoorReplica
         var p = door.transform.localPosition; var r = door.transform.localRotation;
         // Ten floats are packed: local position (3), rotation quaternion (4), lock, open and
         // angleNow. Apply expects exactly this layout.
-        return StateWire.Pack(new float[] { p.x, p.y, p.z, r.x, r.y, r.z, r.w, door.lockDoor ? 1 : 0, door.open ? 1 : 0, door.angleNow });
+        return StateWire.Pack(p.x, p.y, p.z, r.x, r.y, r.z, r.w, door.lockDoor ? 1 : 0, door.open ? 1 : 0, door.angleNow);
     }
 
     public void Suppress()
@@ -54,10 +54,10 @@ internal sealed class DoorReplica
     public void Apply(string state)
     {
         if (!Alive || !StateWire.TryRead(state, 10, out var values)) return;
-        var normLength = values[3] * values[3] + values[4] * values[4] + values[5] * values[5] + values[6] * values[6];
+        var squaredLength = values[3] * values[3] + values[4] * values[4] + values[5] * values[5] + values[6] * values[6];
         // States are rejected when the quaternion's squared length is outside 0.9 to 1.1 or a flag
         // is not exactly 0 or 1.
-        if (normLength < 0.9f || normLength > 1.1f || (values[7] != 0 && values[7] != 1) || (values[8] != 0 && values[8] != 1)) return;
+        if (squaredLength < 0.9f || squaredLength > 1.1f || (values[7] != 0 && values[7] != 1) || (values[8] != 0 && values[8] != 1)) return;
         Suppress();
         door.transform.localPosition = new Vector3(values[0], values[1], values[2]);
         door.transform.localRotation = new Quaternion(values[3], values[4], values[5], values[6]).normalized;

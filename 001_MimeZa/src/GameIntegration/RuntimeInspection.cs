@@ -62,7 +62,7 @@ public static class RuntimeInspection
     internal static float[] Point(Vector3 p) => new[] { p.x, p.y, p.z };
     public static string HierarchyPath(Transform? transform)
     {
-        var ancestors = new System.Collections.Generic.Stack<string>();
+        var ancestors = new Stack<string>();
         // Each segment carries its sibling index, so siblings with the same name still get
         // distinct paths, for example "Root[0]/Door[2]".
         for (var current = transform; current != null; current = current.parent)

@@ -23,7 +23,7 @@ public sealed class SceneReplication : IDisposable
     private readonly Dictionary<string, DoorReplica> doors = new(StringComparer.Ordinal);
     private readonly Dictionary<string, MitaReplica> mitas = new(StringComparer.Ordinal);
     private readonly Dictionary<string, float> interactionTimes = new(StringComparer.Ordinal);
-    private readonly StoryDiagnostics story = new();
+    private readonly StoryDiagnostics storyDiagnostics = new();
     private bool host = true;
     private bool disposed;
     private string scene = "";
@@ -39,7 +39,7 @@ public sealed class SceneReplication : IDisposable
         mitaScenes = StateWire.ParseScenes(enabledMitaScenes);
     }
 
-    public string Status => $"{scene}: {doors.Count} experimental doors, {mitas.Count} experimental Mita mirrors; {story.Status}; adapter errors {errors}";
+    public string Status => $"{scene}: {doors.Count} experimental doors, {mitas.Count} experimental Mita mirrors; {storyDiagnostics.Status}; adapter errors {errors}";
 
     public void Scan(string scene)
     {
@@ -83,7 +83,7 @@ public sealed class SceneReplication : IDisposable
                         if (id.Length <= 512) mitas.Add(id, new MitaReplica(mita, this.scene));
                     }
                     catch { errors++; }
-        story.Scan(this.scene);
+        storyDiagnostics.Scan(this.scene);
         // A guest that rescans must suppress the freshly found objects again, since authority did
         // not change.
         if (!host) SuppressGuests();
@@ -108,7 +108,7 @@ public sealed class SceneReplication : IDisposable
         // Dead objects are left out rather than sent with stale values.
         foreach (var item in doors) try { if (item.Value.Alive) values[item.Key] = item.Value.Capture(); } catch { errors++; }
         foreach (var item in mitas) try { if (item.Value.Alive) values[item.Key] = item.Value.Capture(); } catch { errors++; }
-        story.Capture(values);
+        storyDiagnostics.Capture(values);
         return values;
     }
 
@@ -121,7 +121,7 @@ public sealed class SceneReplication : IDisposable
             if (values.TryGetValue(item.Key, out string text)) try { item.Value.Apply(text); } catch { errors++; }
         foreach (var item in mitas)
             if (values.TryGetValue(item.Key, out string text)) try { item.Value.Apply(text); } catch { errors++; }
-        story.Observe(values);
+        storyDiagnostics.Observe(values);
     }
 
     public bool TryInteraction(string playerId, string objectId, string action, Vector3 requesterPosition)

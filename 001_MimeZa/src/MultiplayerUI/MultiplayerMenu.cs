@@ -48,10 +48,10 @@ public sealed class MultiplayerMenu {
         // Closing the menu drops focus so no typing carries over into a later open.
         if (!open) { focus = null; editor = null; return; }
         if (editor is null) return;
-        bool command = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
-        if (command && Input.GetKeyDown(KeyCode.A)) editor.SelectAll = true;
+        bool control = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
+        if (control && Input.GetKeyDown(KeyCode.A)) editor.SelectAll = true;
         // On Ctrl+V only the clipboard is inserted that frame, so the typed "v" is not added too.
-        if (command && Input.GetKeyDown(KeyCode.V)) editor.Insert(GUIUtility.systemCopyBuffer ?? ""); else editor.Insert(Input.inputString ?? "");
+        if (control && Input.GetKeyDown(KeyCode.V)) editor.Insert(GUIUtility.systemCopyBuffer ?? ""); else editor.Insert(Input.inputString ?? "");
         // Enter ends editing; the edited value was already returned by Text or Secret on earlier
         // frames.
         if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter)) { focus = null; editor = null; }

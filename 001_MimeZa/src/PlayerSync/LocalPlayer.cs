@@ -23,7 +23,7 @@ public sealed class LocalPlayer {
     public PlayerPose Capture(string scene) {
         // With no controller, a pose at the origin is still sent so the peer keeps receiving this
         // player's scene.
-        if(!Controller)return CaptureView(new(scene,0,0,0,0,"idle",0,60,0,1.7777778f,false,0,0,0));
+        if(!Controller)return CaptureView(new(scene,0,0,0,0));
         var p = Controller.transform.position;
         Animator animator=Controller.animPerson;
         var layers=new List<AnimationLayer>(4);
@@ -32,7 +32,7 @@ public sealed class LocalPlayer {
         if(animator&&GameIntegration.NativeAnimatorApi.IsInitialized(animator))for(int i=0;i<Math.Min(animator.layerCount,4);i++) {
             var state=animator.GetCurrentAnimatorStateInfo(i);layers.Add(new(state.fullPathHash,state.normalizedTime));
         }
-        return CaptureView(new(scene,p.x,p.y,p.z,Controller.transform.eulerAngles.y,AnimationWire.Encode(layers),0,60,0,1.7777778f,false,0,0,0));
+        return CaptureView(new(scene,p.x,p.y,p.z,Controller.transform.eulerAngles.y,AnimationWire.Encode(layers)));
     }
     private static PlayerPose CaptureView(PlayerPose pose) {
         Camera camera=Camera.main;
@@ -47,12 +47,12 @@ public sealed class LocalPlayer {
         return pose with{ViewYaw=pose.Yaw};
     }
     readonly GameIntegration.PlayerInputGuard inputGuard=new();
-    bool _locked;bool _wasCursor;CursorLockMode _wasCursorLock;
+    bool _cursorSaved;bool _wasCursorVisible;CursorLockMode _wasCursorLock;
     public void MenuInput(bool open) {
         inputGuard.SetTarget(Controller,open);
         // The cursor state is saved only on the first open frame; saving on later frames would
         // overwrite it with the menu's own unlocked state.
-        if(open&&!_locked) { _wasCursor=Cursor.visible; _wasCursorLock=Cursor.lockState; _locked=true; }
+        if(open&&!_cursorSaved) { _wasCursorVisible=Cursor.visible; _wasCursorLock=Cursor.lockState; _cursorSaved=true; }
         if(open){Cursor.visible=true;Cursor.lockState=CursorLockMode.None;return;}
         ReleaseInput();
     }
@@ -60,7 +60,7 @@ public sealed class LocalPlayer {
         inputGuard.SetTarget(null,false);
         // Restores the cursor only if MenuInput changed it, so a plain Bind leaves the game's
         // cursor alone.
-        if(!_locked)return;
-        Cursor.visible=_wasCursor;Cursor.lockState=_wasCursorLock;_locked=false;
+        if(!_cursorSaved)return;
+        Cursor.visible=_wasCursorVisible;Cursor.lockState=_wasCursorLock;_cursorSaved=false;
     }
 }

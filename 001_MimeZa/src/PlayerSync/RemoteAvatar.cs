@@ -52,7 +52,7 @@ public sealed class RemoteAvatar : IDisposable
                 copy.sharedMaterials = mesh.sharedMaterials;
                 // Every entry is non-null here, because the check above dropped any mesh with an
                 // unmapped bone.
-                copy.bones = (Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<Transform>)bones!;
+                copy.bones = bones!;
                 if (mesh.rootBone && nodes.TryGetValue(mesh.rootBone.GetInstanceID(), out var copiedBone)) copy.rootBone = copiedBone;
                 // Offscreen updating keeps the bounds following the animated bones, so the copy is
                 // not culled away while it moves.
