@@ -1,11 +1,9 @@
 using System.Net.Security;
 using System.Net.Sockets;
-using System.Buffers.Binary;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 
 namespace MimeZa.Networking;
 
@@ -252,7 +250,7 @@ public sealed class CoopClient : IAsyncDisposable
                     if (value.Epoch != EventEpoch) throw new ProtocolException("Unexpected event epoch; checkpoint bootstrap required.");
                     // Events at or below the high-water mark are duplicates from redelivery and
                     // are skipped without raising again.
-                    if (value.Sequence <= LastReceivedGameEventSequence) continue; // idempotent at-least-once replay
+                    if (value.Sequence <= LastReceivedGameEventSequence) continue;
                     if (value.Sequence != LastReceivedGameEventSequence + 1) throw new ProtocolException("Game event sequence gap; reconnect required.");
                     Interlocked.Exchange(ref lastGameEventSequence, value.Sequence);
                     var current = LatestBootstrap;
@@ -284,7 +282,7 @@ public sealed class CoopClient : IAsyncDisposable
             }
         }
         catch (Exception ex) when (ex is IOException or OperationCanceledException or ObjectDisposedException or
-            System.Security.Authentication.AuthenticationException or System.Text.Json.JsonException)
+            System.Security.Authentication.AuthenticationException or JsonException)
         {
             // The cancellation message is replaced because it cannot tell a 35-second timeout from
             // a local Stop.

@@ -1,8 +1,6 @@
-using System.Net.Security;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
-using System.Net.Sockets;
 
 namespace MimeZa.Networking;
 
