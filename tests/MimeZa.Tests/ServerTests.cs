@@ -16,7 +16,7 @@ public sealed class ServerTests
     {
         var folder = NewFolder(4);
         // The server's own output folder, as a host copies it beside the plug-in.
-        var exe = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "MimeZa.Tests"), "004_MimeZaServer"), "MimeZa.Server.exe");
+        var exe = Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "MimeZa.Tests"), "MimeZa.Server"), "MimeZa.Server.exe");
         var start = new ProcessStartInfo(exe) { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = folder };
         foreach (var arg in new[] { "--config", "server.json", "--status", "status.json", "--parent-pid", Environment.ProcessId.ToString() })
             start.ArgumentList.Add(arg);
